@@ -1,0 +1,184 @@
+using SharepointToolbox.Core.Helpers;
+using SharepointToolbox.Core.Models;
+using Xunit;
+
+namespace SharepointToolbox.Tests.Helpers;
+
+[Trait("Category", "Unit")]
+public class ExecuteQueryRetryHelperTests
+{
+    /// <summary>
+    /// Each message names a status code or the word throttled; any of these marks a throttling
+    /// error.
+    /// </summary>
+    [Theory]
+    [InlineData("The request has been throttled -- 429")]
+    [InlineData("Service unavailable 503")]
+    [InlineData("SharePoint has throttled your request")]
+    public void IsThrottleException_ThrottleMessages_ReturnsTrue(string message)
+    {
+        var ex = new Exception(message);
+        Assert.True(ExecuteQueryRetryHelper.IsThrottleException(ex));
+    }
+
+    [Fact]
+    public void IsThrottleException_NonThrottleMessage_ReturnsFalse()
+    {
+        var ex = new Exception("File not found");
+        Assert.False(ExecuteQueryRetryHelper.IsThrottleException(ex));
+    }
+
+    /// <summary>
+    /// A 429 found only in the inner exception returns false. If inner exceptions are ever
+    /// searched, this test must change.
+    /// </summary>
+    [Fact]
+    public void IsThrottleException_NestedThrottleInInnerException_ReturnsFalse()
+    {
+        // IsThrottleException checks the outer message only, not inner exceptions
+        var ex = new Exception("outer", new Exception("429"));
+        Assert.False(ExecuteQueryRetryHelper.IsThrottleException(ex));
+    }
+}
+
+/// <summary>
+/// Each known SharePoint role maps to a risk level, and the label must never be empty.
+/// </summary>
+public class PermissionLevelMappingTests
+{
+    [Theory]
+    [InlineData("Full Control", RiskLevel.FullControl)]
+    [InlineData("Site Collection Administrator", RiskLevel.FullControl)]
+    [InlineData("Contribute", RiskLevel.Write)]
+    [InlineData("Edit", RiskLevel.Write)]
+    [InlineData("Design", RiskLevel.Write)]
+    [InlineData("Approve", RiskLevel.Write)]
+    [InlineData("Manage Hierarchy", RiskLevel.Write)]
+    [InlineData("Read", RiskLevel.ReadOnly)]
+    [InlineData("Restricted Read", RiskLevel.ReadOnly)]
+    [InlineData("View Only", RiskLevel.Limited)]
+    [InlineData("Restricted View", RiskLevel.Limited)]
+    public void GetMapping_KnownRoles_ReturnsCorrectRiskLevel(string roleName, RiskLevel expected)
+    {
+        var result = PermissionLevelMapping.GetMapping(roleName);
+        Assert.Equal(expected, result.RiskLevel);
+        Assert.NotEmpty(result.Label);
+    }
+
+    /// <summary>
+    /// An unknown or custom role counts as Write, not as the lowest risk, and its raw name is kept
+    /// as the label.
+    /// </summary>
+    [Fact]
+    public void GetMapping_UnknownRole_ReturnsMediumRiskWithRawName()
+    {
+        var result = PermissionLevelMapping.GetMapping("Custom Permission Level");
+        Assert.Equal(RiskLevel.Write, result.RiskLevel);
+        Assert.Equal("Custom Permission Level", result.Label);
+    }
+
+    [Fact]
+    public void GetMapping_CaseInsensitive()
+    {
+        // Role names are matched without regard to case.
+        var lower = PermissionLevelMapping.GetMapping("full control");
+        var upper = PermissionLevelMapping.GetMapping("FULL CONTROL");
+        Assert.Equal(RiskLevel.FullControl, lower.RiskLevel);
+        Assert.Equal(RiskLevel.FullControl, upper.RiskLevel);
+    }
+
+    [Fact]
+    public void GetMappings_SemicolonDelimited_SplitsAndMaps()
+    {
+        // Spaces after the semicolons are trimmed. Results keep input order, so index 0 is Full
+        // Control and index 1 is Read.
+        var results = PermissionLevelMapping.GetMappings("Full Control; Read");
+        Assert.Equal(2, results.Count);
+        Assert.Equal(RiskLevel.FullControl, results[0].RiskLevel);
+        Assert.Equal(RiskLevel.ReadOnly, results[1].RiskLevel);
+    }
+
+    [Fact]
+    public void GetMappings_EmptyString_ReturnsEmpty()
+    {
+        // An empty string gives an empty list, not a single blank entry.
+        var results = PermissionLevelMapping.GetMappings("");
+        Assert.Empty(results);
+    }
+
+    [Fact]
+    public void GetHighestRisk_MultipleLevels_ReturnsHighest()
+    {
+        // With Full Control and Read, the higher of the two, FullControl, is returned.
+        var risk = PermissionLevelMapping.GetHighestRisk("Full Control; Read");
+        Assert.Equal(RiskLevel.FullControl, risk);
+    }
+
+    [Fact]
+    public void GetHighestRisk_SingleReadOnly_ReturnsReadOnly()
+    {
+        // View Only maps to Limited, which ranks below ReadOnly, despite what the test name says.
+        var risk = PermissionLevelMapping.GetHighestRisk("View Only");
+        Assert.Equal(RiskLevel.Limited, risk);
+    }
+
+    [Fact]
+    public void GetSimplifiedLabels_JoinsLabels()
+    {
+        // Contribute yields "Can edit files and list items" and Read yields "Can view files and
+        // pages"; both appear in the joined text.
+        var labels = PermissionLevelMapping.GetSimplifiedLabels("Contribute; Read");
+        Assert.Contains("Can edit files and list items", labels);
+        Assert.Contains("Can view files and pages", labels);
+    }
+}
+
+[Trait("Category", "Unit")]
+public class SharePointPaginationHelperTests
+{
+    [Fact]
+    public void BuildPagedViewXml_NullInput_ReturnsViewWithRowLimit()
+    {
+        // Null, empty and whitespace-only input all produce a bare View holding just the row
+        // limit.
+        var result = SharePointPaginationHelper.BuildPagedViewXml(null, 2000);
+        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+    }
+
+    [Fact]
+    public void BuildPagedViewXml_EmptyString_ReturnsViewWithRowLimit()
+    {
+        var result = SharePointPaginationHelper.BuildPagedViewXml("", 2000);
+        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+    }
+
+    [Fact]
+    public void BuildPagedViewXml_WhitespaceOnly_ReturnsViewWithRowLimit()
+    {
+        var result = SharePointPaginationHelper.BuildPagedViewXml("   ", 2000);
+        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+    }
+
+    [Fact]
+    public void BuildPagedViewXml_ExistingRowLimit_Replaces()
+    {
+        // An existing RowLimit is replaced, not kept or repeated, so the page size is always the
+        // one passed in.
+        var xml = "<View><RowLimit>100</RowLimit></View>";
+        var result = SharePointPaginationHelper.BuildPagedViewXml(xml, 2000);
+        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+    }
+
+    [Fact]
+    public void BuildPagedViewXml_NoRowLimit_AppendsBeforeClosingView()
+    {
+        var xml = "<View><Query><OrderBy><FieldRef Name='Title'/></OrderBy></Query></View>";
+        var result = SharePointPaginationHelper.BuildPagedViewXml(xml, 2000);
+        Assert.Contains("<RowLimit>2000</RowLimit>", result);
+        Assert.EndsWith("</View>", result);
+        // RowLimit is added as a direct child of View, just before the last closing tag.
+        var rowLimitIndex = result.IndexOf("<RowLimit>2000</RowLimit>", StringComparison.Ordinal);
+        var viewCloseIndex = result.LastIndexOf("</View>", StringComparison.Ordinal);
+        Assert.True(rowLimitIndex < viewCloseIndex, "RowLimit should appear before </View>");
+    }
+}

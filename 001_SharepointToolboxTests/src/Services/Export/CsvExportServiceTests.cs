@@ -1,0 +1,113 @@
+using SharepointToolbox.Core.Models;
+using SharepointToolbox.Services.Export;
+using Xunit;
+
+namespace SharepointToolbox.Tests.Services.Export;
+
+/// <summary>
+/// Unlike the branding tests, this class carries no Unit category trait, so a filter on that trait
+/// skips it.
+/// </summary>
+public class CsvExportServiceTests
+{
+    // ---- Helper ----
+
+    private static PermissionEntry MakeEntry(
+        string objectType,
+        string title,
+        string url,
+        bool hasUnique,
+        string users,
+        string userLogins,
+        string permissionLevels,
+        string grantedThrough,
+        string principalType) =>
+        new(objectType, title, url, hasUnique, users, userLogins, permissionLevels, grantedThrough, principalType);
+
+    // ---- CSV output tests ----
+
+    [Fact]
+    public void BuildCsv_WithKnownEntries_ProducesHeaderRow()
+    {
+        // Arrange
+        var entry = MakeEntry(
+            "Web", "Site A",
+            "https://contoso.sharepoint.com/sites/A",
+            true,
+            "alice@contoso.com",
+            "i:0#.f|membership|alice@contoso.com",
+            "Contribute",
+            "Direct Permissions",
+            "User");
+
+        var service = new CsvExportService();
+
+        // Act
+        string csv = service.BuildCsv(new[] { entry });
+
+        // Assert — header must be the known column set
+        Assert.Contains("Object", csv);
+        // Contains checks only presence, not column order, and "Type" and "Users" would also match
+        // inside other header names or values.
+        Assert.Contains("Title", csv);
+        Assert.Contains("URL", csv);
+        Assert.Contains("HasUniquePermissions", csv);
+        Assert.Contains("Users", csv);
+        Assert.Contains("UserLogins", csv);
+        Assert.Contains("Type", csv);
+        Assert.Contains("Permissions", csv);
+        Assert.Contains("GrantedThrough", csv);
+    }
+
+    [Fact]
+    public void BuildCsv_WithEmptyList_ReturnsHeaderOnly()
+    {
+        var service = new CsvExportService();
+
+        // An empty input still yields the header, so callers never write a zero-byte CSV.
+        string csv = service.BuildCsv(Array.Empty<PermissionEntry>());
+
+        // Non-empty (header) but no data rows
+        Assert.NotEmpty(csv);
+        Assert.Contains("Object", csv);
+    }
+
+    /// <summary>
+    /// Only the URL differs between the two entries, so user, permission level and granted-through
+    /// together form the grouping key.
+    /// </summary>
+    [Fact]
+    public void BuildCsv_WithDuplicateUserPermissionGrantedThrough_MergesLocations()
+    {
+        // Two entries: same user, same permission, same grantedThrough, different sites
+        var entry1 = MakeEntry(
+            "Web", "Site A",
+            "https://contoso.sharepoint.com/sites/A",
+            true,
+            "alice@contoso.com",
+            "i:0#.f|membership|alice@contoso.com",
+            "Contribute",
+            "Direct Permissions",
+            "User");
+
+        var entry2 = MakeEntry(
+            "Web", "Site B",
+            "https://contoso.sharepoint.com/sites/B",
+            true,
+            "alice@contoso.com",
+            "i:0#.f|membership|alice@contoso.com",
+            "Contribute",
+            "Direct Permissions",
+            "User");
+
+        var service = new CsvExportService();
+
+        string csv = service.BuildCsv(new[] { entry1, entry2 });
+
+        // Both sites should appear in output (merged into one "user permission grantedThrough" group)
+        Assert.Contains("sites/A", csv);
+        Assert.Contains("sites/B", csv);
+        // The "|" separator should appear (multiple locations merged)
+        Assert.Contains("|", csv);
+    }
+}

@@ -1,0 +1,6 @@
+namespace SharepointToolbox.Core.Models;
+
+/// <summary>
+/// Positional record; equality compares all five strings.
+/// </summary>
+public record LocationInfo(string SiteUrl, string SiteTitle, string ObjectTitle, string ObjectUrl, string ObjectType);

@@ -1,0 +1,12 @@
+namespace SharepointToolbox.Core.Models;
+
+/// <summary>
+/// Ordered from highest to lowest risk.
+/// </summary>
+public enum RiskLevel
+{
+    High,
+    Medium,
+    Low,
+    ReadOnly,
+}

@@ -1,0 +1,124 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using SharepointToolbox.Core.Models;
+using SharepointToolbox.Services;
+using SharepointToolbox.ViewModels.Tabs;
+using SharepointToolbox.Views.Dialogs;
+
+namespace SharepointToolbox.Views.Tabs;
+
+public partial class TransferView : UserControl
+{
+    private readonly TransferViewModel _viewModel;
+    private readonly ISessionManager _sessionManager;
+    private readonly Func<TenantProfile, SitePickerDialog> _sitePickerFactory;
+
+    public TransferView(
+        TransferViewModel viewModel,
+        ISessionManager sessionManager,
+        Func<TenantProfile, SitePickerDialog> sitePickerFactory)
+    {
+        InitializeComponent();
+        _viewModel = viewModel;
+        _sessionManager = sessionManager;
+        _sitePickerFactory = sitePickerFactory;
+        DataContext = viewModel;
+        viewModel.ShowConfirmDialog = message =>
+        {
+            var dialog = new ConfirmBulkOperationDialog(message)
+            {
+                Owner = Window.GetWindow(this)
+            };
+            dialog.ShowDialog();
+            return dialog.IsConfirmed;
+        };
+    }
+
+    /// <summary>
+    /// async void handler; an exception from context creation is not caught here.
+    /// </summary>
+    private async void BrowseSource_Click(object sender, RoutedEventArgs e)
+    {
+        // Without a current profile there is no tenant to pick sites from.
+        if (_viewModel.CurrentProfile == null) return;
+
+        var sitePicker = _sitePickerFactory(_viewModel.CurrentProfile);
+        sitePicker.Owner = Window.GetWindow(this);
+        if (sitePicker.ShowDialog() != true) return;
+
+        // Only the first picked site is used as the source.
+        var selectedUrl = System.Linq.Enumerable.FirstOrDefault(sitePicker.SelectedUrls);
+        if (selectedUrl == null) return;
+
+        _viewModel.SourceSiteUrl = selectedUrl.Url;
+
+        // A copy of the profile pointed at the chosen site, so the session context targets that
+        // site while keeping the same app registration.
+        var navProfile = new TenantProfile
+        {
+            Name = _viewModel.CurrentProfile.Name,
+            TenantUrl = selectedUrl.Url,
+            ClientId = _viewModel.CurrentProfile.ClientId
+        };
+        var ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
+        // Source browsing requires a selection and also yields the chosen files.
+        var browser = new FolderBrowserDialog(ctx, requireSelection: true, isDestination: false)
+        {
+            Owner = Window.GetWindow(this)
+        };
+
+        if (browser.ShowDialog() == true)
+        {
+            _viewModel.SourceLibrary = browser.SelectedLibrary;
+            _viewModel.SourceFolderPath = browser.SelectedFolderPath;
+            _viewModel.SetSelectedFiles(browser.SelectedFilePaths);
+        }
+    }
+
+    /// <summary>
+    /// Mirrors the source flow, but the destination needs no file selection and only sets library
+    /// and folder.
+    /// </summary>
+    private async void BrowseDest_Click(object sender, RoutedEventArgs e)
+    {
+        if (_viewModel.CurrentProfile == null) return;
+
+        var sitePicker = _sitePickerFactory(_viewModel.CurrentProfile);
+        sitePicker.Owner = Window.GetWindow(this);
+        if (sitePicker.ShowDialog() != true) return;
+
+        var selectedUrl = System.Linq.Enumerable.FirstOrDefault(sitePicker.SelectedUrls);
+        if (selectedUrl == null) return;
+
+        _viewModel.DestSiteUrl = selectedUrl.Url;
+
+        var navProfile = new TenantProfile
+        {
+            Name = _viewModel.CurrentProfile.Name,
+            TenantUrl = selectedUrl.Url,
+            ClientId = _viewModel.CurrentProfile.ClientId
+        };
+        var ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
+        // requireSelection is false so a library root can serve as destination.
+        var browser = new FolderBrowserDialog(ctx, requireSelection: false, isDestination: true)
+        {
+            Owner = Window.GetWindow(this)
+        };
+
+        if (browser.ShowDialog() == true)
+        {
+            _viewModel.DestLibrary = browser.SelectedLibrary;
+            _viewModel.DestFolderPath = browser.SelectedFolderPath;
+        }
+    }
+
+    private void ConflictCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // The combo index maps directly onto ConflictPolicy values, so item order must match the
+        // enum order. The null check covers selection events raised during InitializeComponent,
+        // before the view model field is assigned.
+        if (_viewModel != null && ConflictCombo.SelectedIndex >= 0)
+            _viewModel.ConflictPolicy = (ConflictPolicy)ConflictCombo.SelectedIndex;
+    }
+}
