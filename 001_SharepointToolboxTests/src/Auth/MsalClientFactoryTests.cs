@@ -27,6 +27,7 @@ public class MsalClientFactoryTests : IDisposable
     }
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // the MSAL token cache is protected with DPAPI
     public async Task GetOrCreateAsync_SameClientId_ReturnsSameInstance()
     {
         var factory = new MsalClientFactory(_tempCacheDir);
@@ -39,6 +40,7 @@ public class MsalClientFactoryTests : IDisposable
     }
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // the MSAL token cache is protected with DPAPI
     public async Task GetOrCreateAsync_DifferentClientIds_ReturnDifferentInstances()
     {
         var factory = new MsalClientFactory(_tempCacheDir);
@@ -50,6 +52,7 @@ public class MsalClientFactoryTests : IDisposable
     }
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // the MSAL token cache is protected with DPAPI
     public async Task GetOrCreateAsync_ConcurrentCalls_DoNotCreateDuplicateInstances()
     {
         var factory = new MsalClientFactory(_tempCacheDir);

@@ -5,6 +5,7 @@ using Microsoft.Graph.Models.ODataErrors;
 using Microsoft.Identity.Client;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Infrastructure.Auth;
+using GraphClientFactory = SharepointToolbox.Infrastructure.Auth.GraphClientFactory;
 
 namespace SharepointToolbox.Services;
 

@@ -2,6 +2,7 @@ using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Infrastructure.Auth;
+using GraphClientFactory = SharepointToolbox.Infrastructure.Auth.GraphClientFactory;
 
 namespace SharepointToolbox.Services;
 

@@ -1,6 +1,7 @@
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using SharepointToolbox.Infrastructure.Auth;
+using GraphClientFactory = SharepointToolbox.Infrastructure.Auth.GraphClientFactory;
 
 namespace SharepointToolbox.Services;
 

@@ -4,6 +4,7 @@ using Microsoft.SharePoint.Client;
 using SharepointToolbox.Core.Helpers;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Infrastructure.Auth;
+using GraphClientFactory = SharepointToolbox.Infrastructure.Auth.GraphClientFactory;
 
 namespace SharepointToolbox.Services;
 

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Graph;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Infrastructure.Auth;
+using GraphClientFactory = SharepointToolbox.Infrastructure.Auth.GraphClientFactory;
 using SharepointToolbox.Localization;
 using SharepointToolbox.Services;
 

@@ -6,6 +6,6 @@ namespace SharepointToolbox.Core.Models;
 public enum AccessType
 {
     Direct,
-    Group,
+    Group,   // granted through a SharePoint group
     Inherited,
 }

@@ -2,12 +2,15 @@ using SharepointToolbox.Localization;
 
 namespace SharepointToolbox.Core.Models;
 
+/// <summary>
+/// Unknown is the default value.
+/// </summary>
 public enum SiteKind
 {
+    Unknown,
     TeamSite,
     CommunicationSite,
     Classic,
-    Unknown
 }
 
 public static class SiteKindHelper

@@ -1,12 +1,5 @@
 namespace SharepointToolbox.Core.Models;
 
-public enum AccessType
-{
-    Direct,
-    Group,   // granted through a SharePoint group
-    Sharing  // granted through a sharing link
-}
-
 /// <summary>
 /// One row per user, object and grant path; a user reached through two groups yields two rows.
 /// </summary>
