@@ -194,7 +194,6 @@ public partial class App : System.Windows.Application
         services.AddTransient<HtmlExportService>();
         services.AddTransient<PermissionsViewModel>();
         services.AddTransient<PermissionsView>();
-        services.AddTransient<SitePickerDialog>();
         // TenantProfile is not a container service, so callers get a factory that takes the
         // profile and pulls the site list service from the container.
         services.AddTransient<Func<TenantProfile, SitePickerDialog>>(sp =>

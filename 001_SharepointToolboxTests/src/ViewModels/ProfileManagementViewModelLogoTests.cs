@@ -46,7 +46,7 @@ public class ProfileManagementViewModelLogoTests : IDisposable
         // Each view model gets its own repository on this test's private file.
         var repo = new ProfileRepository(_tempFile);
         var profileService = new ProfileService(repo);
-        return new ProfileManagementViewModel(profileService, _mockBranding.Object, _graphClientFactory, _logger);
+        return new ProfileManagementViewModel(profileService, _mockBranding.Object, _graphClientFactory, _logger, new Mock<IAppRegistrationService>().Object);
     }
 
     // ---------------------------------------------------------------------------
@@ -119,7 +119,7 @@ public class ProfileManagementViewModelLogoTests : IDisposable
         };
         await profileService.AddProfileAsync(profile);
 
-        var vm = new ProfileManagementViewModel(profileService, _mockBranding.Object, _graphClientFactory, _logger);
+        var vm = new ProfileManagementViewModel(profileService, _mockBranding.Object, _graphClientFactory, _logger, new Mock<IAppRegistrationService>().Object);
         // Selecting the profile is what enables the logo commands.
         vm.SelectedProfile = profile;
 
@@ -196,7 +196,7 @@ public class ProfileManagementViewModelLogoTests : IDisposable
         };
         await profileService.AddProfileAsync(profile);
 
-        var vm = new ProfileManagementViewModel(profileService, _mockBranding.Object, _graphClientFactory, _logger);
+        var vm = new ProfileManagementViewModel(profileService, _mockBranding.Object, _graphClientFactory, _logger, new Mock<IAppRegistrationService>().Object);
         // The preview is computed when the selection changes, so it is set before the clear runs.
         vm.SelectedProfile = profile;
 

@@ -39,7 +39,7 @@ public class SettingsViewModelLogoTests : IDisposable
         // with default results is used.
         var mockBranding = brandingService ?? new Mock<IBrandingService>().Object;
         var logger = NullLogger<SharepointToolbox.ViewModels.FeatureViewModelBase>.Instance;
-        return new SettingsViewModel(svc, mockBranding, logger);
+        return new SettingsViewModel(svc, mockBranding, new ThemeManager(NullLogger<ThemeManager>.Instance), logger);
     }
 
     // ---------------------------------------------------------------------------

@@ -26,7 +26,7 @@ public class GraphClientFactory
     /// Creates a <see cref="GraphServiceClient"/> for the given clientId using the default
     /// Graph scopes and no tenant pinning.
     /// </summary>
-    public Task<GraphServiceClient> CreateClientAsync(string clientId, CancellationToken ct)
+    public Task<GraphServiceClient> CreateClientAsync(string clientId, CancellationToken ct = default)
         => CreateClientAsync(clientId, tenantId: (string?)null, ct);
 
     /// <summary>
