@@ -108,7 +108,7 @@ public class UserAccessHtmlExportServiceTests
     public void BuildHtml_WithBranding_ContainsLogoImg()
     {
         var svc = new UserAccessHtmlExportService();
-        string result = svc.BuildHtml(new[] { DefaultEntry }, MakeBranding(msp: true, client: false));
+        string result = svc.BuildHtml(new[] { DefaultEntry }, branding: MakeBranding(msp: true, client: false));
         Assert.Contains("data:image/png;base64,bXNw", result);
     }
 }

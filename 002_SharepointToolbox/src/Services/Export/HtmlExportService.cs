@@ -20,7 +20,7 @@ public class HtmlExportService
             entries.SelectMany(e => e.UserLogins.Split(';', StringSplitOptions.RemoveEmptyEntries)));
 
         var sb = new StringBuilder();
-        PermissionHtmlFragments.AppendHead(sb, T["report.title.permissions"], simplified: false);
+        PermissionHtmlFragments.AppendHead(sb, T["report.title.permissions"], includeRiskCss: false);
         sb.AppendLine("<body>");
         sb.Append(BrandingHtmlHelper.BuildBrandingHeader(branding));
         sb.AppendLine($"<h1>{T["report.title.permissions"]}</h1>");
@@ -85,7 +85,7 @@ public class HtmlExportService
             entries.SelectMany(e => e.UserLogins.Split(';', StringSplitOptions.RemoveEmptyEntries)));
 
         var sb = new StringBuilder();
-        PermissionHtmlFragments.AppendHead(sb, T["report.title.permissions_simplified"], simplified: true);
+        PermissionHtmlFragments.AppendHead(sb, T["report.title.permissions_simplified"], includeRiskCss: true);
         sb.AppendLine("<body>");
         sb.Append(BrandingHtmlHelper.BuildBrandingHeader(branding));
         sb.AppendLine($"<h1>{T["report.title.permissions_simplified"]}</h1>");
@@ -204,7 +204,7 @@ public class HtmlExportService
             // Each site becomes a complete standalone HTML document, head and script included,
             // before the documents are merged into tabs.
             var partitionHtmls = partitions
-                .Select(p => (Label: p.SiteLabel, Html: BuildHtml(p.Entries, branding, groupMembers, hideSystemGroupRaw)))
+                .Select(p => (Label: p.SiteLabel, Html: BuildHtml(p.Part, branding, groupMembers, hideSystemGroupRaw)))
                 .ToList();
             var reportTitle = TranslationSource.Instance["report.title.permissions"];
             var tabbedHtml = ReportSplitHelper.BuildTabbedHtml(partitionHtmls, reportTitle);
@@ -241,7 +241,7 @@ public class HtmlExportService
             // Each site becomes a complete standalone HTML document before the documents are
             // merged into tabs.
             var partitionHtmls = partitions
-                .Select(p => (Label: p.SiteLabel, Html: BuildHtml(p.Entries, branding, groupMembers, hideSystemGroupRaw)))
+                .Select(p => (Label: p.SiteLabel, Html: BuildHtml(p.Part, branding, groupMembers, hideSystemGroupRaw)))
                 .ToList();
             var reportTitle = TranslationSource.Instance["report.title.permissions_simplified"];
             var tabbedHtml = ReportSplitHelper.BuildTabbedHtml(partitionHtmls, reportTitle);

@@ -168,7 +168,7 @@ public class StorageCsvExportService
             nodes,
             basePath,
             splitMode,
-            partition: PartitionBySite,
+            partitioner: PartitionBySite,
             writer: (part, path, c) => WriteAsync(part, fileTypeMetrics, path, c),
             ct);
 

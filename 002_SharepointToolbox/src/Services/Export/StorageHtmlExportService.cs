@@ -339,7 +339,7 @@ public class StorageHtmlExportService
             // reuse the existing tabbed-shell helper for the outer document.
             var partitionsHtml = partitions
                 .Select(p => (
-                    p.SiteUrl,
+                    p.Key,
                     Html: BuildHtml(p.Nodes, fileTypeMetrics, branding)))
                 .ToList();
             // The same translated title is used for the outer tabbed document as for each inner

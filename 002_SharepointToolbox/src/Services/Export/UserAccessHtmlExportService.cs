@@ -29,7 +29,7 @@ public class UserAccessHtmlExportService
         ReportBranding? branding = null)
     {
         // With no splitting, basePath is used as the output file path itself.
-        if (splitMode == ReportSplitMode.None)
+        if (splitMode == ReportSplitMode.Single)
         {
             await WriteAsync(entries, basePath, ct, mergePermissions, branding);
             return;
