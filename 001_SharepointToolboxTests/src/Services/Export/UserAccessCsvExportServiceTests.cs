@@ -93,9 +93,9 @@ public class UserAccessCsvExportServiceTests
         // Count the fields by splitting on commas that are not inside quotes
         // For robustness use a simple CSV field counter
         int fieldCount = CountCsvFields(headerLine);
-        // Exactly seven columns; the user name and login are absent here because they sit in the
+        // Exactly ten columns; the user name and login are absent here because they sit in the
         // summary block.
-        Assert.Equal(7, fieldCount); // Site, Object Type, Object, Object URL, Permission Level, Access Type, Granted Through
+        Assert.Equal(10, fieldCount); // Site, Object Type, Object, Object URL, Permission Level, Access Type, Granted Through, TargetLabel, TargetUrl, SharingLinkType
     }
 
     [Fact]
