@@ -7,9 +7,11 @@ namespace SharepointToolbox.Tests.Localization;
 
 /// <summary>
 /// TranslationSource.Instance is shared by every test, so each test here starts from en-US and the
-/// culture held before the class ran is put back in Dispose.
+/// culture held before the class ran is put back in Dispose. The class runs alone, so no other test
+/// reads text while the culture is French.
 /// </summary>
 [Trait("Category", "Unit")]
+[Collection(nameof(TranslationSourceTests))]
 public class TranslationSourceTests : IDisposable
 {
     private readonly CultureInfo _originalCulture;
@@ -99,3 +101,6 @@ public class TranslationSourceTests : IDisposable
         Assert.Equal(0, fireCount);
     }
 }
+
+[CollectionDefinition(nameof(TranslationSourceTests), DisableParallelization = true)]
+public class TranslationSourceCollection { }

@@ -55,19 +55,19 @@ public class FeatureViewModelBaseTests
     public async Task ProgressValue_AndStatusMessage_UpdateViaIProgress()
     {
         var vm = new TestViewModel();
+        (int, string)? seen = null;
         vm.OperationFunc = async (ct, progress) =>
         {
             progress.Report(new OperationProgress(50, 100, "halfway"));
-            await Task.Yield();
+            // Progress reports are delivered asynchronously, and a successful run then forces 100
+            // percent, so the report is read while the operation is still running.
+            for (var i = 0; i < 100 && vm.ProgressValue != 50; i++) await Task.Delay(10);
+            seen = (vm.ProgressValue, vm.StatusMessage);
         };
 
         await vm.RunCommand.ExecuteAsync(null);
-        // Progress reports may be delivered asynchronously to a captured context, so this delay
-        // gives the report time to land before the asserts.
-        await Task.Delay(20);
 
-        Assert.Equal(50, vm.ProgressValue);
-        Assert.Equal("halfway", vm.StatusMessage);
+        Assert.Equal((50, "halfway"), seen);
     }
 
     [Fact]
