@@ -47,17 +47,17 @@ public class ExecuteQueryRetryHelperTests
 public class PermissionLevelMappingTests
 {
     [Theory]
-    [InlineData("Full Control", RiskLevel.FullControl)]
-    [InlineData("Site Collection Administrator", RiskLevel.FullControl)]
-    [InlineData("Contribute", RiskLevel.Write)]
-    [InlineData("Edit", RiskLevel.Write)]
-    [InlineData("Design", RiskLevel.Write)]
-    [InlineData("Approve", RiskLevel.Write)]
-    [InlineData("Manage Hierarchy", RiskLevel.Write)]
-    [InlineData("Read", RiskLevel.ReadOnly)]
-    [InlineData("Restricted Read", RiskLevel.ReadOnly)]
-    [InlineData("View Only", RiskLevel.Limited)]
-    [InlineData("Restricted View", RiskLevel.Limited)]
+    [InlineData("Full Control", RiskLevel.High)]
+    [InlineData("Site Collection Administrator", RiskLevel.High)]
+    [InlineData("Contribute", RiskLevel.Medium)]
+    [InlineData("Edit", RiskLevel.Medium)]
+    [InlineData("Design", RiskLevel.Medium)]
+    [InlineData("Approve", RiskLevel.Medium)]
+    [InlineData("Manage Hierarchy", RiskLevel.Medium)]
+    [InlineData("Read", RiskLevel.Low)]
+    [InlineData("Restricted Read", RiskLevel.Low)]
+    [InlineData("View Only", RiskLevel.ReadOnly)]
+    [InlineData("Restricted View", RiskLevel.ReadOnly)]
     public void GetMapping_KnownRoles_ReturnsCorrectRiskLevel(string roleName, RiskLevel expected)
     {
         var result = PermissionLevelMapping.GetMapping(roleName);
@@ -66,14 +66,14 @@ public class PermissionLevelMappingTests
     }
 
     /// <summary>
-    /// An unknown or custom role counts as Write, not as the lowest risk, and its raw name is kept
+    /// An unknown or custom role counts as Medium, not as the lowest risk, and its raw name is kept
     /// as the label.
     /// </summary>
     [Fact]
     public void GetMapping_UnknownRole_ReturnsMediumRiskWithRawName()
     {
         var result = PermissionLevelMapping.GetMapping("Custom Permission Level");
-        Assert.Equal(RiskLevel.Write, result.RiskLevel);
+        Assert.Equal(RiskLevel.Medium, result.RiskLevel);
         Assert.Equal("Custom Permission Level", result.Label);
     }
 
@@ -83,8 +83,8 @@ public class PermissionLevelMappingTests
         // Role names are matched without regard to case.
         var lower = PermissionLevelMapping.GetMapping("full control");
         var upper = PermissionLevelMapping.GetMapping("FULL CONTROL");
-        Assert.Equal(RiskLevel.FullControl, lower.RiskLevel);
-        Assert.Equal(RiskLevel.FullControl, upper.RiskLevel);
+        Assert.Equal(RiskLevel.High, lower.RiskLevel);
+        Assert.Equal(RiskLevel.High, upper.RiskLevel);
     }
 
     [Fact]
@@ -94,8 +94,8 @@ public class PermissionLevelMappingTests
         // Control and index 1 is Read.
         var results = PermissionLevelMapping.GetMappings("Full Control; Read");
         Assert.Equal(2, results.Count);
-        Assert.Equal(RiskLevel.FullControl, results[0].RiskLevel);
-        Assert.Equal(RiskLevel.ReadOnly, results[1].RiskLevel);
+        Assert.Equal(RiskLevel.High, results[0].RiskLevel);
+        Assert.Equal(RiskLevel.Low, results[1].RiskLevel);
     }
 
     [Fact]
@@ -109,17 +109,17 @@ public class PermissionLevelMappingTests
     [Fact]
     public void GetHighestRisk_MultipleLevels_ReturnsHighest()
     {
-        // With Full Control and Read, the higher of the two, FullControl, is returned.
+        // With Full Control and Read, the higher of the two, High, is returned.
         var risk = PermissionLevelMapping.GetHighestRisk("Full Control; Read");
-        Assert.Equal(RiskLevel.FullControl, risk);
+        Assert.Equal(RiskLevel.High, risk);
     }
 
     [Fact]
     public void GetHighestRisk_SingleReadOnly_ReturnsReadOnly()
     {
-        // View Only maps to Limited, which ranks below ReadOnly, despite what the test name says.
+        // View Only maps to ReadOnly, the lowest level.
         var risk = PermissionLevelMapping.GetHighestRisk("View Only");
-        Assert.Equal(RiskLevel.Limited, risk);
+        Assert.Equal(RiskLevel.ReadOnly, risk);
     }
 
     [Fact]
@@ -142,21 +142,21 @@ public class SharePointPaginationHelperTests
         // Null, empty and whitespace-only input all produce a bare View holding just the row
         // limit.
         var result = SharePointPaginationHelper.BuildPagedViewXml(null, 2000);
-        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+        Assert.Equal("<View><RowLimit Paged='TRUE'>2000</RowLimit></View>", result);
     }
 
     [Fact]
     public void BuildPagedViewXml_EmptyString_ReturnsViewWithRowLimit()
     {
         var result = SharePointPaginationHelper.BuildPagedViewXml("", 2000);
-        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+        Assert.Equal("<View><RowLimit Paged='TRUE'>2000</RowLimit></View>", result);
     }
 
     [Fact]
     public void BuildPagedViewXml_WhitespaceOnly_ReturnsViewWithRowLimit()
     {
         var result = SharePointPaginationHelper.BuildPagedViewXml("   ", 2000);
-        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+        Assert.Equal("<View><RowLimit Paged='TRUE'>2000</RowLimit></View>", result);
     }
 
     [Fact]
@@ -166,7 +166,7 @@ public class SharePointPaginationHelperTests
         // one passed in.
         var xml = "<View><RowLimit>100</RowLimit></View>";
         var result = SharePointPaginationHelper.BuildPagedViewXml(xml, 2000);
-        Assert.Equal("<View><RowLimit>2000</RowLimit></View>", result);
+        Assert.Equal("<View><RowLimit Paged='TRUE'>2000</RowLimit></View>", result);
     }
 
     [Fact]
@@ -174,10 +174,10 @@ public class SharePointPaginationHelperTests
     {
         var xml = "<View><Query><OrderBy><FieldRef Name='Title'/></OrderBy></Query></View>";
         var result = SharePointPaginationHelper.BuildPagedViewXml(xml, 2000);
-        Assert.Contains("<RowLimit>2000</RowLimit>", result);
+        Assert.Contains("<RowLimit Paged='TRUE'>2000</RowLimit>", result);
         Assert.EndsWith("</View>", result);
         // RowLimit is added as a direct child of View, just before the last closing tag.
-        var rowLimitIndex = result.IndexOf("<RowLimit>2000</RowLimit>", StringComparison.Ordinal);
+        var rowLimitIndex = result.IndexOf("<RowLimit Paged='TRUE'>2000</RowLimit>", StringComparison.Ordinal);
         var viewCloseIndex = result.LastIndexOf("</View>", StringComparison.Ordinal);
         Assert.True(rowLimitIndex < viewCloseIndex, "RowLimit should appear before </View>");
     }

@@ -102,7 +102,7 @@ public class FileTransferService : IFileTransferService
 
         return await BulkOperationRunner.RunAsync<string>(
             items: files,
-            operation: async (fileRelUrl, idx, token) =>
+            processItem: async (fileRelUrl, idx, token) =>
             {
                 // Compute the path of this file relative to the source folder
                 // (strip the source folder prefix from the server-relative URL)
@@ -144,7 +144,7 @@ public class FileTransferService : IFileTransferService
             },
             progress: progress,
             ct: ct,
-            concurrency: 1);
+            maxConcurrency: 1);
     }
 
     // ---------------------------------------------------------------------------

@@ -46,7 +46,7 @@ public class FolderStructureService : IFolderStructureService
 
         return await BulkOperationRunner.RunAsync(
             items: uniquePaths,
-            operation: async (path, idx, token) =>
+            processItem: async (path, idx, token) =>
             {
                 var fullPath = baseUrl + "/" + path;
                 // Folders.Add on the Web with a full server-relative path; the parent must already
@@ -57,7 +57,7 @@ public class FolderStructureService : IFolderStructureService
             },
             progress: progress,
             ct: ct,
-            concurrency: 1);  // Sequential — parent folders must be created before children.
+            maxConcurrency: 1);  // Sequential — parent folders must be created before children.
     }
 
     /// <summary>

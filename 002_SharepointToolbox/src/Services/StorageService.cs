@@ -605,8 +605,8 @@ public class StorageService : IStorageService
         // Collect the subfolder list before recursing.
         var subfolders = new List<(string Name, string ServerRelativeUrl)>();
         await foreach (var item in SharePointPaginationHelper.GetItemsInFolderAsync(
-            ctx, list, parentServerRelativeUrl, includeSubItems: false,
-            fields: new[] { "FSObjType", "FileLeafRef", "FileRef" }, ct))
+            ctx, list, parentServerRelativeUrl, recursive: false,
+            viewFields: new[] { "FSObjType", "FileLeafRef", "FileRef" }, ct))
         {
             // FSObjType "1" marks a folder row; file rows are ignored at this stage.
             if (item["FSObjType"]?.ToString() != "1")

@@ -361,7 +361,7 @@ public class TemplateService : ITemplateService
 
         await foreach (var item in SharePointPaginationHelper.GetItemsInFolderAsync(
             ctx, list, rootUrl, recursive: true, ct: ct,
-            fields: ["FSObjType", "FileLeafRef", "FileRef", "FileDirRef"]))
+            viewFields: ["FSObjType", "FileLeafRef", "FileRef", "FileDirRef"]))
         {
             // FSObjType "1" marks a folder; files are skipped.
             if (item["FSObjType"]?.ToString() != "1") // 1 = Folder

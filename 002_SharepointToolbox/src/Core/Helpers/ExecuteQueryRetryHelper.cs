@@ -11,7 +11,7 @@ public static class ExecuteQueryRetryHelper
     private const int MaxRetries = 5;
 
     public static async Task ExecuteQueryRetryAsync(
-        ClientContext ctx,
+        this ClientContext ctx,
         IProgress<OperationProgress>? progress = null,
         CancellationToken ct = default)
     {

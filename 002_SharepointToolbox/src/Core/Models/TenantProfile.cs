@@ -30,7 +30,7 @@ public class TransferJob
     public string DestinationLibrary { get; set; } = string.Empty;
     public string DestinationFolderPath { get; set; } = string.Empty;
     public TransferMode Mode { get; set; }
-    public ConflictPolicy ConflictPolicy { get; set; }
+    public ConflictPolicy ConflictPolicy { get; set; } = ConflictPolicy.Overwrite;
     /// <summary>
     /// Chooses whether the source folder itself is recreated at the destination or only its
     /// contents are placed there.
