@@ -340,7 +340,7 @@ public static class MoveCopyUtil
     }
 
     private static FolderData? FindFolder(StandInTenant data, string absoluteUrl) =>
-        data.WebOf(absoluteUrl) is { } web ? Web.FindFolder(web, new Uri(absoluteUrl).AbsolutePath) : null;
+        data.WebOf(absoluteUrl) is { } web ? Web.FindFolder(web, Uri.UnescapeDataString(new Uri(absoluteUrl).AbsolutePath)) : null;
 }
 
 public class RecycleBinItem

@@ -131,7 +131,7 @@ public class SiteData : SecurableData
     {
         get
         {
-            var path = new Uri(Url).AbsolutePath.TrimEnd('/');
+            var path = Uri.UnescapeDataString(new Uri(Url).AbsolutePath).TrimEnd('/');
             return path.Length == 0 ? "/" : path;
         }
     }

@@ -1,16 +1,17 @@
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Infrastructure.Auth;
 using SharepointToolbox.Services;
+using SharePointStandIn;
 using Xunit;
 
 namespace SharepointToolbox.Tests.Auth;
 
 /// <summary>
-/// Unit tests for SessionManager.
-/// Auth-triggering tests (actual GetOrCreateContextAsync with MSAL) are marked Skip — they require
-/// interactive browser auth which cannot run in CI or automated test environments.
+/// Unit tests for SessionManager. Sign-in goes through the SharePoint stand-in, which opens no
+/// browser.
 /// </summary>
 [Trait("Category", "Unit")]
+[Collection("StandInTenant")]
 public class SessionManagerTests : IDisposable
 {
     private readonly string _tempCacheDir;
@@ -104,12 +105,21 @@ public class SessionManagerTests : IDisposable
     }
 
     /// <summary>
-    /// Creating a real context opens an interactive browser sign-in, so this test is skipped.
+    /// Signs in through the SharePoint stand-in and lists the sites of a tenant made here.
     /// </summary>
-    [Fact(Skip = "Requires interactive MSAL — integration test only")]
-    public Task GetOrCreateContextAsync_CreatesContext()
+    [Fact]
+    [Trait("Category", "WindowsOnly")] // the MSAL token cache is protected with DPAPI
+    public async Task GetOrCreateContextAsync_CreatesContext()
     {
-        // This test requires actual MSAL auth which triggers a browser window.
-        return Task.CompletedTask;
+        StandInTenant.Current = new StandInTenant
+        {
+            Sites = { new SiteData { Url = "https://contoso.sharepoint.com/sites/hr", Title = "HR" } }
+        };
+        var profile = new TenantProfile { TenantUrl = "https://contoso.sharepoint.com", ClientId = "clientId", Name = "Test" };
+
+        var sites = await new SiteListService(_sessionManager).GetSitesAsync(profile, new Progress<OperationProgress>(), default);
+
+        Assert.True(_sessionManager.IsAuthenticated("https://contoso.sharepoint.com"));
+        Assert.Equal("HR", Assert.Single(sites).Title);
     }
 }

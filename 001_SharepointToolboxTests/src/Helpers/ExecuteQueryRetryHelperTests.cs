@@ -1,5 +1,7 @@
+using Microsoft.SharePoint.Client;
 using SharepointToolbox.Core.Helpers;
 using SharepointToolbox.Core.Models;
+using SharePointStandIn;
 using Xunit;
 
 namespace SharepointToolbox.Tests.Helpers;
@@ -134,8 +136,30 @@ public class PermissionLevelMappingTests
 }
 
 [Trait("Category", "Unit")]
+[Collection("StandInTenant")]
 public class SharePointPaginationHelperTests
 {
+    [Fact]
+    public async Task GetAllItemsAsync_MoreItemsThanOnePage_ReadsEveryPage()
+    {
+        // 5,001 files, one more than a page of 5,000, in a tenant of the SharePoint stand-in.
+        var library = new ListData { Title = "Documents", Name = "Shared Documents" };
+        for (var i = 0; i < 5001; i++) library.Files.Add(new FileData { Name = $"f{i}.txt" });
+        StandInTenant.Current = new StandInTenant
+        {
+            Sites = { new SiteData { Url = "https://contoso.sharepoint.com/sites/hr", Title = "HR", Lists = { library } } }
+        };
+        using var ctx = new ClientContext("https://contoso.sharepoint.com/sites/hr");
+
+        var refs = new List<string>();
+        await foreach (var item in SharePointPaginationHelper.GetAllItemsAsync(ctx, ctx.Web.Lists.GetByTitle("Documents")))
+            refs.Add(item["FileRef"]!.ToString()!);
+
+        Assert.Equal(5001, refs.Count);
+        Assert.Equal("/sites/hr/Shared Documents/f0.txt", refs[0]);
+        Assert.Equal("/sites/hr/Shared Documents/f5000.txt", refs[^1]);
+    }
+
     [Fact]
     public void BuildPagedViewXml_NullInput_ReturnsViewWithRowLimit()
     {
