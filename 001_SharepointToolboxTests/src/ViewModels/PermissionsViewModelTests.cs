@@ -17,6 +17,7 @@ namespace SharepointToolbox.Tests.ViewModels;
 public class PermissionsViewModelTests
 {
     [Fact]
+    [Trait("Category", "WindowsOnly")] // the scan path touches WPF (Application.Current)
     public async Task StartScanAsync_WithMultipleSiteUrls_CallsServiceOncePerUrl()
     {
         // Every scan returns an empty list, so only the number of calls is checked, not the
@@ -102,6 +103,7 @@ public class PermissionsViewModelTests
     }
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // the scan path touches WPF (Application.Current)
     public async Task IsSimplifiedMode_WhenToggled_RebuildsSimplifiedResults()
     {
         WeakReferenceMessenger.Default.Reset();
@@ -138,6 +140,7 @@ public class PermissionsViewModelTests
     }
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // the scan path touches WPF (Application.Current)
     public async Task IsDetailView_Toggle_DoesNotChangeCounts()
     {
         WeakReferenceMessenger.Default.Reset();
@@ -171,6 +174,7 @@ public class PermissionsViewModelTests
     }
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // the scan path touches WPF (Application.Current)
     public async Task Summaries_ContainsCorrectRiskBreakdown()
     {
         WeakReferenceMessenger.Default.Reset();
