@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.SharePoint.Client;
 using SharepointToolbox.Core.Helpers;
 using SharepointToolbox.Core.Models;
-using SharepointToolbox.Services.Interfaces;
 
 namespace SharepointToolbox.Services;
 
@@ -49,7 +48,7 @@ public class VersionCleanupService : IVersionCleanupService
     /// <summary>
     /// Run the cleanup on a single site. Enumerates libraries + supported files + versions,
     /// computes the delete list per retention rules, executes the deletes, and returns one
-    /// VersionCleanupResult per library. Cancellation is propagated via OperationCanceledException.
+    /// VersionCleanupResult per supported file. Cancellation is propagated via OperationCanceledException.
     /// </summary>
     public async Task<IReadOnlyList<VersionCleanupResult>> DeleteOldVersionsAsync(
         ClientContext ctx,
@@ -61,10 +60,10 @@ public class VersionCleanupService : IVersionCleanupService
 
         var siteUrl = ctx.Web.Url;
         _logger.LogInformation(
-            "VersionCleanup starting on {SiteUrl} (mode={Mode}, keepMajors={Keep})",
+            "VersionCleanup starting on {SiteUrl} (keepLast={Keep}, keepFirst={KeepFirst})",
             siteUrl,
-            options.Mode,
-            options.KeepMajorCount);
+            options.KeepLast,
+            options.KeepFirst);
 
         // Enumerate document libraries (BaseTemplate=101, not hidden, optional Include filter)
         var web = ctx.Web;
@@ -80,13 +79,13 @@ public class VersionCleanupService : IVersionCleanupService
         // A null or empty Include list means every visible document library is processed; a
         // non-empty one matches titles ignoring case, and titles not found on the site are simply
         // never selected.
-        var titleFilter = options.IncludeLibraryTitles is { Count: > 0 } filter
+        var titleFilter = options.LibraryTitles is { Count: > 0 } filter
             ? new HashSet<string>(filter, StringComparer.OrdinalIgnoreCase)
             : null;
 
         var libraries = web.Lists
             .Where(l => l.BaseTemplate == 101 && !l.Hidden)
-            .Where(l => titleFilter is null || titleFilter.Contains(l.Title))
+            .Where(l => titleFilter == null || titleFilter.Contains(l.Title))
             .ToList();
 
         _logger.LogInformation(
@@ -114,7 +113,7 @@ public class VersionCleanupService : IVersionCleanupService
                 progress,
                 ct);
 
-            libraryResults.Add(libraryResult);
+            libraryResults.AddRange(libraryResult);
         }
 
         // The final report uses the deleted total as both current and maximum so a progress bar
@@ -125,7 +124,7 @@ public class VersionCleanupService : IVersionCleanupService
         _logger.LogInformation(
             "VersionCleanup complete on {SiteUrl}: {Libs} libraries, {Deleted} versions deleted",
             siteUrl,
-            libraryResults.Count,
+            libraries.Count,
             totalDeleted);
 
         return libraryResults;
@@ -133,9 +132,9 @@ public class VersionCleanupService : IVersionCleanupService
 
     /// <summary>
     /// Enumerate one library's files, compute the retention delete list, and execute the
-    /// deletes. Called by DeleteOldVersionsAsync once per library.
+    /// deletes. Called by DeleteOldVersionsAsync once per library; returns one result per file.
     /// </summary>
-    private async Task<VersionCleanupResult> TrimFileVersionsAsync(
+    private async Task<List<VersionCleanupResult>> TrimFileVersionsAsync(
         ClientContext ctx,
         string siteUrl,
         string libraryTitle,
@@ -152,12 +151,9 @@ public class VersionCleanupService : IVersionCleanupService
         // executes.
         var library = ctx.Web.Lists.GetByTitle(libraryTitle);
 
-        // Build the filename-suffix list once per library (empty list = all supported files
-        // eligible). Compare case-insensitively so ".PDF" and ".pdf" behave identically.
-        var suffixList = options.IncludeFileSuffixes ?? [];
-
         // Enumerate items in pages of 200 to stay under 5000-item threshold.
         var toDelete = new List<(Microsoft.SharePoint.Client.File File, FileVersion Version, string Name)>();
+        var fileResults = new List<VersionCleanupResult>();
         // Null position asks for the first page; each later page resumes from the position the
         // server returned.
         var position = (ListItemCollectionPosition?)null;
@@ -202,15 +198,7 @@ public class VersionCleanupService : IVersionCleanupService
                     // Skip unsupported file types
                     if (!VersionCleanupSelectionRules.IsSupportedFileType(name))
                     {
-                        // Unsupported types and files outside the suffix filter share one counter,
-                        // so the reported skipped count covers both reasons.
-                        filesSkippedUnsupported++;
-                        continue;
-                    }
-
-                    // Honor the suffix Include filter when one is configured.
-                    if (suffixList.Count > 0 && !IsInIncludeFilter(name, suffixList))
-                    {
+                        // Skipped files get no result row; they are only counted for the log.
                         filesSkippedUnsupported++;
                         continue;
                     }
@@ -228,16 +216,37 @@ public class VersionCleanupService : IVersionCleanupService
                     var versions = file.Versions.OrderByDescending(v => v.Created).ToList();
                     versionsConsidered += versions.Count;
 
-                    var toDeleteForFile = VersionCleanupSelectionRules.SelectForDeletion(versions, options);
+                    var toDeleteForFile = VersionCleanupSelectionRules.SelectForDeletion(versions, options).ToList();
                     foreach (var version in toDeleteForFile)
                     {
                         toDelete.Add((file, version, name));
                     }
+
+                    // Counts cover the version history (the current version is not part of it).
+                    fileResults.Add(new VersionCleanupResult
+                    {
+                        SiteUrl = siteUrl,
+                        Library = libraryTitle,
+                        FileServerRelativeUrl = file.ServerRelativeUrl,
+                        FileName = name,
+                        VersionsBefore = versions.Count,
+                        VersionsDeleted = toDeleteForFile.Count,
+                        VersionsRemaining = versions.Count - toDeleteForFile.Count,
+                        BytesFreed = toDeleteForFile.Sum(v => v.Size),
+                    });
                 }
                 catch (Exception exception)
                 {
-                    // A failure here drops only this file's versions from the delete list;
-                    // versions already queued from other files are still deleted.
+                    // A failure here drops only this file's versions from the delete list and
+                    // reports it on the file's row; versions already queued from other files are
+                    // still deleted.
+                    fileResults.Add(new VersionCleanupResult
+                    {
+                        SiteUrl = siteUrl,
+                        Library = libraryTitle,
+                        FileName = name,
+                        Error = exception.Message,
+                    });
                     _logger.LogWarning(
                         exception,
                         "VersionCleanup skipping malformed item in {Library} ({Site}): {Name}",
@@ -288,29 +297,8 @@ public class VersionCleanupService : IVersionCleanupService
             toDelete.Count,
             filesSkippedUnsupported);
 
-        // VersionsDeleted is the queued count, not a server-confirmed count.
-        return new VersionCleanupResult(
-            siteUrl,
-            libraryTitle,
-            filesEnumerated,
-            filesSkippedUnsupported,
-            versionsConsidered,
-            toDelete.Count);
-    }
-
-    /// <summary>
-    /// Suffix filter helper — compares case-insensitively against the configured suffix list.
-    /// Only called when the configured suffix list is non-empty.
-    /// </summary>
-    private static bool IsInIncludeFilter(string fileName, IReadOnlyList<string> suffixes)
-    {
-        foreach (var suffix in suffixes)
-        {
-            if (fileName.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
-            {
-                return true;
-            }
-        }
-        return false;
+        // The rows are returned only once the delete batch has run, so VersionsDeleted counts
+        // deletes the server accepted.
+        return fileResults;
     }
 }
