@@ -1,8 +1,13 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.SharePoint.Client;
+using Moq;
+using SharepointToolbox.Core.Messages;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Services;
 using SharepointToolbox.Services.Export;
+using SharepointToolbox.ViewModels;
+using SharepointToolbox.ViewModels.Tabs;
 using SharePointStandIn;
 
 namespace SharepointToolbox.Tests.Services;
@@ -109,5 +114,33 @@ public class VersionCleanupServiceTests
         Assert.Equal(6, page.Versions.Count);
         Assert.Equal(3, results.Count);
         Assert.All(results, r => Assert.Equal((6, 6, 0, 210L), (r.VersionsBefore, r.VersionsDeleted, r.VersionsRemaining, r.BytesFreed)));
+    }
+
+    [Fact]
+    [Trait("Category", "WindowsOnly")] // the run path touches WPF (Application.Current)
+    public async Task RunCommand_CleansTheGlobalSite_FillsResultsAndTotals()
+    {
+        var (report, _, _, _) = MakeTenant();
+        var sessions = new Mock<ISessionManager>();
+        sessions.Setup(s => s.GetOrCreateContextAsync(It.IsAny<TenantProfile>(), It.IsAny<CancellationToken>()))
+            .ReturnsAsync((TenantProfile p, CancellationToken _) => new ClientContext(p.TenantUrl));
+        var vm = new VersionCleanupViewModel(
+            new VersionCleanupService(NullLogger<VersionCleanupService>.Instance), sessions.Object,
+            new VersionCleanupHtmlExportService(), Mock.Of<IBrandingService>(), NullLogger<FeatureViewModelBase>.Instance)
+        {
+            KeepLast = 2, KeepFirstVersion = true,
+        };
+        WeakReferenceMessenger.Default.Send(new TenantSwitchedMessage(new TenantProfile
+        {
+            Name = "Contoso", TenantUrl = "https://contoso.sharepoint.com", ClientId = "cid",
+        }));
+        WeakReferenceMessenger.Default.Send(new GlobalSitesChangedMessage(new List<SiteInfo> { new(SiteUrl + "/", "HR") }));
+
+        await vm.RunCommand.ExecuteAsync(null);
+
+        sessions.Verify(s => s.GetOrCreateContextAsync(It.Is<TenantProfile>(p => p.TenantUrl == SiteUrl), It.IsAny<CancellationToken>()));
+        Assert.Equal(3, report.Versions.Count);
+        Assert.Equal(3, vm.Results.Count); // every library, the .aspx page left out
+        Assert.Equal((3, 9, 270L), (vm.TotalFilesAffected, vm.TotalVersionsDeleted, vm.TotalBytesFreed));
     }
 }

@@ -15,7 +15,7 @@ public interface IVersionCleanupService
     /// <param name="options">Cleanup configuration and scope.</param>
     /// <param name="progress">Optional progress reporter.</param>
     /// <param name="ct">Cancellation token for cooperative cancellation.</param>
-    /// <returns>Per-library cleanup results.</returns>
+    /// <returns>Per-file cleanup results.</returns>
     Task<IReadOnlyList<VersionCleanupResult>> DeleteOldVersionsAsync(
         ClientContext ctx,
         VersionCleanupOptions options,
