@@ -5,6 +5,7 @@ using Xunit;
 namespace SharepointToolbox.Tests.Converters;
 
 [Trait("Category", "Unit")]
+[Trait("Category", "WindowsOnly")] // the converter is a WPF IValueConverter
 public class Base64ToImageSourceConverterTests
 {
     private readonly Base64ToImageSourceConverter _converter = new();

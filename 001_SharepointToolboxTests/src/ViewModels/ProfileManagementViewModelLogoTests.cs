@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Moq;
+using System.Text.Json;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Infrastructure.Auth;
 using SharepointToolbox.Infrastructure.Persistence;
@@ -47,6 +48,49 @@ public class ProfileManagementViewModelLogoTests : IDisposable
         var repo = new ProfileRepository(_tempFile);
         var profileService = new ProfileService(repo);
         return new ProfileManagementViewModel(profileService, _mockBranding.Object, _graphClientFactory, _logger, new Mock<IAppRegistrationService>().Object);
+    }
+
+    // ---------------------------------------------------------------------------
+    // Profiles job: add, rename, delete through the commands, read back from profiles.json
+    // ---------------------------------------------------------------------------
+
+    [Fact]
+    public async Task AddSaveDelete_PersistToProfilesJson_InvalidUrlRefused()
+    {
+        var vm = CreateViewModel();
+        // The stored profiles as (name, tenantUrl, clientId), read straight from the file.
+        string[] Stored() => JsonDocument.Parse(File.ReadAllText(_tempFile)).RootElement
+            .GetProperty("profiles").EnumerateArray()
+            .Select(p => $"{p.GetProperty("name")}|{p.GetProperty("tenantUrl")}|{p.GetProperty("clientId")}")
+            .ToArray();
+
+        // Refused: a URL without a scheme is not absolute.
+        vm.NewName = "Contoso";
+        vm.NewTenantUrl = "contoso.sharepoint.com";
+        await vm.AddCommand.ExecuteAsync(null);
+        Assert.Equal("TenantUrl must be a valid absolute URL.", vm.ValidationMessage);
+        Assert.False(vm.AddCommand.CanExecute(null));
+        Assert.False(File.Exists(_tempFile));
+        Assert.Empty(vm.Profiles);
+
+        vm.NewTenantUrl = " https://contoso.sharepoint.com ";
+        vm.NewClientId = "11111111-2222-3333-4444-555555555555";
+        Assert.Equal(string.Empty, vm.ValidationMessage);
+        await vm.AddCommand.ExecuteAsync(null);
+        Assert.Equal(new[] { "Contoso|https://contoso.sharepoint.com|11111111-2222-3333-4444-555555555555" }, Stored());
+
+        // Rename through Save: the stored record changes name and keeps its URL and client id.
+        vm.SelectedProfile = vm.Profiles.Single();
+        vm.NewName = "Contoso EU";
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, vm.ValidationMessage);
+        Assert.Equal(new[] { "Contoso EU|https://contoso.sharepoint.com|11111111-2222-3333-4444-555555555555" }, Stored());
+        Assert.Equal("Contoso EU", vm.Profiles.Single().Name);
+
+        await vm.DeleteCommand.ExecuteAsync(null);
+        Assert.Empty(Stored());
+        Assert.Empty(vm.Profiles);
+        Assert.Null(vm.SelectedProfile);
     }
 
     // ---------------------------------------------------------------------------

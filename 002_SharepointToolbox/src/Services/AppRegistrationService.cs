@@ -70,6 +70,11 @@ public class AppRegistrationService : IAppRegistrationService
 
         try
         {
+            // Step 0: Without the Global Administrator role the user cannot grant the tenant-wide
+            // consent below, so the caller shows the manual registration instructions instead.
+            if (!await IsGlobalAdminAsync(clientId, tenantUrl, ct))
+                return AppRegistrationResult.FallbackRequired();
+
             // Step 1: Create Application in target tenant via Graph SDK
             var graph      = await _graphFactory.CreateClientAsync(clientId, tenantId, RegistrationScopes, ct);
             var requestApp = new Microsoft.Graph.Models.Application
@@ -142,33 +147,25 @@ public class AppRegistrationService : IAppRegistrationService
 
             _logger.LogInformation("Admin consent granted for Application {AppId}", createdApp.AppId);
 
-            // AppId and Id are taken as set on the Graph response; the null-forgiving operators
-            // assume that.
-            return new AppRegistrationResult
-            {
-                ClientId          = createdApp.AppId!,
-                ObjectId          = createdApp.Id!,
-                TenantDisplayName = tenantDisplayName,
-                TenantUrl         = tenantUrl,
-                TenantId          = tenantId,
-                RegisteredAt      = DateTimeOffset.UtcNow,
-            };
+            // AppId is taken as set on the Graph response; the null-forgiving operator assumes
+            // that.
+            return AppRegistrationResult.Success(createdApp.AppId!);
         }
         catch (ODataError gxe)
         {
             // ODataError is caught before the general handler so the Graph error code and message
-            // reach the log. Both handlers roll back and then rethrow the original exception.
+            // reach the log. Both handlers roll back and then return the error as a failure.
             _logger.LogWarning(gxe,
                 "Graph error during app registration: code={Code} message={Message}",
                 gxe.Error?.Code, gxe.Error?.Message);
             await RollbackAsync(createdApp!, clientId, tenantId, ct);
-            throw;
+            return AppRegistrationResult.Failure(gxe.Error?.Message ?? gxe.Message);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "App registration failed for tenant {TenantId}", tenantId);
             await RollbackAsync(createdApp!, clientId, tenantId, ct);
-            throw;
+            return AppRegistrationResult.Failure(ex.Message);
         }
     }
 

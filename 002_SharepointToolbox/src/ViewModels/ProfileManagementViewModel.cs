@@ -193,8 +193,15 @@ public partial class ProfileManagementViewModel : ObservableObject
     /// <summary>
     /// Called when the user edits the Tenant URL field — re-evaluate Save/Add CanExecute.
     /// CommunityToolkit.Mvvm source generator creates this partial method automatically.
+    /// A typed URL that is not absolute disables Add/Save, so the reason is shown at once.
     /// </summary>
-    partial void OnNewTenantUrlChanged(string value) => NotifyCommandsCanExecuteChanged();
+    partial void OnNewTenantUrlChanged(string value)
+    {
+        NotifyCommandsCanExecuteChanged();
+        ValidationMessage = string.IsNullOrEmpty(value) || Uri.TryCreate(value, UriKind.Absolute, out _)
+            ? string.Empty
+            : "TenantUrl must be a valid absolute URL.";
+    }
 
     /// <summary>
     /// Called when the user edits the Client ID field — re-evaluate Save/Add CanExecute.
