@@ -42,8 +42,11 @@ public class TemplateService : ITemplateService
         var template = new SiteTemplate
         {
             Name = web.Title,
+            SourceUrl = web.Url,
             SiteType = siteType,
-            Settings = new TemplateSettings
+            CapturedAt = DateTime.UtcNow,
+            Options = options,
+            Settings = !options.CaptureSettings ? null : new TemplateSettings
             {
                 Title = web.Title,
                 Description = web.Description ?? string.Empty
@@ -54,6 +57,7 @@ public class TemplateService : ITemplateService
         var lists = web.Lists.AsEnumerable()
             .Where(l => !SystemListNames.Contains(l.Title))
             .Where(l => l.BaseType == BaseType.DocumentLibrary || l.BaseType == BaseType.GenericList)
+            .Where(_ => options.CaptureLibraries)
             .ToList();
 
         int listProcessed = 0;
@@ -71,9 +75,9 @@ public class TemplateService : ITemplateService
                 BaseTemplate = list.BaseTemplate
             };
 
-            // Folders are captured only for document libraries and only when IncludeContent is
+            // Folders are captured only for document libraries and only when CaptureFolders is
             // set; generic lists always get an empty folder set.
-            if (options.IncludeContent && list.BaseType == BaseType.DocumentLibrary)
+            if (options.CaptureFolders && list.BaseType == BaseType.DocumentLibrary)
             {
                 libInfo.Folders = await EnumerateLibraryFoldersAsync(ctx, list, ct);
             }
@@ -82,7 +86,7 @@ public class TemplateService : ITemplateService
         }
 
         // Permission groups (if requested)
-        if (options.IncludePermissions)
+        if (options.CapturePermissionGroups)
         {
             // Current equals total here, so the bar stays full while groups are read.
             progress.Report(new OperationProgress(lists.Count, lists.Count, "Reading permission groups...", false));
@@ -102,7 +106,7 @@ public class TemplateService : ITemplateService
 
                 // Load role assignments for the group
                 var roleAssignments = ctx.Web.RoleAssignments;
-                ctx.Load(roleAssignments);
+                ctx.Load(roleAssignments, r => r.Include(ra => ra.Member));
                 await ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, progress, ct);
 
                 foreach (var ra in roleAssignments.AsEnumerable())
@@ -127,14 +131,11 @@ public class TemplateService : ITemplateService
         }
 
         // Logo
-        if (!string.IsNullOrEmpty(web.SiteLogoUrl))
+        if (options.CaptureLogo && !string.IsNullOrEmpty(web.SiteLogoUrl))
         {
-            template.Logo = new TemplateLogoInfo
+            template.Logo = new TemplateLogo
             {
-                LogoFileName = System.IO.Path.GetFileName(web.SiteLogoUrl),
                 LogoUrl = web.SiteLogoUrl,
-                FileType = System.IO.Path.GetExtension(web.SiteLogoUrl).TrimStart('.'),
-                FileSize = 0 // Size not available via CSOM without download
             };
         }
 
@@ -209,11 +210,8 @@ public class TemplateService : ITemplateService
             }
         }
 
-        // Step 2: open the new site context
-        var newCtx = new ClientContext(siteUrl)
-        {
-            Credentials = adminCtx.Credentials
-        };
+        // Step 2: open the new site context (a clone keeps the admin context's sign-in)
+        var newCtx = adminCtx.Clone(siteUrl);
 
         try
         {
@@ -351,6 +349,9 @@ public class TemplateService : ITemplateService
         ClientContext ctx, List list, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
+
+        ctx.Load(list.RootFolder, f => f.ServerRelativeUrl);
+        await ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, null, ct);
 
         // Trailing slash removed so prefix stripping below yields paths without a leading
         // separator.
