@@ -160,7 +160,7 @@ public partial class SearchViewModel : FeatureViewModelBase
                 ModifiedBy: string.IsNullOrWhiteSpace(ModifiedBy) ? null : ModifiedBy,
                 Library: string.IsNullOrWhiteSpace(Library) ? null : Library,
                 MaxResults: Math.Clamp(MaxResults, 1, 50000),
-                TenantUrl: url.TrimEnd('/'));
+                SiteUrl: url.TrimEnd('/'));
 
             // Sites are searched one after another. An exception from any site ends the run before
             // Results is assigned, so the previous results stay on screen.
