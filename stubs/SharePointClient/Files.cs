@@ -225,6 +225,8 @@ public class ListItem : SecurableObject
             "FileRef" => d.ServerRelativeUrl,
             "FileDirRef" => ((FolderData)d.Parent!).ServerRelativeUrl,
             "FileLeafRef" => d.Name,
+            "FolderChildCount" => d.Folders.Count,
+            "ItemChildCount" => d.Files.Count,
             _ => null,
         },
         _ => null,

@@ -1,15 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Microsoft.SharePoint.Client;
 using SharepointToolbox.Core.Models;
+using SharepointToolbox.Services;
+using SharepointToolbox.Services.Export;
+using SharePointStandIn;
 using Xunit;
 
 namespace SharepointToolbox.Tests.Services;
 
 /// <summary>
 /// Tests the duplicate grouping key, using a local copy of the key rule rather than a call into the
-/// service.
+/// service, and the scans over the stand-in tenant.
 /// </summary>
+[Collection("StandInTenant")]
 public class DuplicatesServiceTests
 {
     /// <summary>
@@ -81,9 +86,88 @@ public class DuplicatesServiceTests
         Assert.NotEqual(MakeKey(item1, opts), MakeKey(item2, opts));
     }
 
-    [Fact(Skip = "Requires live CSOM context — covered by Plan 03-04 implementation")]
-    public Task ScanDuplicatesAsync_Files_GroupsByCompositeKey() => Task.CompletedTask;
+    private const string Hr = "https://contoso.sharepoint.com/sites/hr";
 
-    [Fact(Skip = "Requires live CSOM context — covered by Plan 03-04 implementation")]
-    public Task ScanDuplicatesAsync_Folders_UsesCamlFSObjType1() => Task.CompletedTask;
+    private static FileData F(string name, long size) =>
+        new() { Name = name, Length = size, Created = new DateTime(2024, 3, 1), Modified = new DateTime(2024, 3, 2) };
+
+    private static FolderData Projects(string sub, int files) => new()
+    {
+        Name = "Projects",
+        Folders = { new FolderData { Name = sub } },
+        Files = Enumerable.Range(1, files).Select(i => F($"plan{i}.docx", 10)).ToList()
+    };
+
+    /// <summary>
+    /// The duplicates tab's job in files mode with the view model's default options (same name and
+    /// size, no library): the two same-sized copies form one group, the larger one stays out, and both
+    /// exporters write the group.
+    /// </summary>
+    [Fact]
+    public async Task ScanDuplicatesAsync_Files_GroupsByCompositeKey()
+    {
+        StandInTenant.Current = new StandInTenant
+        {
+            Sites = { new SiteData { Url = Hr, Title = "HR", Lists =
+            {
+                new ListData { Title = "Documents", Name = "Shared Documents", Files = { F("report.docx", 1024), F("notes.txt", 5) } },
+                new ListData { Title = "Archive", Files = { F("Report.docx", 1024) } },
+                new ListData { Title = "Old", Files = { F("report.docx", 2048) } },
+            } } }
+        };
+        var options = new DuplicateScanOptions("Files", true, false, false, false, false, false, null);
+
+        var groups = await new DuplicatesService().ScanDuplicatesAsync(
+            new ClientContext(Hr), options, new Progress<OperationProgress>(), default);
+
+        var group = Assert.Single(groups);
+        Assert.Equal("Report.docx (Archive, Shared Documents)", group.Name);
+        Assert.Equal([Hr + "/Archive/Report.docx", Hr + "/Shared Documents/report.docx"], group.Items.Select(i => i.Path).OrderBy(p => p));
+
+        var csv = Path.GetTempFileName();
+        var html = Path.GetTempFileName();
+        try
+        {
+            await new DuplicatesCsvExportService().WriteAsync(groups, csv, ReportSplitMode.Single, default);
+            await new DuplicatesHtmlExportService().WriteAsync(groups, html, ReportSplitMode.Single, HtmlSplitLayout.SeparateFiles, default);
+            var text = await System.IO.File.ReadAllTextAsync(csv);
+            Assert.Contains("\"duplicate groups found\",\"1\"", text);
+            Assert.Contains("\"1\",\"Report.docx (Archive, Shared Documents)\",\"2\",\"HR\",\"Report.docx\",\"Archive\"", text);
+            Assert.DoesNotContain("/Old/", text);
+            var page = await System.IO.File.ReadAllTextAsync(html);
+            Assert.Contains("<span class=\"badge badge-dup\">2 copies</span>", page);
+            Assert.Contains("<td>Shared Documents</td>", page);
+        }
+        finally
+        {
+            System.IO.File.Delete(csv);
+            System.IO.File.Delete(html);
+        }
+    }
+
+    /// <summary>
+    /// Folders mode: only folder rows (FSObjType 1) are keyed, by name and their direct subfolder and
+    /// file counts, so the files inside the folders form no group.
+    /// </summary>
+    [Fact]
+    public async Task ScanDuplicatesAsync_Folders_UsesCamlFSObjType1()
+    {
+        StandInTenant.Current = new StandInTenant
+        {
+            Sites = { new SiteData { Url = Hr, Lists =
+            {
+                new ListData { Title = "Documents", Name = "Shared Documents", Folders = { Projects("a", 2) } },
+                new ListData { Title = "Archive", Folders = { Projects("b", 2) } },
+                new ListData { Title = "Old", Folders = { Projects("c", 1) } },
+            } } }
+        };
+        var options = new DuplicateScanOptions("Folders", true, false, false, true, true, false, null);
+
+        var groups = await new DuplicatesService().ScanDuplicatesAsync(
+            new ClientContext(Hr), options, new Progress<OperationProgress>(), default);
+
+        var group = Assert.Single(groups);
+        Assert.Equal("projects|1|2", group.GroupKey);
+        Assert.Equal([Hr + "/Archive/Projects", Hr + "/Shared Documents/Projects"], group.Items.Select(i => i.Path).OrderBy(p => p));
+    }
 }
