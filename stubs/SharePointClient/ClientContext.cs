@@ -43,6 +43,10 @@ public class ClientContext : IDisposable
             var web = Data.FindWeb(Url);
             if (web is null && !Url.Contains("-admin.", StringComparison.OrdinalIgnoreCase))
                 throw new ServerException($"File Not Found. No site at {Url}.");
+            // Past the check above, only the tenant admin site has no web.
+            if (web is null && !Data.CurrentUserIsTenantAdmin)
+                throw new ServerUnauthorizedAccessException(
+                    "Access denied. You do not have permission to perform this action or access this resource.");
             if (web is not null && web.Root.AccessDenied
                 && !web.Root.Users.Any(u => u.IsSiteAdmin && Same(u.LoginName, Data.CurrentUser)))
                 throw new ServerUnauthorizedAccessException(

@@ -18,6 +18,8 @@ public class StandInTenant
 
     /// <summary>Login name of the account every context acts as.</summary>
     public string CurrentUser { get; set; } = "admin@contoso.onmicrosoft.com";
+    /// <summary>Whether that account holds the SharePoint administrator role; the admin site refuses it otherwise.</summary>
+    public bool CurrentUserIsTenantAdmin { get; set; } = true;
     /// <summary>The tenant's directory: people EnsureUser and SetSiteAdmin can find.</summary>
     public List<UserData> Users { get; set; } = new();
     /// <summary>Site collections (each may hold subsites).</summary>

@@ -9,12 +9,12 @@ namespace SharepointToolbox.Services;
 public class SiteListService : ISiteListService
 {
     /// <summary>
-    /// Depends on the concrete SessionManager, so sign-in and the cached tenant context are shared
-    /// with it.
+    /// ISessionManager resolves to the one SessionManager, so sign-in and the cached tenant context
+    /// are shared with it.
     /// </summary>
-    private readonly SessionManager _sessionManager;
+    private readonly ISessionManager _sessionManager;
 
-    public SiteListService(SessionManager sessionManager)
+    public SiteListService(ISessionManager sessionManager)
     {
         _sessionManager = sessionManager;
     }
@@ -83,6 +83,12 @@ public class SiteListService : ISiteListService
 
             // Sorted by URL with the default string comparer.
             return results.OrderBy(s => s.Url).ToList();
+        }
+        catch (ServerException ex) when (ex.Message.Contains("Access denied", StringComparison.OrdinalIgnoreCase))
+        {
+            // The admin site refuses a user who is not a SharePoint administrator.
+            throw new InvalidOperationException(
+                "Site listing requires SharePoint administrator permissions. Connect with an admin account.", ex);
         }
         finally
         {

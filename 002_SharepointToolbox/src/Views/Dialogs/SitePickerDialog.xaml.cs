@@ -88,7 +88,7 @@ public partial class SitePickerDialog : Window
 
         // With nothing loaded, the status is left alone so a load error stays visible.
         if (_allItems.Count > 0)
-            StatusText.Text = string.Format(global::System.Globalization.CultureInfo.CurrentUICulture, TranslationSource.Instance["sitepicker.status.shown"], sorted.Count, _allItems.Count);
+            StatusText.Text = string.Format(global::System.Globalization.CultureInfo.CurrentUICulture, TranslationSource.Instance["sitepicker.status.shown"], sorted.Count(), _allItems.Count);
     }
 
     private void SiteList_ColumnHeaderClick(object sender, RoutedEventArgs e)
