@@ -62,8 +62,8 @@ public partial class TransferView : UserControl
             ClientId = _viewModel.CurrentProfile.ClientId
         };
         var ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
-        // Source browsing requires a selection and also yields the chosen files.
-        var browser = new FolderBrowserDialog(ctx, requireSelection: true, isDestination: false)
+        // Source browsing also yields the chosen files.
+        var browser = new FolderBrowserDialog(ctx, allowFileSelection: true)
         {
             Owner = Window.GetWindow(this)
         };
@@ -100,8 +100,8 @@ public partial class TransferView : UserControl
             ClientId = _viewModel.CurrentProfile.ClientId
         };
         var ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
-        // requireSelection is false so a library root can serve as destination.
-        var browser = new FolderBrowserDialog(ctx, requireSelection: false, isDestination: true)
+        // The destination lists folders only, and a new folder can be made there.
+        var browser = new FolderBrowserDialog(ctx, allowFolderCreation: true)
         {
             Owner = Window.GetWindow(this)
         };
