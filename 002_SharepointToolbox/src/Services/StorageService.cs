@@ -26,23 +26,36 @@ public class StorageService : IStorageService
         StorageScanOptions options,
         List<StorageNode> result,
         IProgress<OperationProgress> progress,
-        CancellationToken ct)
+        CancellationToken ct,
+        bool isSubsite = false)
     {
         ct.ThrowIfCancellationRequested();
 
+        ctx.Load(web, w => w.Title);
+        await ctx.ExecuteQueryRetryAsync(progress, ct);
         var siteTitle = web.Title;
         var libs = SharePointPaginationHelper.GetListsAsync(ctx, web, ct);
+        // This web's own nodes start here; without PerLibrary they are folded into one site row.
+        var firstIndex = result.Count;
 
         await foreach (var lib in libs)
         {
             ct.ThrowIfCancellationRequested();
             if (lib.BaseType != BaseType.DocumentLibrary)
+            {
+                // Attachments of list items appear as a virtual node of their list.
+                if (options.IncludeListAttachments
+                    && await TryLoadAttachmentsNodeAsync(ctx, lib, siteTitle, progress, ct) is { } attachments)
+                    result.Add(attachments);
                 continue;
+            }
 
             var kind = ClassifyLibrary(lib);
-            // Hidden libraries other than the preservation hold library are classified but never
-            // reported.
-            if (kind == StorageNodeKind.Library || kind == StorageNodeKind.PreservationHold)
+            // Hidden libraries and the preservation hold library are reported when their toggle
+            // is on.
+            if (kind == StorageNodeKind.Library
+                || (kind == StorageNodeKind.HiddenLibrary && options.IncludeHiddenLibraries)
+                || (kind == StorageNodeKind.PreservationHold && options.IncludePreservationHold))
             {
                 var libNode = new StorageNode
                 {
@@ -72,13 +85,13 @@ public class StorageService : IStorageService
                     : (lib.RootFolder.TimeLastModified > DateTime.MinValue ? lib.RootFolder.TimeLastModified : null);
 
                 // Load subfolders recursively if requested.
-                if (options.IncludeSubfolders && libNode.TotalFileCount > 0)
+                if (options.FolderDepth > 0 && libNode.TotalFileCount > 0)
                 {
-                    // Top-level subfolders start at depth 1; a SubfolderDepth below 1 yields no
+                    // Top-level subfolders start at depth 1; a FolderDepth below 1 yields no
                     // children.
                     await CollectSubfoldersAsync(
                         ctx, lib, lib.RootFolder.ServerRelativeUrl, libNode,
-                        currentDepth: 1, maxDepth: options.SubfolderDepth,
+                        currentDepth: 1, maxDepth: options.FolderDepth,
                         siteTitle: siteTitle, library: lib.Title,
                         kind: kind,
                         progress: progress, ct: ct);
@@ -91,23 +104,7 @@ public class StorageService : IStorageService
                     await BackfillLibFromFilesAsync(ctx, lib, libNode, progress, ct);
                 }
 
-                // Shallow scan mode: when IncludeSubfolders is false, use Files.Length summation.
-                if (!options.IncludeSubfolders && libNode.TotalFileCount > 0)
-                {
-                    var files = ctx.Web.GetFolderByServerRelativeUrl(lib.RootFolder.ServerRelativeUrl).Files;
-                    ctx.Load(files, fs => fs.Include(f => f.Length));
-                    await ctx.ExecuteQueryRetryAsync(progress, ct);
-                    // In shallow mode the stream size becomes the sum of lengths of files directly
-                    // in the root folder only, replacing whatever the storage metrics or backfill
-                    // produced. Total size and file count keep their earlier values.
-                    libNode.FileStreamSizeBytes = files.Sum(f => f.Length);
-                }
-
                 result.Add(libNode);
-
-                // Attachments folder appears as a virtual sibling node.
-                var attachments = await TryLoadAttachmentsNodeAsync(ctx, lib, siteTitle, progress, ct);
-                if (attachments != null) result.Add(attachments);
             }
         }
 
@@ -119,40 +116,44 @@ public class StorageService : IStorageService
             result.AddRange(recycleNodes);
         }
 
-        if (options.IncludeSubfolders)
+        if (options.FolderDepth > 0)
         {
-            await BackfillZeroNodesAsync(ctx, result, progress, ct);
+            await BackfillZeroNodesAsync(ctx, result.Skip(firstIndex).ToList(), progress, ct);
+        }
+
+        if (!options.PerLibrary)
+        {
+            // One row for the whole web, holding the totals of its libraries, lists and recycle bin.
+            var own = result.Skip(firstIndex).ToList();
+            result.RemoveRange(firstIndex, own.Count);
+            result.Add(new StorageNode
+            {
+                Name = siteTitle,
+                Url = ctx.Url,
+                SiteTitle = siteTitle,
+                Kind = isSubsite ? StorageNodeKind.Subsite : StorageNodeKind.Library,
+                TotalSizeBytes = own.Sum(n => n.TotalSizeBytes),
+                FileStreamSizeBytes = own.Sum(n => n.FileStreamSizeBytes),
+                TotalFileCount = own.Sum(n => n.TotalFileCount),
+                LastModified = own.Max(n => n.LastModified),
+            });
         }
 
         // Recurse into subwebs.
         if (options.IncludeSubsites)
         {
-            // Path-prefix filter: restrict to subsites whose ServerRelativeUrl starts with
-            // the filter path (case-insensitive, normalized trailing slash).
-            string? filterPath = string.IsNullOrWhiteSpace(options.SubsiteUrlFilters)
-                ? null
-                : NormalizeServerRelative(options.SubsiteUrlFilters);
-
             ctx.Load(web, w => w.Webs);
             await ctx.ExecuteQueryRetryAsync(progress, ct);
 
             foreach (var subweb in web.Webs)
             {
-                if (filterPath != null)
-                {
-                    var subwebPath = NormalizeServerRelative(subweb.ServerRelativeUrl);
-                    // This is a plain prefix match, so "/sites/a" also admits "/sites/ab".
-                    if (!subwebPath.StartsWith(filterPath, StringComparison.OrdinalIgnoreCase))
-                        continue;
-                }
-
                 ctx.Load(subweb, sw => sw.Url, sw => sw.Title, sw => sw.ServerRelativeUrl);
                 await ctx.ExecuteQueryRetryAsync(progress, ct);
 
                 // Each subweb is scanned through its own cloned context so ctx.Web and ctx.Url
                 // refer to that subweb during recursion.
                 var subCtx = ctx.Clone(subweb.Url);
-                await CollectForWebAsync(subCtx, subCtx.Web, options, result, progress, ct);
+                await CollectForWebAsync(subCtx, subCtx.Web, options, result, progress, ct, isSubsite: true);
             }
         }
     }
@@ -182,8 +183,8 @@ public class StorageService : IStorageService
         IProgress<OperationProgress> progress,
         CancellationToken ct)
     {
-        // Attachments live in a folder named "Attachments" under the list root. For document
-        // libraries this folder is usually absent, and then null is returned.
+        // A list keeps its items' attachments in a folder named "Attachments" under the list
+        // root. A list without one returns null.
         var attachmentsUrl = list.RootFolder.ServerRelativeUrl.TrimEnd('/') + "/Attachments";
 
         try
@@ -294,24 +295,6 @@ public class StorageService : IStorageService
     }
 
     /// <summary>
-    /// Trims whitespace and trailing slashes and forces a leading slash. For example, " sites/a/ "
-    /// becomes "/sites/a". Null, empty, or slash-only input returns an empty string.
-    /// </summary>
-    private static string NormalizeServerRelative(string path)
-    {
-        if (string.IsNullOrEmpty(path))
-            return string.Empty;
-
-        var trimmed = path.Trim().TrimEnd('/');
-        if (trimmed.Length == 0)
-            return string.Empty;
-
-        if (!trimmed.StartsWith('/'))
-            return "/" + trimmed;
-        return trimmed;
-    }
-
-    /// <summary>
     /// Covers only visible, non-empty document libraries of the current web, not subsites. Results
     /// are ordered by total bytes, largest first.
     /// </summary>
@@ -409,7 +392,10 @@ public class StorageService : IStorageService
         };
 
         var lookup = new Dictionary<string, StorageNode>(StringComparer.OrdinalIgnoreCase);
-        BuildFolderLookup(libNode, string.Empty, lookup);
+        BuildFolderLookup(libNode, lib.RootFolder.ServerRelativeUrl.TrimEnd('/'), lookup);
+        // The files are counted afresh, so the rollup below does not add them to what the storage
+        // metrics already reported.
+        ResetNodeCounts(libNode);
 
         while (true)
         {
@@ -467,16 +453,31 @@ public class StorageService : IStorageService
     }
 
     /// <summary>
-    /// Nothing is adjusted here; the returned task is already complete.
+    /// A library whose tree holds a node that reports files but no bytes is summed again from its
+    /// files, folder by folder. Other nodes are left as they are.
     /// </summary>
-    public Task BackfillZeroNodesAsync(
+    public async Task BackfillZeroNodesAsync(
         ClientContext ctx,
         IReadOnlyList<StorageNode> nodes,
         IProgress<OperationProgress> progress,
         CancellationToken ct)
     {
-        return Task.CompletedTask;
+        foreach (var node in nodes)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (node.IndentLevel != 0 || node.Kind is StorageNodeKind.ListAttachments or StorageNodeKind.RecycleBin
+                || !HasZeroNode(node))
+                continue;
+
+            var lib = ctx.Web.Lists.GetByTitle(node.Library);
+            ctx.Load(lib, l => l.RootFolder.ServerRelativeUrl);
+            await ctx.ExecuteQueryRetryAsync(progress, ct);
+            await BackfillLibFromFilesAsync(ctx, lib, node, progress, ct);
+        }
     }
+
+    private static bool HasZeroNode(StorageNode node) =>
+        (node.TotalFileCount > 0 && node.TotalSizeBytes == 0) || node.Children.Any(HasZeroNode);
 
     public async Task<long> GetSiteUsageStorageBytesAsync(
         ClientContext ctx,
@@ -511,8 +512,9 @@ public class StorageService : IStorageService
         string parentPath,
         Dictionary<string, StorageNode> lookup)
     {
-        // The library node (indent 0) keys the lookup under parentPath unchanged, while deeper
-        // nodes append "/" plus their name, so keys are relative segment paths.
+        // The library node (indent 0) keys the lookup under parentPath (its root folder's
+        // server-relative URL) unchanged, while deeper nodes append "/" plus their name, so keys
+        // match the FileDirRef of the files they hold.
         var path = node.IndentLevel == 0 ? parentPath : parentPath + "/" + node.Name;
         lookup[path] = node;
         foreach (var child in node.Children)

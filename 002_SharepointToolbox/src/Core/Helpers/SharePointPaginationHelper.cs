@@ -86,6 +86,24 @@ namespace SharepointToolbox.Core.Helpers
         }
 
         /// <summary>
+        /// The lists and libraries of a web, loaded in one round trip with the properties a scan
+        /// of them reads (kind, template, visibility and root folder).
+        /// </summary>
+        public static async IAsyncEnumerable<List> GetListsAsync(
+            ClientContext ctx,
+            Web web,
+            [EnumeratorCancellation] CancellationToken ct = default)
+        {
+            ct.ThrowIfCancellationRequested();
+            var lists = web.Lists;
+            ctx.Load(lists, ls => ls.Include(
+                l => l.Title, l => l.BaseType, l => l.BaseTemplate, l => l.Hidden, l => l.RootFolder.ServerRelativeUrl));
+            await ctx.ExecuteQueryAsync();
+
+            foreach (var list in lists) yield return list;
+        }
+
+        /// <summary>
         /// An existing RowLimit of any value is overwritten, so a caller's limit of 100 becomes
         /// 5000 paged.
         /// </summary>
