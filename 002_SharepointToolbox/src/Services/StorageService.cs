@@ -60,7 +60,7 @@ public class StorageService : IStorageService
                 var libNode = new StorageNode
                 {
                     Name = lib.Title,
-                    Url = ctx.Url.TrimEnd('/') + lib.RootFolder.ServerRelativeUrl,
+                    Url = new Uri(ctx.Url).GetLeftPart(UriPartial.Authority) + lib.RootFolder.ServerRelativeUrl,
                     SiteTitle = siteTitle,
                     Library = lib.Title,
                     Kind = kind,
@@ -207,7 +207,7 @@ public class StorageService : IStorageService
             return new StorageNode
             {
                 Name = $"[Attachments] {list.Title}",
-                Url = ctx.Url.TrimEnd('/') + attachmentsUrl,
+                Url = new Uri(ctx.Url).GetLeftPart(UriPartial.Authority) + attachmentsUrl,
                 SiteTitle = siteTitle,
                 Library = list.Title,
                 Kind = StorageNodeKind.ListAttachments,
@@ -453,8 +453,8 @@ public class StorageService : IStorageService
     }
 
     /// <summary>
-    /// A library whose tree holds a node that reports files but no bytes is summed again from its
-    /// files, folder by folder. Other nodes are left as they are.
+    /// A node whose storage metrics report files but no bytes takes its sizes from its files,
+    /// summed item by item; its children are checked the same way. Other nodes keep their values.
     /// </summary>
     public async Task BackfillZeroNodesAsync(
         ClientContext ctx,
@@ -465,19 +465,24 @@ public class StorageService : IStorageService
         foreach (var node in nodes)
         {
             ct.ThrowIfCancellationRequested();
-            if (node.IndentLevel != 0 || node.Kind is StorageNodeKind.ListAttachments or StorageNodeKind.RecycleBin
-                || !HasZeroNode(node))
-                continue;
-
-            var lib = ctx.Web.Lists.GetByTitle(node.Library);
-            ctx.Load(lib, l => l.RootFolder.ServerRelativeUrl);
-            await ctx.ExecuteQueryRetryAsync(progress, ct);
-            await BackfillLibFromFilesAsync(ctx, lib, node, progress, ct);
+            if (node.TotalFileCount > 0 && node.TotalSizeBytes == 0
+                && node.Kind is not (StorageNodeKind.ListAttachments or StorageNodeKind.RecycleBin))
+            {
+                var list = ctx.Web.Lists.GetByTitle(node.Library);
+                var folderUrl = Uri.UnescapeDataString(new Uri(node.Url).AbsolutePath);
+                long bytes = 0;
+                await foreach (var item in SharePointPaginationHelper.GetItemsInFolderAsync(ctx, list, folderUrl, recursive: true, ct: ct))
+                {
+                    if (item["FSObjType"]?.ToString() == "0"
+                        && long.TryParse(item["File_x0020_Size"]?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var size))
+                        bytes += size;
+                }
+                node.FileStreamSizeBytes = bytes;
+                node.TotalSizeBytes = bytes;
+            }
+            await BackfillZeroNodesAsync(ctx, node.Children, progress, ct);
         }
     }
-
-    private static bool HasZeroNode(StorageNode node) =>
-        (node.TotalFileCount > 0 && node.TotalSizeBytes == 0) || node.Children.Any(HasZeroNode);
 
     public async Task<long> GetSiteUsageStorageBytesAsync(
         ClientContext ctx,
@@ -569,7 +574,7 @@ public class StorageService : IStorageService
         return new StorageNode
         {
             Name = name,
-            Url = ctx.Url.TrimEnd('/') + serverRelativeUrl,
+            Url = new Uri(ctx.Url).GetLeftPart(UriPartial.Authority) + serverRelativeUrl,
             SiteTitle = siteTitle,
             Library = library,
             Kind = kind,

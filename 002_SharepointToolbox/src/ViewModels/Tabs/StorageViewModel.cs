@@ -184,7 +184,7 @@ public partial class StorageViewModel : FeatureViewModelBase
     }
 
     /// <summary>Depth first, so the grid and the exports show each folder under its parent.</summary>
-    private static IEnumerable<StorageNode> Flatten(IEnumerable<StorageNode> nodes) =>
+    internal static IEnumerable<StorageNode> Flatten(IEnumerable<StorageNode> nodes) =>
         nodes.SelectMany(n => Flatten(n.Children).Prepend(n));
 
     protected override void OnTenantSwitched(TenantProfile profile)
