@@ -115,7 +115,7 @@ public class BulkSiteService : IBulkSiteService
     {
         // Communication sites need a full URL — derive from tenant URL + alias
         var alias = !string.IsNullOrWhiteSpace(row.Alias) ? row.Alias : SanitizeAlias(row.Name);
-        // Only the host of the admin URL is kept. The scheme is always https and the path is
+        // Only the host of the tenant URL is kept. The scheme is always https and the path is
         // always /sites/{alias}.
         var tenantUri = new Uri(adminCtx.Url);
         var siteUrl = $"https://{tenantUri.Host}/sites/{alias}";

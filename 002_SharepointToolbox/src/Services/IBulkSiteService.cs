@@ -4,7 +4,8 @@ using SharepointToolbox.Core.Models;
 namespace SharepointToolbox.Services;
 
 /// <summary>
-/// Bulk site creation through an admin context.
+/// Bulk site creation through the tenant context the view model connects (the root site, not
+/// the -admin host): communication-site URLs are built on that context's host.
 /// </summary>
 public interface IBulkSiteService
 {
