@@ -1,8 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.SharePoint.Client;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Services;
+using SharepointToolbox.Services.Export;
+using SharepointToolbox.ViewModels.Tabs;
+using SharePointStandIn;
 using Xunit;
 
 namespace SharepointToolbox.Tests.Services;
@@ -10,6 +14,7 @@ namespace SharepointToolbox.Tests.Services;
 /// <summary>
 /// Tests how CSV folder rows expand into the folder paths to create.
 /// </summary>
+[Collection("StandInTenant")]
 public class FolderStructureServiceTests
 {
     [Fact]
@@ -87,9 +92,49 @@ public class FolderStructureServiceTests
         Assert.Equal("Admin/HR/Contracts", row.BuildPath());
     }
 
-    [Fact(Skip = "Requires live SharePoint tenant")]
+    [Fact]
+    public void FailedFolders_ExportCsv_WritesOnePathColumn()
+    {
+        // The tab exports its failed folder paths: plain strings, with no members to map.
+        var failed = new[] { BulkItemResult<string>.Failed("Projets/Projet Alpha", "Access denied") };
+        var lines = new BulkResultCsvExportService().BuildFailedItemsCsv(failed).ReplaceLineEndings("\n").Split('\n');
+        Assert.Equal("Path,Error,Timestamp", lines[0]);
+        Assert.StartsWith("Projets/Projet Alpha,Access denied,", lines[1]);
+    }
+
+    [Fact]
     public async Task CreateFoldersAsync_ValidRows_CreatesFolders()
     {
-        await Task.CompletedTask;
+        // The tab's embedded example, found by name suffix as LoadExampleCommand does.
+        var assembly = typeof(FolderStructureViewModel).Assembly;
+        var name = assembly.GetManifestResourceNames().Single(n => n.EndsWith("folder_structure.csv"));
+        var rows = new CsvValidationService().ParseAndValidateFolders(assembly.GetManifestResourceStream(name)!)
+            .Where(r => r.IsValid).Select(r => r.Record).ToList();
+        var library = new ListData { Title = "Documents", Name = "Shared Documents" };
+        StandInTenant.Current = new StandInTenant
+        {
+            Sites = { new SiteData { Url = "https://contoso.sharepoint.com/sites/hr", Title = "HR", Lists = { library } } }
+        };
+
+        // The view model connects to the site URL typed in the tab and passes the library title.
+        var summary = await new FolderStructureService().CreateFoldersAsync(
+            new ClientContext("https://contoso.sharepoint.com/sites/hr"), "Documents", rows,
+            new Progress<OperationProgress>(), CancellationToken.None);
+
+        // The stand-in refuses a folder whose parent is missing, so no failure means parents came
+        // first; the order of the results shows it too.
+        Assert.False(summary.HasFailures);
+        var order = summary.Results.Select(r => r.Item!).ToList();
+        Assert.All(order, p => Assert.True(!p.Contains('/') || order.IndexOf(p[..p.LastIndexOf('/')]) < order.IndexOf(p)));
+        IEnumerable<string> Paths(FolderData f, string at) =>
+            f.Folders.SelectMany(c => Paths(c, at + c.Name + "/").Prepend(at + c.Name));
+        Assert.Equal(
+            new[]
+            {
+                "Administration", "Administration/Comptabilite", "Administration/Comptabilite/Bilans",
+                "Administration/Comptabilite/Factures", "Administration/Ressources Humaines",
+                "Projets", "Projets/Projet Alpha", "Projets/Projet Alpha/Documents",
+            },
+            Paths(library, "").Order(StringComparer.Ordinal));
     }
 }

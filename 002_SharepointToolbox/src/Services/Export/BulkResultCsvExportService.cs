@@ -33,8 +33,10 @@ public class BulkResultCsvExportService
         using var sw = new StringWriter();
         using var csv = new CsvHelper.CsvWriter(sw, CsvConfig);
 
-        // The header comes from T's public members, so renaming a property renames its column.
-        csv.WriteHeader<T>();
+        // The header comes from T's public members, so renaming a property renames its column. A
+        // plain string item (a folder or file path) has no members and becomes one Path column.
+        if (typeof(T) == typeof(string)) csv.WriteField(loc["report.col.path"]);
+        else csv.WriteHeader<T>();
         csv.WriteField(loc["report.col.error"]);
         csv.WriteField(loc["report.col.timestamp"]);
         csv.NextRecord();
@@ -42,7 +44,8 @@ public class BulkResultCsvExportService
         // Successful results are filtered here even when the caller passes a mixed list.
         foreach (var result in failedItems.Where(r => !r.IsSuccess))
         {
-            csv.WriteRecord(result.Item);
+            if (result.Item is string path) csv.WriteField(path);
+            else csv.WriteRecord(result.Item);
             csv.WriteField(result.ErrorMessage);
             // Round-trip "o" format keeps the full timestamp and offset regardless of culture.
             csv.WriteField(result.Timestamp.ToString("o"));
