@@ -33,8 +33,8 @@ public class BulkResultCsvExportService
         using var sw = new StringWriter();
         using var csv = new CsvHelper.CsvWriter(sw, CsvConfig);
 
-        // The header comes from T's public members, so renaming a property renames its column.
-        // A string item (the transfer's file path) has no members to map: it is one Path column.
+        // The header comes from T's public members, so renaming a property renames its column. A
+        // plain string item (a folder or file path) has no members and becomes one Path column.
         if (typeof(T) == typeof(string)) csv.WriteField(loc["report.col.path"]);
         else csv.WriteHeader<T>();
         csv.WriteField(loc["report.col.error"]);
