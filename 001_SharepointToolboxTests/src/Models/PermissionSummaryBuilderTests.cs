@@ -11,8 +11,8 @@ public class PermissionSummaryBuilderTests
             Title: "Test",
             Url: "https://test.sharepoint.com",
             HasUniquePermissions: true,
-            UsersDisplay: users,
-            LoginNames: logins,
+            Users: users,
+            UserLogins: logins,
             PermissionLevels: permLevels,
             GrantedThrough: "Direct Permissions",
             PrincipalType: "User");

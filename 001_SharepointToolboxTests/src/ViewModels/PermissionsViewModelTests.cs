@@ -7,6 +7,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using SharepointToolbox.ViewModels;
 using SharepointToolbox.ViewModels.Tabs;
+using SharepointToolbox.Infrastructure.Persistence;
+using SharepointToolbox.Tests.Services;
 
 namespace SharepointToolbox.Tests.ViewModels;
 
@@ -14,6 +16,7 @@ namespace SharepointToolbox.Tests.ViewModels;
 /// The messenger is process-wide, so state sent by one test can reach view models built by another;
 /// tests that depend on the selected sites reset it first.
 /// </summary>
+[Collection("StandInTenant")]
 public class PermissionsViewModelTests
 {
     [Fact]
@@ -64,6 +67,29 @@ public class PermissionsViewModelTests
             s => s.ScanSiteAsync(It.IsAny<Microsoft.SharePoint.Client.ClientContext>(),
                 It.IsAny<ScanOptions>(), It.IsAny<IProgress<OperationProgress>>(), It.IsAny<CancellationToken>()),
             Times.Exactly(2));
+    }
+
+    [Fact]
+    [Trait("Category", "WindowsOnly")] // the scan path touches WPF (Application.Current)
+    public async Task RunOperation_AccessDeniedSiteWithAutoOwnership_ElevatesAndRescans()
+    {
+        WeakReferenceMessenger.Default.Reset();
+        PermissionsServiceTests.MakeTenant();
+        var settings = new SettingsService(new SettingsRepository(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json")));
+        await settings.SetAutoTakeOwnershipAsync(true);
+        var session = new Mock<ISessionManager>();
+        session.Setup(s => s.GetOrCreateContextAsync(It.IsAny<TenantProfile>(), It.IsAny<CancellationToken>()))
+            .ReturnsAsync((TenantProfile p, CancellationToken _) => new Microsoft.SharePoint.Client.ClientContext(p.TenantUrl));
+        var vm = new PermissionsViewModel(PermissionsServiceTests.Service, Mock.Of<ISiteListService>(), session.Object,
+            new NullLogger<FeatureViewModelBase>(), null, settings, new OwnershipElevationService());
+        WeakReferenceMessenger.Default.Send(new GlobalSitesChangedMessage(
+            new List<SiteInfo> { new(PermissionsServiceTests.C, "C") }.AsReadOnly()));
+        vm.SetCurrentProfile(new TenantProfile { Name = "Test", TenantUrl = "https://contoso.sharepoint.com", ClientId = "cid" });
+
+        await vm.TestRunOperationAsync(CancellationToken.None, new Progress<OperationProgress>());
+
+        // The only entry after elevation is the admin the elevation made, marked as auto-elevated.
+        Assert.True(Assert.Single(vm.Results).WasAutoElevated);
     }
 
     /// <summary>

@@ -91,7 +91,7 @@ public class PermissionsService : IPermissionsService
     }
 
     /// <summary>
-    /// Scans permissions across the site, lists, and folders.
+    /// Scans permissions across the site, lists, and folders, and the subsites when asked.
     /// </summary>
     public async Task<IReadOnlyList<PermissionEntry>> ScanSiteAsync(
         ClientContext ctx,
@@ -102,32 +102,25 @@ public class PermissionsService : IPermissionsService
         var results = new List<PermissionEntry>();
 
         // 1. Scan Site Level
-        if (options.IncludeSiteLevelPermissions)
         {
             // Only these three properties load here; the role assignments are fetched later, and
-            // only when the web has unique permissions.
+            // only when the web has unique permissions or inherited ones are asked for.
             ctx.Load(ctx.Web, w => w.HasUniqueRoleAssignments, w => w.Title, w => w.Url);
             await SharepointToolbox.Core.Helpers.ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, progress, ct);
 
-            // An inheriting root web adds no site-level entries, but its site collection admins
-            // are still listed below.
-            if (ctx.Web.HasUniqueRoleAssignments)
+            // An inheriting web adds site-level entries only with IncludeInherited, but its site
+            // collection admins are still listed below.
+            if (options.IncludeInherited || ctx.Web.HasUniqueRoleAssignments)
             {
                 var siteEntries = await GetWebPermissionsAsync(ctx, ctx.Web, options, progress, ct);
                 results.AddRange(siteEntries);
             }
 
-            // Admins are only read when site-level scanning is on, because this check sits inside
-            // that block.
-            if (options.IncludeSiteCollectionAdmins)
-            {
-                var admins = await GetSiteCollectionAdminsAsync(ctx, progress, ct);
-                results.AddRange(admins);
-            }
+            var admins = await GetSiteCollectionAdminsAsync(ctx, progress, ct);
+            results.AddRange(admins);
         }
 
         // 2. Scan Lists
-        if (options.IncludeLists || options.IncludeDocumentLibraries || options.IncludeFolders)
         {
             ctx.Load(ctx.Web.Lists, l => l.Include(
                 list => list.Title,
@@ -151,22 +144,12 @@ public class PermissionsService : IPermissionsService
                 // them back.
                 if (list.Hidden || ExcludedLists.Contains(list.Title)) continue;
 
-                bool isDocLib = list.BaseTemplate == (int)ListTemplateType.DocumentLibrary;
-
-                // Generic lists need IncludeLists and document libraries need
-                // IncludeDocumentLibraries. With only IncludeFolders set, every list is skipped
-                // and the folder scan never runs.
-                if (!options.IncludeLists && !isDocLib) continue;
-                if (!options.IncludeDocumentLibraries && isDocLib) continue;
-
                 // The total is an estimate, not a count of objects: with 40 results it reports 40
                 // of 100, and with 150 it reports 150 of 160.
-                progress.Report(new OperationProgress(results.Count, Math.Max(results.Count + 10, 100), list.Title, $"Reading '{list.Title}' ({list.ItemCount} items)", SiteUrl: ctx.Url));
+                progress.Report(new OperationProgress(results.Count, Math.Max(results.Count + 10, 100), $"Reading '{list.Title}' ({list.ItemCount} items)"));
 
-                // List-level entries depend on IncludeLists even for libraries, so a library
-                // reached only through IncludeDocumentLibraries yields folder entries but no list
-                // entry.
-                if (options.IncludeLists && list.HasUniqueRoleAssignments)
+                // An inheriting list yields list-level entries only with IncludeInherited.
+                if (options.IncludeInherited || list.HasUniqueRoleAssignments)
                 {
                     var listEntries = await GetListPermissionsAsync(ctx, list, options, progress, ct);
                     results.AddRange(listEntries);
@@ -174,11 +157,24 @@ public class PermissionsService : IPermissionsService
 
                 // Folders are walked whether or not the list itself inherits, since a folder can
                 // break inheritance on its own.
-                if (options.IncludeFolders)
+                if (options.ScanFolders)
                 {
                     var folderEntries = await GetFolderPermissionsAsync(ctx, list, options, progress, ct);
                     results.AddRange(folderEntries);
                 }
+            }
+        }
+
+        // 3. Scan Subsites, each through its own context and with the same options
+        if (options.IncludeSubsites)
+        {
+            ctx.Load(ctx.Web.Webs, ws => ws.Include(w => w.Url));
+            await ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, progress, ct);
+            foreach (var subweb in ctx.Web.Webs)
+            {
+                var subEntries = await ScanSiteAsync(ctx.Clone(subweb.Url), options, progress, ct);
+                // The site collection admins were already listed for the top site.
+                results.AddRange(subEntries.Where(e => e.GrantedThrough != "Site Collection Administrator"));
             }
         }
 
@@ -206,20 +202,18 @@ public class PermissionsService : IPermissionsService
 
         for (int i = 0; i < admins.Length; i++)
         {
-            // The login goes into Url because an admin entry has no object link of its own.
-            results.Add(new PermissionEntry
-            {
-                ObjectType = "Site",
-                SiteUrl = ctx.Url,
-                Title = admins[i],
-                Url = logins[i],
-                HasUniquePermissions = true,
-                Users = logins[i],
-                UserLogins = logins[i],
-                GrantedThrough = "Site Collection Administrator",
-                PermissionLevels = "Site Collection Administrator",
-                Type = "User"
-            });
+            // An admin entry's object is the site itself.
+            results.Add(new PermissionEntry(
+                ObjectType: "Site",
+                Title: ctx.Web.Title,
+                Url: ctx.Url,
+                HasUniquePermissions: true,
+                Users: admins[i],
+                UserLogins: logins[i],
+                GrantedThrough: "Site Collection Administrator",
+                PermissionLevels: "Site Collection Administrator",
+                PrincipalType: "User"
+            ));
         }
 
         return results;
@@ -317,20 +311,18 @@ public class PermissionsService : IPermissionsService
         CancellationToken ct)
     {
         var entries = new List<PermissionEntry>();
-        // HasUniqueRoleAssignments loads but is never checked, so inherited assignments on a
-        // folder are reported too.
+        // Without IncludeInherited an object that inherits its assignments (such as a folder)
+        // adds no entries; with it, its inherited assignments are reported as not unique.
         ctx.Load(obj, o => o.RoleAssignments.Include(ra => ra.Member, ra => ra.RoleDefinitionBindings),
                         o => o.HasUniqueRoleAssignments);
         await SharepointToolbox.Core.Helpers.ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, progress, ct);
+        if (!options.IncludeInherited && !obj.HasUniqueRoleAssignments) return entries;
 
         foreach (var ra in obj.RoleAssignments)
         {
             var roleDefs = new List<string>();
             foreach (var rd in ra.RoleDefinitionBindings)
             {
-                // The read-only level is matched by its exact name "Lire", so other names for that
-                // level are not caught here.
-                if (!options.IncludeReadOnlyPermissionUsers && rd.Name == "Lire") continue;
                 if (rd.Name == "Limited Access") continue;
                 roleDefs.Add(rd.Name);
             }
@@ -344,23 +336,15 @@ public class PermissionsService : IPermissionsService
             string memberLogin = member.LoginName;
             string url2 = url;
 
-            // System-claim filter + system-group classification
-            if (member.PrincipalType == PrincipalType.User
-                && member.LoginName.StartsWith("c:", StringComparison.OrdinalIgnoreCase))
+            // System-group classification: a sharing-link or limited-access group gets the
+            // object it opens (TargetLabel/TargetUrl) and its raw link type.
+            var classification = PermissionEntryHelper.Classify(memberTitle);
+            SystemGroupTarget? target = null;
+            if (member.PrincipalType == PrincipalType.SharePointGroup
+                && classification.Kind != SystemGroupKind.None)
             {
-                // Only the result from the title decides classification; the login is stripped
-                // only so its display text matches.
-                bool removed = SharepointToolbox.Core.Helpers.ClaimSystemFilter.TryRemoveClaimSegments(ref memberTitle);
-                SharepointToolbox.Core.Helpers.ClaimSystemFilter.TryRemoveClaimSegments(ref memberLogin);
-                if (removed && _systemGroupResolver is not null)
-                {
-                    var classification = await _systemGroupResolver.ClassifyAsync(
-                        ctx, obj, objectType, memberTitle, ct);
-                    // Claims classed as members-only are dropped entirely instead of being
-                    // relabelled.
-                    if (classification == SharepointToolbox.Core.Helpers.SystemGroupClassification.MembersOnly) continue;
-                    memberTitle = SharepointToolbox.Core.Helpers.SystemGroupResolver.ToUniversalLabel(memberTitle, classification);
-                }
+                if (_systemGroupResolver is not null)
+                    target = await _systemGroupResolver.ResolveAsync(ctx, classification, ct);
             }
 
             // Principal types other than User and SharePointGroup, such as security groups, fall
@@ -368,19 +352,17 @@ public class PermissionsService : IPermissionsService
             switch (member.PrincipalType)
             {
                 case PrincipalType.User:
-                    entries.Add(new PermissionEntry
-                    {
-                        ObjectType = objectType,
-                        SiteUrl = ctx.Url,
-                        Title = title,
-                        Url = url2,
-                        HasUniquePermissions = true,
-                        Users = memberTitle,
-                        UserLogins = memberLogin,
-                        GrantedThrough = "Direct Permissions",
-                        PermissionLevels = string.Join(";", roleDefs),
-                        Type = "User"
-                    });
+                    entries.Add(new PermissionEntry(
+                        ObjectType: objectType,
+                        Title: title,
+                        Url: url2,
+                        HasUniquePermissions: obj.HasUniqueRoleAssignments,
+                        Users: memberTitle,
+                        UserLogins: memberLogin,
+                        GrantedThrough: "Direct Permissions",
+                        PermissionLevels: string.Join(";", roleDefs),
+                        PrincipalType: "User"
+                    ));
                     break;
 
                 case PrincipalType.SharePointGroup:
@@ -390,45 +372,30 @@ public class PermissionsService : IPermissionsService
                     ctx.Load(group.Users, u => u.Include(x => x.Title, x => x.LoginName, x => x.IsShareByEmailGuestUser));
                     await ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, progress, ct);
 
-                    var groupUsers = new List<string>();
-                    var groupLogins = new List<string>();
-                    var groupType = "SharePoint Group";
+                    var groupType = "SharePointGroup";
 
                     // If every group member fails to resolve, skip the group entirely.
                     var allUnresolved = group.Users.Count > 0
                         && group.Users.All(u => string.IsNullOrEmpty(u.Title) && string.IsNullOrEmpty(u.LoginName));
-                    // An empty group is not treated as unresolved, so it still produces an entry
-                    // with blank member lists.
+                    // An empty group is not treated as unresolved, so it still produces an entry.
                     if (allUnresolved) break; // skip this group — members not resolvable
 
-                    // Use array indexers + typed delegates; Title/LoginName are inherited from Principal
-                    var users = group.Users.Select<User, string>(u => u.Title).ToArray();
-                    var logins = group.Users.Select<User, string>(u => u.LoginName).ToArray();
-                    // Titles are kept even when empty, so Members and MemberLogins can hold
-                    // different counts.
-                    for (var ui = 0; ui < users.Length; ui++)
-                    {
-                        groupUsers.Add(users[ui]);
-                        // Only add non-empty logins
-                        if (!string.IsNullOrEmpty(logins[ui]))
-                            groupLogins.Add(logins[ui]);
-                    }
-
-                    entries.Add(new PermissionEntry
-                    {
-                        ObjectType = objectType,
-                        SiteUrl = ctx.Url,
-                        Title = title,
-                        Url = url2,
-                        HasUniquePermissions = true,
-                        Users = memberTitle,
-                        UserLogins = memberLogin,
-                        GrantedThrough = "SharePoint Group: " + memberTitle,
-                        PermissionLevels = string.Join(";", roleDefs),
-                        Type = groupType,
-                        Members = string.Join("; ", groupUsers),
-                        MemberLogins = string.Join("; ", groupLogins)
-                    });
+                    // The entry names the group; its members are expanded by the readers that need
+                    // them (SharePointGroupResolver for the HTML report, the user access audit).
+                    entries.Add(new PermissionEntry(
+                        ObjectType: objectType,
+                        Title: title,
+                        Url: url2,
+                        HasUniquePermissions: obj.HasUniqueRoleAssignments,
+                        Users: memberTitle,
+                        UserLogins: memberLogin,
+                        GrantedThrough: "SharePoint Group: " + memberTitle,
+                        PermissionLevels: string.Join(";", roleDefs),
+                        PrincipalType: groupType,
+                        TargetUrl: target?.Url,
+                        TargetLabel: target?.Label,
+                        SharingLinkType: classification.LinkType
+                    ));
                     break;
             }
         }

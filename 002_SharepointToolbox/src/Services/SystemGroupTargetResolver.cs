@@ -246,8 +246,9 @@ public class SystemGroupTargetResolver : ISystemGroupTargetResolver
         // An empty relative URL falls back to the context URL instead of producing a bare host.
         if (string.IsNullOrEmpty(serverRelative))
             return contextUrl;
-        // Already-absolute values are returned unchanged to avoid prefixing the host twice.
-        if (System.Uri.TryCreate(serverRelative, System.UriKind.Absolute, out _))
+        // Already-absolute values are returned unchanged to avoid prefixing the host twice. A
+        // leading '/' is server-relative even where .NET reads it as an absolute file path.
+        if (!serverRelative.StartsWith('/') && System.Uri.TryCreate(serverRelative, System.UriKind.Absolute, out _))
             return serverRelative;
 
         var uri = new System.Uri(contextUrl);

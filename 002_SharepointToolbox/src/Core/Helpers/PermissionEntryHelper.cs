@@ -81,6 +81,14 @@ public static class PermissionEntryHelper
                        StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// True for the groups SharePoint creates behind sharing links (<c>SharingLinks.</c>
+    /// prefix) and for the bare <c>"Limited Access System Group"</c>. Case-insensitive.
+    /// </summary>
+    public static bool IsSharingLinksGroup(string name)
+        => name.StartsWith("SharingLinks.", StringComparison.OrdinalIgnoreCase)
+           || IsBareLimitedAccessSystemGroup(name);
+
+    /// <summary>
     /// Classify a SharePoint system-group title into one of four kinds
     /// and parse out the GUIDs it carries. Pure function — no IO, no
     /// logging, no SharePoint context.
