@@ -25,8 +25,8 @@ public class PermissionsServiceTests
 
     /// <summary>
     /// Site A: unique permissions on the web, its library and the library's Reports folder (a group
-    /// of two, a direct user, a sharing-links group); Archive and the Team subsite inherit. Site B:
-    /// one direct user. Site C refuses everyone who is not its admin.
+    /// of three, a direct user, a sharing-links group); Archive and the Team subsite inherit. Site B:
+    /// Dave, also in the group on A, directly. Site C refuses everyone who is not its admin.
     /// </summary>
     internal static void MakeTenant() => StandInTenant.Current = new StandInTenant
     {
@@ -34,8 +34,8 @@ public class PermissionsServiceTests
         {
             new SiteData
             {
-                Url = A, Title = "Site A", Users = { U("Alice"), U("Bob"), U("Carol") },
-                Groups = { new() { Title = "A Members", Users = { "alice@contoso.com", "bob@contoso.com" } },
+                Url = A, Title = "Site A", Users = { U("Alice"), U("Bob"), U("Carol"), U("Dave") },
+                Groups = { new() { Title = "A Members", Users = { "alice@contoso.com", "bob@contoso.com", "dave@contoso.com" } },
                            new() { Title = LinkGroup, Users = { "carol@contoso.com" } } },
                 RoleAssignments = { new() { Principal = "A Members", Roles = { "Edit" } } },
                 Lists =

@@ -215,6 +215,7 @@ public class UserAccessAuditViewModelDirectoryTests
     // ------------------------------------------------------------------
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // DirectoryUsersView is a WPF collection view
     public void IncludeGuests_false_filters_out_guest_users()
     {
         var (vm, _, _) = CreateViewModel();
@@ -235,6 +236,7 @@ public class UserAccessAuditViewModelDirectoryTests
     // ------------------------------------------------------------------
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // DirectoryUsersView is a WPF collection view
     public void IncludeGuests_true_shows_all_users()
     {
         var (vm, _, _) = CreateViewModel();
@@ -251,6 +253,7 @@ public class UserAccessAuditViewModelDirectoryTests
     // ------------------------------------------------------------------
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // DirectoryUsersView is a WPF collection view
     public void DirectoryFilterText_filters_by_DisplayName()
     {
         var (vm, _, _) = CreateViewModel();
@@ -273,6 +276,7 @@ public class UserAccessAuditViewModelDirectoryTests
     // ------------------------------------------------------------------
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // DirectoryUsersView is a WPF collection view
     public void DirectoryFilterText_filters_by_Department()
     {
         var (vm, _, _) = CreateViewModel();
@@ -292,6 +296,7 @@ public class UserAccessAuditViewModelDirectoryTests
     // ------------------------------------------------------------------
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // DirectoryUsersView is a WPF collection view
     public void DirectoryUsersView_sorted_by_DisplayName_ascending()
     {
         var (vm, _, _) = CreateViewModel();
@@ -348,6 +353,7 @@ public class UserAccessAuditViewModelDirectoryTests
     // ------------------------------------------------------------------
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // DirectoryUsersView is a WPF collection view
     public void DirectoryUserCount_reflects_filtered_count()
     {
         var (vm, _, _) = CreateViewModel();
@@ -388,6 +394,7 @@ public class UserAccessAuditViewModelDirectoryTests
     // ------------------------------------------------------------------
 
     [Fact]
+    [Trait("Category", "WindowsOnly")] // DirectoryUsersView is a WPF collection view
     public void DirectoryFilterText_filters_by_JobTitle()
     {
         var (vm, _, _) = CreateViewModel();

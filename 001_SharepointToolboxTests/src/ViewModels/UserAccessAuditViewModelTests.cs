@@ -3,12 +3,15 @@ using Moq;
 using SharepointToolbox.Core.Messages;
 using SharepointToolbox.Core.Models;
 using SharepointToolbox.Services;
+using SharepointToolbox.Services.Export;
+using SharepointToolbox.Tests.Services;
 using SharepointToolbox.ViewModels;
 using SharepointToolbox.ViewModels.Tabs;
 using CommunityToolkit.Mvvm.Messaging;
 
 namespace SharepointToolbox.Tests.ViewModels;
 
+[Collection("StandInTenant")]
 public class UserAccessAuditViewModelTests
 {
     /// <summary>
@@ -37,7 +40,7 @@ public class UserAccessAuditViewModelTests
             AccessType: AccessType.Direct,
             GrantedThrough: "Direct Permissions",
             IsHighPrivilege: isHighPrivilege,
-            IsDenyAce: false);
+            IsExternalUser: false);
 
     private static GraphUserResult MakeUser(string display = "Alice Smith", string upn = "alice@contoso.com")
         => new(display, upn, upn);
@@ -67,8 +70,8 @@ public class UserAccessAuditViewModelTests
         var vm = new UserAccessAuditViewModel(
             auditMock.Object, searchMock.Object, sessionManager.Object,
             NullLogger<FeatureViewModelBase>.Instance,
-            brandingService: null,
-            userDirectoryService: null);
+            branding: null,
+            directory: null);
 
         // The profile is set directly on the field because no tenant-switch message has been sent
         // before the test runs.
@@ -83,6 +86,43 @@ public class UserAccessAuditViewModelTests
     }
 
     // ---- RunOperationAsync test cases ----
+
+    [Fact]
+    public async Task RunOperation_AuditsSelectedUsersOverStandInSites_ThenExportsByUser()
+    {
+        // Dave holds access through a group on site A and directly on site B; Erin holds none.
+        PermissionsServiceTests.MakeTenant();
+        var session = new Mock<ISessionManager>();
+        session.Setup(s => s.GetOrCreateContextAsync(It.IsAny<TenantProfile>(), It.IsAny<CancellationToken>()))
+            .ReturnsAsync((TenantProfile p, CancellationToken _) => new Microsoft.SharePoint.Client.ClientContext(p.TenantUrl));
+        var vm = new UserAccessAuditViewModel(new UserAccessAuditService(PermissionsServiceTests.Service),
+            Mock.Of<IGraphUserSearchService>(), session.Object, NullLogger<FeatureViewModelBase>.Instance)
+        { _currentProfile = new TenantProfile { Name = "Test", TenantUrl = "https://contoso.sharepoint.com", ClientId = "cid" } };
+        vm.AddUserCommand.Execute(MakeUser("Dave", "dave@contoso.com"));
+        vm.AddUserCommand.Execute(MakeUser("Erin", "erin@contoso.com"));
+        WeakReferenceMessenger.Default.Send(new GlobalSitesChangedMessage(new List<SiteInfo>
+            { new(PermissionsServiceTests.A, "Site A"), new(PermissionsServiceTests.B, "Site B") }.AsReadOnly()));
+
+        await vm.TestRunOperationAsync(CancellationToken.None, new Progress<OperationProgress>());
+
+        Assert.Equal(new[] { ("Site A", "Site A", AccessType.Group), ("Site A", "Documents", AccessType.Group), ("Site B", "Site B", AccessType.Direct) },
+            vm.Results.Select(r => (r.SiteTitle, r.ObjectTitle, r.AccessType)));
+        Assert.All(vm.Results, r => Assert.Equal("dave@contoso.com", r.UserLogin));
+        Assert.Equal((3, 2, 1), (vm.TotalAccessCount, vm.SitesCount, vm.HighPrivilegeCount));
+
+        // The exports as the view model calls them, split by user: one CSV and one HTML, for Dave.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        await new UserAccessCsvExportService().WriteAsync(vm.FilteredResults, Path.Combine(dir, "access.csv"), ReportSplitMode.ByUser, default);
+        await new UserAccessHtmlExportService().WriteAsync(vm.FilteredResults, Path.Combine(dir, "access.html"),
+            ReportSplitMode.ByUser, HtmlSplitLayout.SeparateFiles, default);
+        var csv = System.IO.File.ReadAllText(Assert.Single(Directory.GetFiles(dir, "access_dave*.csv")));
+        Assert.Contains("\"Site B\",\"Site\",\"Site B\",\"https://contoso.sharepoint.com/sites/B\",\"Full Control\",\"Direct\"", csv);
+        Assert.Contains("\"Edit\",\"Group\",\"SharePoint Group: A Members\"", csv);
+        var html = System.IO.File.ReadAllText(Assert.Single(Directory.GetFiles(dir, "access_dave*.html")));
+        Assert.Contains("SharePoint Group: A Members", html);
+        Assert.DoesNotContain("erin", html);
+        Assert.Equal(2, Directory.GetFiles(dir).Length);
+    }
 
     [Fact]
     public async Task RunOperation_calls_AuditUsersAsync()

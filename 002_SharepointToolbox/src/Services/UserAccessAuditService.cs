@@ -92,9 +92,12 @@ public class UserAccessAuditService : IUserAccessAuditService
                 // 401 on this site: let the caller re-auth for the site and signal retry.
                 // If not retried, the original exception propagates to the caller.
                 if (!await onAccessDenied(site.Url, ct)) throw;
-                var freshCtx = await sessionManager.GetOrCreateContextAsync(siteProfile, ct);
-                permEntries = await _permissionsService.ScanSiteAsync(freshCtx, options, progress, ct);
+                siteCtx = await sessionManager.GetOrCreateContextAsync(siteProfile, ct);
+                permEntries = await _permissionsService.ScanSiteAsync(siteCtx, options, progress, ct);
             }
+
+            // Group rows name the group: its members are read from the site so that they match.
+            permEntries = await ExpandGroupMembersAsync(siteCtx, permEntries, ct);
 
             // Transform PermissionEntry rows into UserAccessEntry for target users
             var transformed = TransformEntries(permEntries, targets, site);
@@ -162,11 +165,11 @@ public class UserAccessAuditService : IUserAccessAuditService
                         ObjectType: entry.ObjectType,
                         ObjectTitle: entry.Title,
                         ObjectUrl: entry.Url,
-                        PermissionName: permName,
+                        PermissionLevel: permName,
                         AccessType: accessType,
                         GrantedThrough: entry.GrantedThrough,
                         IsHighPrivilege: HighPrivilegeLevels.Contains(permName),
-                        IsExternal: PermissionEntryHelper.IsExternalUser(login),
+                        IsExternalUser: PermissionEntryHelper.IsExternalUser(login),
                         TargetUrl: entry.TargetUrl,
                         TargetLabel: entry.TargetLabel,
                         SharingLinkType: entry.SharingLinkType
@@ -174,6 +177,35 @@ public class UserAccessAuditService : IUserAccessAuditService
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// A SharePoint-group row names the group, not its members: its Users and UserLogins are
+    /// replaced by the group's members on the site (read once per group), positionally aligned.
+    /// </summary>
+    private static async Task<IReadOnlyList<PermissionEntry>> ExpandGroupMembersAsync(
+        ClientContext ctx, IReadOnlyList<PermissionEntry> permEntries, CancellationToken ct)
+    {
+        var members = new Dictionary<string, (string Names, string Logins)>(StringComparer.OrdinalIgnoreCase);
+        var expanded = new List<PermissionEntry>(permEntries.Count);
+        foreach (var entry in permEntries)
+        {
+            if (entry.PrincipalType != "SharePointGroup")
+            {
+                expanded.Add(entry);
+                continue;
+            }
+            if (!members.TryGetValue(entry.Users, out var m))
+            {
+                var users = ctx.Web.SiteGroups.GetByName(entry.Users).Users;
+                ctx.Load(users, us => us.Include(u => u.Title, u => u.LoginName));
+                await ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, null, ct);
+                m = (string.Join(";", users.Select(u => u.Title)), string.Join(";", users.Select(u => u.LoginName)));
+                members[entry.Users] = m;
+            }
+            expanded.Add(entry with { Users = m.Names, UserLogins = m.Logins });
+        }
+        return expanded;
     }
 
     /// <summary>
