@@ -133,7 +133,7 @@ public partial class App : System.Windows.Application
         app.Run();
     }
 
-    private static void RegisterServices(HostBuilderContext ctx, IServiceCollection services)
+    internal static void RegisterServices(HostBuilderContext ctx, IServiceCollection services)
     {
         var appData = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
