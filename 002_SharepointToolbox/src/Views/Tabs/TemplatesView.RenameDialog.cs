@@ -15,8 +15,14 @@ internal class RenameInputDialog : Window
     public string InputText => _inputBox.Text;
 
     public RenameInputDialog(string currentName)
+        : this("Rename Template", "Enter new template name:", currentName) { }
+
+    /// <summary>
+    /// The same one-line prompt with another title and text (see InputDialog).
+    /// </summary>
+    protected RenameInputDialog(string title, string prompt, string currentName)
     {
-        Title = "Rename Template";
+        Title = title;
         Width = 360;
         Height = 140;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -25,7 +31,7 @@ internal class RenameInputDialog : Window
         var panel = new StackPanel { Margin = new Thickness(12) };
         panel.Children.Add(new TextBlock
         {
-            Text = "Enter new template name:",
+            Text = prompt,
             Margin = new Thickness(0, 0, 0, 6)
         });
 
