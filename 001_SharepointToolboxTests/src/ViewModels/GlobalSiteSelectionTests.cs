@@ -17,6 +17,7 @@ namespace SharepointToolbox.Tests.ViewModels;
 /// Tests share WeakReferenceMessenger.Default, so state left over from one test could reach the
 /// receivers of another.
 /// </summary>
+[Collection("StandInTenant")] // resets the process-wide messenger, as other view-model tests do
 public class GlobalSiteSelectionTests
 {
     public GlobalSiteSelectionTests()

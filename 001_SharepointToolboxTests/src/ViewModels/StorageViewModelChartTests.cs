@@ -17,6 +17,7 @@ using Xunit;
 
 namespace SharepointToolbox.Tests.ViewModels;
 
+[Collection("StandInTenant")] // resets the process-wide messenger, as other view-model tests do
 public class StorageViewModelChartTests
 {
     public StorageViewModelChartTests()

@@ -17,6 +17,7 @@ namespace SharepointToolbox.Tests.ViewModels;
 /// guest filtering, directory selection integration.
 /// </summary>
 [Trait("Category", "Unit")]
+[Collection("StandInTenant")] // resets the process-wide messenger, as other view-model tests do
 public class UserAccessAuditViewModelDirectoryTests
 {
     /// <summary>
