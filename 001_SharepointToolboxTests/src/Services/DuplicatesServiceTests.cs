@@ -87,6 +87,7 @@ public class DuplicatesServiceTests
     }
 
     private const string Hr = "https://contoso.sharepoint.com/sites/hr";
+    private const string Finance = "https://contoso.sharepoint.com/sites/finance";
 
     private static FileData F(string name, long size) =>
         new() { Name = name, Length = size, Created = new DateTime(2024, 3, 1), Modified = new DateTime(2024, 3, 2) };
@@ -98,31 +99,61 @@ public class DuplicatesServiceTests
         Files = Enumerable.Range(1, files).Select(i => F($"plan{i}.docx", 10)).ToList()
     };
 
+    /// <summary>The view model's loop: one scan per selected site, the groups of each appended.</summary>
+    private static async Task<List<DuplicateGroup>> ScanAsync(DuplicateScanOptions options, params string[] sites)
+    {
+        var groups = new List<DuplicateGroup>();
+        foreach (var site in sites)
+            groups.AddRange(await new DuplicatesService().ScanDuplicatesAsync(
+                new ClientContext(site), options, new Progress<OperationProgress>(), default));
+        return groups;
+    }
+
     /// <summary>
-    /// The duplicates tab's job in files mode with the view model's default options (same name and
-    /// size, no library): the two same-sized copies form one group, the larger one stays out, and both
-    /// exporters write the group.
+    /// The duplicates tab's job in files mode over two selected sites with the view model's default
+    /// options (same name and size, no library, no subsites): each site's two same-sized copies form
+    /// one group of that site, the larger copy, the subsite's copy and the unselected site stay out,
+    /// each row carries its own site and library, and both exporters write the groups. With subsites
+    /// included the subsite's copy joins, labelled with the subsite.
     /// </summary>
     [Fact]
-    public async Task ScanDuplicatesAsync_Files_GroupsByCompositeKey()
+    public async Task ScanDuplicatesAsync_Files_SelectedSites_GroupsByCompositeKey()
     {
         StandInTenant.Current = new StandInTenant
         {
-            Sites = { new SiteData { Url = Hr, Title = "HR", Lists =
+            Sites =
             {
-                new ListData { Title = "Documents", Name = "Shared Documents", Files = { F("report.docx", 1024), F("notes.txt", 5) } },
-                new ListData { Title = "Archive", Files = { F("Report.docx", 1024) } },
-                new ListData { Title = "Old", Files = { F("report.docx", 2048) } },
-            } } }
+                new SiteData { Url = Hr, Title = "HR", Lists =
+                {
+                    new ListData { Title = "Documents", Name = "Shared Documents", Files = { F("report.docx", 1024), F("notes.txt", 5) } },
+                    new ListData { Title = "Archive", Files = { F("Report.docx", 1024) } },
+                    new ListData { Title = "Old", Files = { F("report.docx", 2048) } },
+                },
+                Subsites = { new SiteData { Url = Hr + "/team", Title = "Team", Lists = { new ListData { Title = "Drafts", Files = { F("report.docx", 1024) } } } } } },
+                new SiteData { Url = Finance, Title = "Finance", Lists =
+                {
+                    new ListData { Title = "Documents", Name = "Shared Documents", Files = { F("budget.xlsx", 7) } },
+                    new ListData { Title = "Archive", Files = { F("budget.xlsx", 7) } },
+                } },
+                new SiteData { Url = "https://contoso.sharepoint.com/sites/legal", Title = "Legal", Lists =
+                {
+                    new ListData { Title = "Documents", Name = "Shared Documents", Files = { F("report.docx", 1024), F("budget.xlsx", 7) } },
+                } },
+            }
         };
         var options = new DuplicateScanOptions("Files", true, false, false, false, false, false, null);
 
-        var groups = await new DuplicatesService().ScanDuplicatesAsync(
-            new ClientContext(Hr), options, new Progress<OperationProgress>(), default);
+        var groups = await ScanAsync(options, Hr, Finance);
 
-        var group = Assert.Single(groups);
-        Assert.Equal("Report.docx (Archive, Shared Documents)", group.Name);
-        Assert.Equal([Hr + "/Archive/Report.docx", Hr + "/Shared Documents/report.docx"], group.Items.Select(i => i.Path).OrderBy(p => p));
+        Assert.Equal(["Report.docx (Archive, Shared Documents)", "budget.xlsx (Archive, Shared Documents)"], groups.Select(g => g.Name));
+        Assert.Equal([Hr + "/Archive/Report.docx", Hr + "/Shared Documents/report.docx"], groups[0].Items.Select(i => i.Path).OrderBy(p => p));
+        Assert.Equal(["HR|Archive", "HR|Shared Documents", "Finance|Archive", "Finance|Shared Documents"],
+            groups.SelectMany(g => g.Items.Select(i => i.SiteTitle + "|" + i.Library).Order()));
+
+        var withSubsites = Assert.Single(await ScanAsync(options with { IncludeSubsites = true }, Hr));
+        Assert.Equal("Report.docx (Archive, Drafts, Shared Documents)", withSubsites.Name);
+        var fromSubsite = Assert.Single(withSubsites.Items, i => i.Library == "Drafts");
+        Assert.Equal((Hr + "/team", "Team"), (fromSubsite.SiteUrl, fromSubsite.SiteTitle));
 
         var csv = Path.GetTempFileName();
         var html = Path.GetTempFileName();
@@ -131,9 +162,11 @@ public class DuplicatesServiceTests
             await new DuplicatesCsvExportService().WriteAsync(groups, csv, ReportSplitMode.Single, default);
             await new DuplicatesHtmlExportService().WriteAsync(groups, html, ReportSplitMode.Single, HtmlSplitLayout.SeparateFiles, default);
             var text = await System.IO.File.ReadAllTextAsync(csv);
-            Assert.Contains("\"duplicate groups found\",\"1\"", text);
+            Assert.Contains("\"duplicate groups found\",\"2\"", text);
             Assert.Contains("\"1\",\"Report.docx (Archive, Shared Documents)\",\"2\",\"HR\",\"Report.docx\",\"Archive\"", text);
+            Assert.Contains("\"1\",\"budget.xlsx (Archive, Shared Documents)\",\"2\",\"Finance\",\"budget.xlsx\",\"Archive\"", text);
             Assert.DoesNotContain("/Old/", text);
+            Assert.DoesNotContain("legal", text);
             var page = await System.IO.File.ReadAllTextAsync(html);
             Assert.Contains("<span class=\"badge badge-dup\">2 copies</span>", page);
             Assert.Contains("<td>Shared Documents</td>", page);
@@ -147,7 +180,8 @@ public class DuplicatesServiceTests
 
     /// <summary>
     /// Folders mode: only folder rows (FSObjType 1) are keyed, by name and their direct subfolder and
-    /// file counts, so the files inside the folders form no group.
+    /// file counts, so the files inside the folders form no group; a subsite's folders count only with
+    /// subsites included.
     /// </summary>
     [Fact]
     public async Task ScanDuplicatesAsync_Folders_UsesCamlFSObjType1()
@@ -159,15 +193,17 @@ public class DuplicatesServiceTests
                 new ListData { Title = "Documents", Name = "Shared Documents", Folders = { Projects("a", 2) } },
                 new ListData { Title = "Archive", Folders = { Projects("b", 2) } },
                 new ListData { Title = "Old", Folders = { Projects("c", 1) } },
-            } } }
+            },
+            Subsites = { new SiteData { Url = Hr + "/team", Title = "Team", Lists = { new ListData { Title = "Drafts", Folders = { Projects("d", 2) } } } } } } }
         };
         var options = new DuplicateScanOptions("Folders", true, false, false, true, true, false, null);
 
-        var groups = await new DuplicatesService().ScanDuplicatesAsync(
-            new ClientContext(Hr), options, new Progress<OperationProgress>(), default);
-
-        var group = Assert.Single(groups);
+        var group = Assert.Single(await ScanAsync(options, Hr));
         Assert.Equal("projects|1|2", group.GroupKey);
         Assert.Equal([Hr + "/Archive/Projects", Hr + "/Shared Documents/Projects"], group.Items.Select(i => i.Path).OrderBy(p => p));
+
+        var withSubsites = Assert.Single(await ScanAsync(options with { IncludeSubsites = true }, Hr));
+        Assert.Equal([Hr + "/Archive/Projects", Hr + "/Shared Documents/Projects", Hr + "/team/Drafts/Projects"],
+            withSubsites.Items.Select(i => i.Path).OrderBy(p => p));
     }
 }

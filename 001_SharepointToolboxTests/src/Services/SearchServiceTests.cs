@@ -13,22 +13,24 @@ namespace SharepointToolbox.Tests.Services;
 public class SearchServiceTests
 {
     private const string Hr = "https://contoso.sharepoint.com/sites/hr";
+    private const string Finance = "https://contoso.sharepoint.com/sites/finance";
 
     private static FileData F(string name, string author, int year) =>
         new() { Name = name, Author = author, Length = 10, Created = new DateTime(year, 3, 1), Modified = new DateTime(year, 3, 2) };
 
     /// <summary>The options SearchViewModel builds for one site (parsed extensions, ticked bounds only, trimmed URL).</summary>
-    private static SearchOptions Options(string[] extensions, string? library, int maxResults) =>
+    private static SearchOptions Options(string[] extensions, string? library, int maxResults, string site = Hr) =>
         new(extensions, "^Report", new DateTime(2024, 1, 1), null, null, null, "alice@contoso.com", null,
-            library, maxResults, Hr);
+            library, maxResults, site);
 
     /// <summary>
-    /// The search tab's job on the sites the user picked: only the named library's files that pass the
-    /// extension, date, author and regex filters come back, version-history copies dropped, and both
-    /// exporters write them.
+    /// The search tab's job over the sites the user picked, one search per site as the view model runs
+    /// it: each matching file of the selected sites comes back once, none of the unselected site's,
+    /// version-history copies dropped; a library narrows one site's search to it; both exporters write
+    /// the rows.
     /// </summary>
     [Fact]
-    public async Task SearchFilesAsync_FiltersOneLibrary_DropsVersionHistory_AndExports()
+    public async Task SearchFilesAsync_SelectedSitesOnly_FiltersLibrary_DropsVersionHistory_AndExports()
     {
         StandInTenant.Current = new StandInTenant
         {
@@ -43,19 +45,32 @@ public class SearchServiceTests
                         Folders = { new FolderData { Name = "_vti_history", Files = { F("Report 2024.docx", "alice@contoso.com", 2024) } } } },
                     new ListData { Title = "Archive", Files = { F("Report 2024.docx", "alice@contoso.com", 2024) } },
                 } },
-                new SiteData { Url = "https://contoso.sharepoint.com/sites/finance", Lists =
+                new SiteData { Url = Finance, Lists =
                 {
                     new ListData { Title = "Documents", Name = "Shared Documents", Files = { F("Report 2024.docx", "alice@contoso.com", 2024) } },
+                } },
+                new SiteData { Url = "https://contoso.sharepoint.com/sites/legal", Lists =
+                {
+                    new ListData { Title = "Documents", Name = "Shared Documents", Files = { F("Report secret.pdf", "alice@contoso.com", 2024) } },
                 } },
             }
         };
 
-        var results = await new SearchService().SearchFilesAsync(
-            new ClientContext(Hr), Options(["pdf", "docx"], "Shared Documents", 5000), new Progress<OperationProgress>(), default);
+        var results = new List<SearchResult>();
+        foreach (var site in new[] { Hr, Finance })
+            results.AddRange(await new SearchService().SearchFilesAsync(
+                new ClientContext(site), Options(["pdf", "docx"], null, 5000, site), new Progress<OperationProgress>(), default));
 
         Assert.Equal(
+            [Finance + "/Shared Documents/Report 2024.docx", Hr + "/Archive/Report 2024.docx",
+             Hr + "/Shared Documents/Report 2024.docx", Hr + "/Shared Documents/Report draft.pdf"],
+            results.Select(r => r.Path).OrderBy(p => p, StringComparer.Ordinal).ToArray());
+
+        var inLibrary = await new SearchService().SearchFilesAsync(
+            new ClientContext(Hr), Options(["pdf", "docx"], "Shared Documents", 5000), new Progress<OperationProgress>(), default);
+        Assert.Equal(
             [Hr + "/Shared Documents/Report 2024.docx", Hr + "/Shared Documents/Report draft.pdf"],
-            results.Select(r => r.Path).OrderBy(p => p).ToArray());
+            inLibrary.Select(r => r.Path).OrderBy(p => p).ToArray());
 
         var csv = Path.GetTempFileName();
         var html = Path.GetTempFileName();
@@ -64,12 +79,13 @@ public class SearchServiceTests
             await new SearchCsvExportService().WriteAsync(results, csv, default);
             await new SearchHtmlExportService().WriteAsync(results, html, default);
             var lines = (await System.IO.File.ReadAllLinesAsync(csv)).Skip(1).OrderBy(l => l).ToArray();
-            Assert.Equal(2, lines.Length);
+            Assert.Equal(4, lines.Length);
             Assert.StartsWith("Report 2024.docx,docx,", lines[0]);
-            Assert.Contains(",2024-03-01,alice@contoso.com,2024-03-02,", lines[1]);
+            Assert.Contains(",2024-03-01,alice@contoso.com,2024-03-02,", lines[3]);
             var page = await System.IO.File.ReadAllTextAsync(html);
             Assert.Contains("<td>Report draft.pdf</td>", page);
             Assert.DoesNotContain("Notes.docx", page);
+            Assert.DoesNotContain("secret", page);
         }
         finally
         {

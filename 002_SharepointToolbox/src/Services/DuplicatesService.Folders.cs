@@ -5,7 +5,8 @@ using SharepointToolbox.Core.Models;
 namespace SharepointToolbox.Services;
 
 /// <summary>
-/// Folder mode reads the folders of the site's visible document libraries with CAML.
+/// Folder mode reads the folders of the site's visible document libraries with CAML, and of its
+/// subsites' when IncludeSubsites is set.
 /// </summary>
 public partial class DuplicatesService
 {
@@ -56,6 +57,11 @@ public partial class DuplicatesService
 
             progress.Report(OperationProgress.Indeterminate($"Collected {allItems.Count:N0} folders…"));
         }
+
+        // Each subsite's own libraries, through its cloned context, when subsites are included.
+        if (options.IncludeSubsites)
+            foreach (var subsite in await LoadSubsitesAsync(ctx, progress, ct))
+                allItems.AddRange(await CollectFolderItemsAsync(subsite, options with { IncludeSubsites = false }, progress, ct));
 
         return allItems;
     }

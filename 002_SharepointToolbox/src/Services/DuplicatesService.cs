@@ -81,14 +81,14 @@ public partial class DuplicatesService : IDuplicatesService
         IProgress<OperationProgress> progress,
         CancellationToken ct)
     {
-        var (siteUrl, siteTitle) = await LoadSiteIdentityAsync(ctx, progress, ct);
+        // The site first, then its subsites at every depth, parents before their children.
+        var webs = new List<(string Url, string Title)> { await LoadSiteIdentityAsync(ctx, progress, ct) };
+        foreach (var subsite in await LoadSubsitesAsync(ctx, progress, ct))
+            webs.Add(await LoadSiteIdentityAsync(subsite, progress, ct));
 
-        // Search query limited to documents, and to paths under the chosen library when one is
-        // given.
-        var kqlParts = new List<string> { "ContentType:Document" };
-        if (!string.IsNullOrEmpty(options.Library))
-            kqlParts.Add($"Path:\"{ctx.Url.TrimEnd('/')}/{options.Library.TrimStart('/')}*\"");
-        var kql = string.Join(" AND ", kqlParts);
+        // Search query limited to documents under the site, or under the chosen library when one is
+        // given, since the index spans the tenant.
+        var kql = $"ContentType:Document AND Path:\"{ctx.Url.TrimEnd('/')}/{options.Library?.TrimStart('/')}*\"";
 
         var allItems = new List<DuplicateItem>();
         // Pages through search results until a page comes back empty or startRow passes
@@ -144,7 +144,11 @@ public partial class DuplicatesService : IDuplicatesService
 
                 var created = ParseDate(GetStr(r, "Created"));
                 var modified = ParseDate(GetStr(r, "LastModifiedTime"));
-                var library = ExtractLibraryFromPath(path, ctx.Url);
+                // The deepest web holding the file; a subsite's file counts only with IncludeSubsites.
+                var webIndex = webs.FindLastIndex(w => path.StartsWith(w.Url.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase));
+                if (webIndex > 0 && !options.IncludeSubsites) continue;
+                var (siteUrl, siteTitle) = webs[Math.Max(webIndex, 0)];
+                var library = ExtractLibraryFromPath(path, siteUrl);
 
                 allItems.Add(new DuplicateItem
                 {
@@ -236,6 +240,25 @@ public partial class DuplicatesService : IDuplicatesService
         }
 
         return (siteUrl, siteTitle);
+    }
+
+    /// <summary>The subsites below the context's web at every depth, each through its own cloned context.</summary>
+    private static async Task<List<ClientContext>> LoadSubsitesAsync(
+        ClientContext ctx,
+        IProgress<OperationProgress> progress,
+        CancellationToken ct)
+    {
+        ctx.Load(ctx.Web.Webs, ws => ws.Include(w => w.Url));
+        await ctx.ExecuteQueryRetryAsync(progress, ct);
+
+        var subsites = new List<ClientContext>();
+        foreach (var web in ctx.Web.Webs)
+        {
+            var subsite = ctx.Clone(web.Url);
+            subsites.Add(subsite);
+            subsites.AddRange(await LoadSubsitesAsync(subsite, progress, ct));
+        }
+        return subsites;
     }
 
     private static string ExtractLibraryFromPath(string path, string siteUrl)

@@ -172,12 +172,13 @@ public class SearchService : ISearchService
         // Double quotes are removed so the name cannot close the quoted phrase early.
         if (!string.IsNullOrEmpty(opts.CreatedBy))  clauses.Add($"Author:\"{opts.CreatedBy.Replace("\"", string.Empty)}\"");
         if (!string.IsNullOrEmpty(opts.ModifiedBy)) clauses.Add($"ModifiedBy:\"{opts.ModifiedBy.Replace("\"", string.Empty)}\"");
-        // Library: optional; only applied when both the library and the site URL are known.
-        if (!string.IsNullOrEmpty(opts.Library) && !string.IsNullOrEmpty(opts.SiteUrl))
+        // Path: the scanned site, narrowed to the library when one is given, since the index spans
+        // the tenant.
+        if (!string.IsNullOrEmpty(opts.SiteUrl))
         {
-            // The trailing wildcard matches every item under the library path; slashes are trimmed
-            // so exactly one separates site and library.
-            clauses.Add($"Path:\"{opts.SiteUrl.TrimEnd('/')}/{opts.Library.TrimStart('/')}*\"");
+            // The trailing wildcard matches every item under the site or library path; slashes are
+            // trimmed so exactly one separates site and library.
+            clauses.Add($"Path:\"{opts.SiteUrl.TrimEnd('/')}/{opts.Library?.TrimStart('/')}*\"");
         }
         return string.Join(" AND ", clauses);
     }
