@@ -125,7 +125,7 @@ public class File
         {
             Title = file.Name,
             LeafName = file.Name,
-            DirName = file.Folder.ServerRelativeUrl[web.ServerRelativeUrl.TrimEnd('/').Length..].TrimStart('/'),
+            DirName = file.Folder.ServerRelativeUrl.TrimStart('/'),
             Size = file.Size,
             DeletedDate = DateTime.UtcNow,
         });

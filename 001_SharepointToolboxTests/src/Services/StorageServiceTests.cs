@@ -32,7 +32,7 @@ public class StorageServiceTests
                 new SiteData
                 {
                     Url = SiteUrl, Title = "HR",
-                    RecycleBin = { new RecycleBinItemData { Title = "old.docx", LeafName = "old.docx", DirName = "Shared Documents", Size = MB } },
+                    RecycleBin = { new RecycleBinItemData { Title = "old.docx", LeafName = "old.docx", DirName = "sites/hr/Shared Documents", Size = MB } },
                     Lists =
                     {
                         new ListData
@@ -85,7 +85,7 @@ public class StorageServiceTests
         var docs = nodes[0];
         Assert.Equal((4L, 11 * MB, 8 * MB, 3 * MB), (docs.TotalFileCount, docs.TotalSizeBytes, docs.FileStreamSizeBytes, docs.VersionSizeBytes));
         Assert.Equal((2L, 4 * MB, 0L), (nodes[1].TotalFileCount, nodes[1].TotalSizeBytes, nodes[1].VersionSizeBytes));
-        Assert.Equal((StorageNodeKind.RecycleBin, MB), (nodes[2].Kind, nodes[2].TotalSizeBytes));
+        Assert.Equal((StorageNodeKind.RecycleBin, MB, SiteUrl + "/Shared Documents/old.docx"), (nodes[2].Kind, nodes[2].TotalSizeBytes, nodes[2].Url));
         Assert.Equal([".xlsx:4", ".pdf:3", ".zip:3", ".docx:2"],
             metrics.OrderByDescending(m => m.TotalSizeBytes).ThenBy(m => m.Extension)
                    .Select(m => $"{m.Extension}:{m.TotalSizeBytes / MB}"));

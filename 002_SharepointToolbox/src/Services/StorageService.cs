@@ -152,7 +152,7 @@ public class StorageService : IStorageService
 
                 // Each subweb is scanned through its own cloned context so ctx.Web and ctx.Url
                 // refer to that subweb during recursion.
-                var subCtx = ctx.Clone(subweb.Url);
+                using var subCtx = ctx.Clone(subweb.Url);
                 await CollectForWebAsync(subCtx, subCtx.Web, options, result, progress, ct, isSubsite: true);
             }
         }
@@ -264,7 +264,7 @@ public class StorageService : IStorageService
             nodes.Add(new StorageNode
             {
                 Name = name,
-                Url = ctx.Url.TrimEnd('/') + "/" + (item.DirName?.TrimStart('/') ?? string.Empty) + "/" + (item.LeafName ?? string.Empty),
+                Url = new Uri(ctx.Url).GetLeftPart(UriPartial.Authority) + "/" + (item.DirName?.TrimStart('/') ?? string.Empty) + "/" + (item.LeafName ?? string.Empty),
                 SiteTitle = siteTitle,
                 Library = "[Recycle Bin]",
                 Kind = StorageNodeKind.RecycleBin,
@@ -327,7 +327,7 @@ public class StorageService : IStorageService
             {
                 ViewXml = "<View Scope=\"RecursiveAll\"><RowLimit Paged=\"TRUE\">" + PageSize + "</RowLimit>" +
                           "<Query><Where><Eq><FieldRef Name=\"FSObjType\"/><Value Type=\"Integer\">0</Value></Eq></Where></Query>" +
-                          "<ViewFields><FieldRef Name=\"" + Fields + "\"/></ViewFields></View>"
+                          "<ViewFields>" + string.Concat(Fields.Split(',').Select(f => "<FieldRef Name=\"" + f + "\"/>")) + "</ViewFields></View>"
             };
 
             while (true)
@@ -388,7 +388,7 @@ public class StorageService : IStorageService
         {
             ViewXml = "<View Scope=\"RecursiveAll\"><RowLimit Paged=\"TRUE\">" + PageSize + "</RowLimit>" +
                       "<Query><Where><Eq><FieldRef Name=\"FSObjType\"/><Value Type=\"Integer\">0</Value></Eq></Where></Query>" +
-                      "<ViewFields><FieldRef Name=\"" + Fields + "\"/></ViewFields></View>",
+                      "<ViewFields>" + string.Concat(Fields.Split(',').Select(f => "<FieldRef Name=\"" + f + "\"/>")) + "</ViewFields></View>",
         };
 
         var lookup = new Dictionary<string, StorageNode>(StringComparer.OrdinalIgnoreCase);
