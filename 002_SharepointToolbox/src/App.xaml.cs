@@ -36,14 +36,16 @@ public partial class App : System.Windows.Application
     {
         // The host writes to the daily log file from the start. The on-screen panel sink is added
         // further down, once the main window exists, so anything logged before that appears only
-        // in the file.
+        // in the file. The host's loggers follow the static logger, so they get the panel too.
+        Log.Logger = new LoggerConfiguration()
+            .WriteTo.File(
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SharepointToolbox", "logs", "app-.log"),
+                rollingInterval: RollingInterval.Day,
+                retainedFileCountLimit: 30,
+                outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
+            .CreateBootstrapLogger();
         using var host = Host.CreateDefaultBuilder(args)
-            .UseSerilog((ctx, cfg) => cfg
-                .WriteTo.File(
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SharepointToolbox", "logs", "app-.log"),
-                    rollingInterval: RollingInterval.Day,
-                    retainedFileCountLimit: 30,
-                    outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}"))
+            .UseSerilog()
             .ConfigureServices(RegisterServices)
             .Build();
 
@@ -93,15 +95,14 @@ public partial class App : System.Windows.Application
         // app.MainWindow.
         var mainWindow = host.Services.GetRequiredService<MainWindow>();
 
-        // Configure Serilog with log panel sink
-        Log.Logger = new LoggerConfiguration()
+        // Configure Serilog with log panel sink; the loggers already handed out follow the reload.
+        ((Serilog.Extensions.Hosting.ReloadableLogger)Log.Logger).Reload(cfg => cfg
             .WriteTo.File(
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SharepointToolbox", "logs", "app-.log"),
                 rollingInterval: RollingInterval.Day,
                 retainedFileCountLimit: 30,
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
-            .WriteTo.Sink(new LogPanelSink(mainWindow.GetLogPanel()), LogEventLevel.Verbose)
-            .CreateLogger();
+            .WriteTo.Sink(new LogPanelSink(mainWindow.GetLogPanel()), LogEventLevel.Verbose));
 
         // Handle UI-thread exceptions
         app.DispatcherUnhandledException += (s, e) =>
