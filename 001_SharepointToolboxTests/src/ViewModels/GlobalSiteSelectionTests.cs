@@ -18,14 +18,19 @@ namespace SharepointToolbox.Tests.ViewModels;
 /// receivers of another.
 /// </summary>
 [Collection("StandInTenant")] // resets the process-wide messenger, as other view-model tests do
-public class GlobalSiteSelectionTests
+public class GlobalSiteSelectionTests : IDisposable
 {
+    /// <summary>The profiles file of the main window view model; nothing is written until a test adds a profile.</summary>
+    private readonly string _profilesPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+
     public GlobalSiteSelectionTests()
     {
         // xUnit creates a new instance for each test, so this clears registrations from earlier
         // tests before each one runs.
         WeakReferenceMessenger.Default.Reset();
     }
+
+    public void Dispose() => File.Delete(_profilesPath);
 
     // ── helpers ───────────────────────────────────────────────────────────────
 
@@ -54,12 +59,11 @@ public class GlobalSiteSelectionTests
             new BulkResultCsvExportService(),
             NullLogger<FeatureViewModelBase>.Instance);
 
-    private static MainWindowViewModel CreateMainWindowViewModel()
+    private MainWindowViewModel CreateMainWindowViewModel()
     {
         // A real temp file backs the profile repository so the main window view model can be built
         // without mocks.
-        var tempPath = Path.GetTempFileName();
-        var repository = new ProfileRepository(tempPath);
+        var repository = new ProfileRepository(_profilesPath);
         var profileService = new ProfileService(repository);
         var sessionManager = new SessionManager(new MsalClientFactory());
         return new MainWindowViewModel(
@@ -180,6 +184,22 @@ public class GlobalSiteSelectionTests
 
         Assert.Contains("2", labelAfter);
         Assert.NotEqual(labelBefore, labelAfter);
+    }
+
+    [Fact]
+    public async Task LoadProfilesAsync_AfterManageProfiles_KeepsTheSelectedProfile()
+    {
+        var profiles = new ProfileService(new ProfileRepository(_profilesPath));
+        await profiles.AddProfileAsync(new TenantProfile { Name = "Contoso", TenantUrl = "https://contoso.sharepoint.com" });
+        await profiles.AddProfileAsync(new TenantProfile { Name = "Fabrikam", TenantUrl = "https://fabrikam.sharepoint.com" });
+        var vm = CreateMainWindowViewModel();
+        await vm.LoadProfilesAsync();
+        Assert.Equal("Contoso", vm.SelectedProfile?.Name);
+
+        // Closing the Manage Profiles dialog reloads the list; the chosen profile stays chosen.
+        vm.SelectedProfile = vm.TenantProfiles[1];
+        await vm.LoadProfilesAsync();
+        Assert.Equal("Fabrikam", vm.SelectedProfile?.Name);
     }
 
     // ── test double ───────────────────────────────────────────────────────────

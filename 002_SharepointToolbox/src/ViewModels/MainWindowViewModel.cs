@@ -95,14 +95,15 @@ public partial class MainWindowViewModel : ObservableRecipient
         try
         {
             var profiles = await _profileService.GetProfilesAsync();
+            var selectedName = SelectedProfile?.Name;
             TenantProfiles.Clear();
             foreach (var p in profiles)
                 TenantProfiles.Add(p);
 
-            // Only the first profile is auto-selected; an empty list leaves SelectedProfile as it
-            // was.
+            // The selected profile stays selected while it exists; otherwise the first profile is
+            // auto-selected. An empty list leaves SelectedProfile as it was.
             if (TenantProfiles.Count > 0)
-                SelectedProfile = TenantProfiles[0];
+                SelectedProfile = TenantProfiles.FirstOrDefault(p => p.Name == selectedName) ?? TenantProfiles[0];
         }
         catch (Exception ex)
         {
