@@ -91,6 +91,31 @@ public class ProfileManagementViewModelLogoTests : IDisposable
         Assert.Null(vm.SelectedProfile);
     }
 
+    [Fact]
+    public async Task RegisterApp_OtherProfileSelectedWhileRunning_RecordsTheAppOnTheRegisteredProfile()
+    {
+        var registration = new TaskCompletionSource<AppRegistrationResult>();
+        var apps = new Mock<IAppRegistrationService>();
+        apps.Setup(a => a.RegisterAsync(It.IsAny<string>(), "https://fabrikam.sharepoint.com", "Fabrikam", It.IsAny<CancellationToken>()))
+            .Returns(registration.Task);
+        var service = new ProfileService(new ProfileRepository(_tempFile));
+        await service.AddProfileAsync(new TenantProfile { Name = "Contoso", TenantUrl = "https://contoso.sharepoint.com" });
+        await service.AddProfileAsync(new TenantProfile { Name = "Fabrikam", TenantUrl = "https://fabrikam.sharepoint.com" });
+        var vm = new ProfileManagementViewModel(service, _mockBranding.Object, _graphClientFactory, _logger, apps.Object);
+        await vm.LoadAsync();
+
+        vm.SelectedProfile = vm.Profiles[1];
+        var run = vm.RegisterAppCommand.ExecuteAsync(null);
+        vm.SelectedProfile = vm.Profiles[0];
+        registration.SetResult(AppRegistrationResult.Success("app-1"));
+        await run;
+
+        var stored = await service.GetProfilesAsync();
+        Assert.Equal(("", null), (stored[0].ClientId, stored[0].AppId));
+        Assert.Equal(("app-1", "app-1"), (stored[1].ClientId, stored[1].AppId));
+        Assert.Equal(string.Empty, vm.NewClientId);
+    }
+
     // ---------------------------------------------------------------------------
     // Commands exist
     // ---------------------------------------------------------------------------

@@ -158,13 +158,13 @@ public class AppRegistrationService : IAppRegistrationService
             _logger.LogWarning(gxe,
                 "Graph error during app registration: code={Code} message={Message}",
                 gxe.Error?.Code, gxe.Error?.Message);
-            await RollbackAsync(createdApp!, clientId, tenantId, ct);
+            await RollbackAsync(createdApp!, clientId, tenantId, CancellationToken.None);
             return AppRegistrationResult.Failure(gxe.Error?.Message ?? gxe.Message);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "App registration failed for tenant {TenantId}", tenantId);
-            await RollbackAsync(createdApp!, clientId, tenantId, ct);
+            await RollbackAsync(createdApp!, clientId, tenantId, CancellationToken.None);
             return AppRegistrationResult.Failure(ex.Message);
         }
     }
@@ -178,8 +178,8 @@ public class AppRegistrationService : IAppRegistrationService
 
         try
         {
-            // Uses the same cancellation token as the failed call, so if that call was cancelled
-            // the delete can fail too and is only logged.
+            // The callers pass no cancellation token, so a cancelled registration is still rolled
+            // back; a failed delete is only logged.
             var graph = await _graphFactory.CreateClientAsync(clientId, tenantId, RegistrationScopes, ct);
             await graph.Applications[createdApp.Id].DeleteAsync(cancellationToken: ct);
             _logger.LogInformation("Rollback: deleted Application {ObjectId}", createdApp.Id);
@@ -192,8 +192,8 @@ public class AppRegistrationService : IAppRegistrationService
     }
 
     /// <summary>
-    /// Every failure, including an invalid tenant URL, is only logged; the caller is never told
-    /// that removal failed.
+    /// Every failure, including an invalid tenant URL, is logged and rethrown, so the caller keeps
+    /// the registration.
     /// </summary>
     public async Task RemoveAsync(string clientId, string tenantUrl, string appId, CancellationToken ct)
     {
@@ -209,6 +209,7 @@ public class AppRegistrationService : IAppRegistrationService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "RemoveAsync failed for appId={AppId}", appId);
+            throw;
         }
     }
 

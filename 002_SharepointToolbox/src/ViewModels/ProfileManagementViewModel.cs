@@ -487,6 +487,8 @@ public partial class ProfileManagementViewModel : ObservableObject
     private async Task RegisterAppAsync(CancellationToken ct)
     {
         if (SelectedProfile is null) return;
+        // The profile being registered, even if the user selects another one while this runs.
+        var profile = SelectedProfile;
 
         // Optional pre-work confirmation hook.
         // When non-null, the caller (MainWindow) shows a modal dialog before registration proceeds.
@@ -512,37 +514,38 @@ public partial class ProfileManagementViewModel : ObservableObject
         {
             // Step 1: Determine which client ID to use for admin consent
             // The custom app does not exist yet — we bootstrap with the well-known Graph PowerShell app
-            var bootstrapClientId = string.IsNullOrWhiteSpace(SelectedProfile.ClientId)
+            var bootstrapClientId = string.IsNullOrWhiteSpace(profile.ClientId)
                 ? BootstrapClientId
-                : SelectedProfile.ClientId;
+                : profile.ClientId;
 
             RegistrationStatus = SharepointToolbox.Localization.TranslationSource.Instance["profile.register.registering"];
 
             // Step 2: Register the Application
             var result = await _appRegistrationService.RegisterAsync(
                 bootstrapClientId,
-                SelectedProfile.TenantUrl,
-                SelectedProfile.Name,
+                profile.TenantUrl,
+                profile.Name,
                 ct);
 
             if (result.IsSuccess)
             {
                 // Success — NO admin consent needed (the whole point of this approach!)
-                SelectedProfile.AppId = result.AppId;
+                profile.AppId = result.AppId;
 
                 // Set ClientId to the custom app so Graph calls target this tenant's app
-                if (string.IsNullOrWhiteSpace(SelectedProfile.ClientId))
+                if (string.IsNullOrWhiteSpace(profile.ClientId))
                 {
                     // An existing ClientId override is kept. Only an empty ClientId is replaced
                     // with the new AppId. AppId itself is always recorded on success.
-                    SelectedProfile.ClientId = result.AppId!;
+                    profile.ClientId = result.AppId!;
                 }
 
                 // AppId and ClientId are persisted together in one update.
-                await _profileService.UpdateProfileAsync(SelectedProfile);
+                await _profileService.UpdateProfileAsync(profile);
 
                 // Update the ClientId field in the edit panel
-                NewClientId = SelectedProfile.ClientId;
+                if (SelectedProfile == profile)
+                    NewClientId = profile.ClientId;
 
                 RegistrationStatus = SharepointToolbox.Localization.TranslationSource.Instance["profile.register.success"];
                 // Register/Remove CanExecute is refreshed separately, by the finally block.
@@ -579,6 +582,7 @@ public partial class ProfileManagementViewModel : ObservableObject
     private async Task RemoveAppAsync(CancellationToken ct)
     {
         if (SelectedProfile is null) return;
+        var profile = SelectedProfile;
 
         // Removal shares the IsRegistering flag, so Register and Remove cannot overlap.
         IsRegistering = true;
@@ -588,22 +592,22 @@ public partial class ProfileManagementViewModel : ObservableObject
         {
             // Delete the registered Azure AD application and SPO admin principal
             await _appRegistrationService.RemoveAsync(
-                SelectedProfile.ClientId,
-                SelectedProfile.TenantUrl,
-                SelectedProfile.AppId,
+                profile.ClientId,
+                profile.TenantUrl,
+                profile.AppId,
                 ct);
 
             // Clear any cached sign-in session for this client and tenant
             await _appRegistrationService.ClearMsalSessionAsync(
-                SelectedProfile.ClientId,
-                SelectedProfile.TenantUrl);
+                profile.ClientId,
+                profile.TenantUrl);
 
             // Clear the app ID
-            SelectedProfile.AppId = null;
+            profile.AppId = null;
             // AppId is cleared and saved only after both RemoveAsync and ClearMsalSessionAsync
             // succeed. If either throws, the profile keeps its AppId, so Remove stays available.
             // ClientId is left unchanged.
-            await _profileService.UpdateProfileAsync(SelectedProfile);
+            await _profileService.UpdateProfileAsync(profile);
 
             RegistrationStatus = SharepointToolbox.Localization.TranslationSource.Instance["profile.remove.success"];
             // Register/Remove CanExecute is refreshed separately, by the finally block.
