@@ -21,8 +21,7 @@ public class ProfileService
 
     public async Task AddProfileAsync(TenantProfile profile)
     {
-        // Profiles are matched by exact, case-sensitive name, and adding a profile does not check
-        // for an existing name, so duplicates can be stored.
+        // Profiles are matched by exact, case-sensitive name, so a name already stored is refused.
         if (string.IsNullOrWhiteSpace(profile.Name))
             throw new ArgumentException("Profile name must not be empty.", nameof(profile));
         if (string.IsNullOrWhiteSpace(profile.TenantUrl)
@@ -33,8 +32,8 @@ public class ProfileService
         profile.ClientId ??= string.Empty;
 
         var existing = (await _repository.LoadAsync()).ToList();
-        // A duplicate name added here is hidden from rename, delete and update, which only ever
-        // act on the first match.
+        if (existing.Any(p => p.Name == profile.Name))
+            throw new InvalidOperationException($"A profile named '{profile.Name}' already exists.");
         existing.Add(profile);
         await _repository.SaveAsync(existing);
     }
@@ -45,7 +44,10 @@ public class ProfileService
         var profile = profiles.FirstOrDefault(p => p.Name == existingName)
             ?? throw new KeyNotFoundException($"Profile '{existingName}' not found.");
 
-        // The new name is neither validated nor checked against other profiles.
+        if (string.IsNullOrWhiteSpace(newName))
+            throw new ArgumentException("Profile name must not be empty.", nameof(newName));
+        if (profiles.Any(p => p != profile && p.Name == newName))
+            throw new InvalidOperationException($"A profile named '{newName}' already exists.");
         profile.Name = newName;
         await _repository.SaveAsync(profiles);
     }

@@ -13,7 +13,7 @@ namespace SharepointToolbox.Services;
 public class SessionManager : ISessionManager
 {
     private readonly MsalClientFactory _msalFactory;
-    private readonly Dictionary<string, ClientContext> _contexts = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, ClientContext> _contexts = new();
     private readonly SemaphoreSlim _lock = new(1, 1);
 
     public SessionManager(MsalClientFactory msalFactory)
@@ -22,7 +22,8 @@ public class SessionManager : ISessionManager
     }
 
     /// <summary>
-    /// Reads the dictionary without taking the lock.
+    /// Reads the concurrent dictionary without taking the lock, so a sign-in in progress does not
+    /// block it.
     /// </summary>
     public bool IsAuthenticated(string tenantUrl) =>
         _contexts.ContainsKey(NormalizeUrl(tenantUrl));
@@ -81,7 +82,7 @@ public class SessionManager : ISessionManager
                 // The context is disposed before removal, so a caller still holding it will find
                 // it unusable.
                 ctx.Dispose();
-                _contexts.Remove(key);
+                _contexts.TryRemove(key, out _);
             }
         }
         finally { _lock.Release(); }

@@ -15,10 +15,11 @@ namespace SharepointToolbox.Infrastructure.Auth;
 public class MsalClientFactory
 {
     /// <summary>
-    /// Both dictionaries are only changed under _lock; GetCacheHelper reads _helpers without it.
+    /// Both dictionaries are only changed under _lock; GetCacheHelper reads _helpers without it,
+    /// so that one is concurrent.
     /// </summary>
     private readonly Dictionary<string, IPublicClientApplication> _clients = new();
-    private readonly Dictionary<string, MsalCacheHelper> _helpers = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, MsalCacheHelper> _helpers = new();
     private readonly SemaphoreSlim _lock = new(1, 1);
 
     /// <summary>App data folder: %APPDATA%\SharepointToolbox\auth\</summary>

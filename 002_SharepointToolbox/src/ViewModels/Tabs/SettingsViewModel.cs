@@ -45,7 +45,7 @@ public class SettingsViewModel : FeatureViewModelBase
             if (_dataFolder == value) return;
             _dataFolder = value;
             OnPropertyChanged(nameof(DataFolder));
-            _ = _settingsService.SetDataFolderAsync(value);
+            _ = SaveAsync(() => _settingsService.SetDataFolderAsync(value));
         }
     }
 
@@ -69,7 +69,7 @@ public class SettingsViewModel : FeatureViewModelBase
             if (_autoTakeOwnership == value) return;
             _autoTakeOwnership = value;
             OnPropertyChanged(nameof(AutoTakeOwnership));
-            _ = _settingsService.SetAutoTakeOwnershipAsync(value);
+            _ = SaveAsync(() => _settingsService.SetAutoTakeOwnershipAsync(value));
         }
     }
 
@@ -133,6 +133,19 @@ public class SettingsViewModel : FeatureViewModelBase
             // Applied before saving, so a mode the theme manager rejects is not stored.
             _themeManager.ApplyFromString(mode);
             await _settingsService.SetThemeAsync(mode);
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
+        }
+    }
+
+    /// <summary>A failed save is reported through StatusMessage, as the theme and language are.</summary>
+    private async Task SaveAsync(Func<Task> save)
+    {
+        try
+        {
+            await save();
         }
         catch (Exception ex)
         {
