@@ -71,16 +71,17 @@ public class TranslationSourceTests : IDisposable
     public void ChangingCurrentCulture_FiresPropertyChanged_WithEmptyPropertyName()
     {
         string? capturedPropertyName = null;
-        // The handler stays attached to the shared instance after this test ends, because it is
-        // never removed.
-        TranslationSource.Instance.PropertyChanged += (sender, args) =>
+        PropertyChangedEventHandler handler = (sender, args) =>
         {
             capturedPropertyName = args.PropertyName;
         };
+        TranslationSource.Instance.PropertyChanged += handler;
 
         // The constructor set en-US, so switching to fr-FR is a real change and must raise the
         // event.
         TranslationSource.Instance.CurrentCulture = new CultureInfo("fr-FR");
+        // The handler is removed from the shared instance before the test ends.
+        TranslationSource.Instance.PropertyChanged -= handler;
         // An empty property name tells bindings that every indexed string may have changed, not
         // just one property.
         Assert.Equal(string.Empty, capturedPropertyName);
@@ -93,11 +94,13 @@ public class TranslationSourceTests : IDisposable
         TranslationSource.Instance.CurrentCulture = new CultureInfo("en-US");
 
         int fireCount = 0;
-        TranslationSource.Instance.PropertyChanged += (sender, args) => fireCount++;
+        PropertyChangedEventHandler handler = (sender, args) => fireCount++;
+        TranslationSource.Instance.PropertyChanged += handler;
 
         // A new CultureInfo object with an equal name must count as the same culture and raise
         // nothing.
         TranslationSource.Instance.CurrentCulture = new CultureInfo("en-US");
+        TranslationSource.Instance.PropertyChanged -= handler;
         Assert.Equal(0, fireCount);
     }
 }

@@ -180,6 +180,7 @@ public class VersionCleanupService : IVersionCleanupService
             // below omits it.
             ctx.Load(items, collection => collection.ListItemCollectionPosition);
             ctx.Load(items, collection => collection.Include(
+                item => item.FileSystemObjectType,
                 item => item.File,
                 item => item.File.Name,
                 item => item.File.ServerRelativeUrl,
@@ -190,6 +191,9 @@ public class VersionCleanupService : IVersionCleanupService
 
             foreach (var item in items)
             {
+                // Folder rows carry no file to read.
+                if (item.FileSystemObjectType == FileSystemObjectType.Folder)
+                    continue;
                 // Per-item isolation: a single bad item must not abort the whole library.
                 var file = item.File;
                 var name = file.Name;
