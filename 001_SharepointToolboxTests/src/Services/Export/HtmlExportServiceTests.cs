@@ -38,6 +38,16 @@ public class HtmlExportServiceTests
     }
 
     [Fact]
+    public void BuildHtml_WithBlankNameBeforeLastPrincipal_KeepsNamesOnTheirLogins()
+    {
+        // Alice's display name is empty, so Bob's name must stay on Bob's login, not shift onto Alice's.
+        var entry = MakeEntry(";Bob Smith", "alice@contoso.com;bob@contoso.com");
+        string html = new HtmlExportService().BuildHtml(new[] { entry });
+
+        Assert.Contains("data-email=\"bob@contoso.com\">Bob Smith</span>", html);
+    }
+
+    [Fact]
     public void BuildHtml_WithEmptyList_ReturnsValidHtml()
     {
         var service = new HtmlExportService();

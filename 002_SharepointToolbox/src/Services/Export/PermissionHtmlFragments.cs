@@ -203,19 +203,20 @@ document.addEventListener('click', function(ev) {
         bool hideSystemGroupRaw = false,
         string? sectionId = null)
     {
-        // Logins and names are paired by position after empty entries are dropped, so a blank name
-        // in the middle shifts every later name onto the wrong login.
-        var logins = userLogins.Split(';', StringSplitOptions.RemoveEmptyEntries);
-        var names = userNames.Split(';', StringSplitOptions.RemoveEmptyEntries);
+        // Logins and names are paired by position, so empty entries are kept while splitting and
+        // skipped per pair; a blank name in the middle keeps every later name on its own login.
+        var logins = userLogins.Split(';');
+        var names = userNames.Split(';');
         var pills = new StringBuilder();
         var groupMemberRows = new StringBuilder();
 
         for (int i = 0; i < logins.Length; i++)
         {
+            if (logins[i].Length == 0) continue;
             string login = logins[i].Trim();
             // Phase 126 (D-16): fall back to login for legacy entries that stored
             // empty DisplayName (e.g. broken-principal markers from PermissionsService).
-            string name = i < names.Length ? names[i].Trim() : login;
+            string name = i < names.Length && names[i].Trim().Length > 0 ? names[i].Trim() : login;
             // The #EXT# marker is matched case-insensitively anywhere in the login.
             bool isExternal = login.Contains("#EXT#", StringComparison.OrdinalIgnoreCase);
             // Phase 109: classify SharePoint group names like "Members of team" so the
