@@ -94,6 +94,16 @@ public class SearchExportServiceTests
     }
 
     [Fact]
+    public void BuildHtml_DateCells_CarryFullDateSortKey()
+    {
+        // The sort script reads data-sort before the cell text; "2024-01-10" alone parses to just 2024.
+        string html = new SearchHtmlExportService().BuildHtml(new List<SearchResult> { MakeSample() }, null);
+
+        Assert.Contains($"data-sort=\"{new DateTime(2024, 1, 10).Ticks}\">2024-01-10", html);
+        Assert.Contains($"data-sort=\"{new DateTime(2024, 3, 20).Ticks}\">2024-03-20", html);
+    }
+
+    [Fact]
     public void BuildHtml_WithResults_ContainsFilterInput()
     {
         var svc = new SearchHtmlExportService();

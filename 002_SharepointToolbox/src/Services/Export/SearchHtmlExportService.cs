@@ -86,9 +86,9 @@ public class SearchHtmlExportService
     <td>{H(fileName)}</td>
     <td>{H(r.FileExtension)}</td>
     <td><a href=""{H(r.Path)}"" target=""_blank"">{H(r.Path)}</a></td>
-    <td>{(r.Created.HasValue ? r.Created.Value.ToString("yyyy-MM-dd") : string.Empty)}</td>
+    <td data-sort=""{r.Created?.Ticks}"">{(r.Created.HasValue ? r.Created.Value.ToString("yyyy-MM-dd") : string.Empty)}</td>
     <td>{H(r.Author)}</td>
-    <td>{(r.LastModified.HasValue ? r.LastModified.Value.ToString("yyyy-MM-dd") : string.Empty)}</td>
+    <td data-sort=""{r.LastModified?.Ticks}"">{(r.LastModified.HasValue ? r.LastModified.Value.ToString("yyyy-MM-dd") : string.Empty)}</td>
     <td>{H(r.ModifiedBy)}</td>
     <td class=""num"" data-sort=""{r.SizeBytes}"">{FormatSize(r.SizeBytes)}</td>
   </tr>");
