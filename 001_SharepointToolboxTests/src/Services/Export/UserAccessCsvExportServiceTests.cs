@@ -48,6 +48,14 @@ public class UserAccessCsvExportServiceTests
     }
 
     [Fact]
+    public void BuildCsv_user_summary_is_one_well_formed_cell()
+    {
+        var result = new UserAccessCsvExportService().BuildCsv("Alice Smith", "alice@contoso.com", new[] { DefaultEntry });
+
+        Assert.Contains("\"User\",\"Alice Smith (alice@contoso.com)\"", result);
+    }
+
+    [Fact]
     public void BuildCsv_includes_data_header()
     {
         var svc = new UserAccessCsvExportService();

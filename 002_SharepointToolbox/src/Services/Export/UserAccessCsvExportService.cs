@@ -34,7 +34,7 @@ public class UserAccessCsvExportService
         var highPrivCount = entries.Count(e => e.IsHighPrivilege);
 
         sb.AppendLine($"\"{tr["report.title.user_access"]}\"");
-        sb.AppendLine($"\"{tr["report.col.user"]}\",\"{Csv(userDisplayName)} ({Csv(userLogin)})\"");
+        sb.AppendLine($"\"{tr["report.col.user"]}\",{Csv($"{userDisplayName} ({userLogin})")}");
         sb.AppendLine($"\"{tr["report.stat.total_accesses"]}\",\"{entries.Count}\"");
         sb.AppendLine($"\"{tr["report.col.sites"]}\",\"{distinctSites}\"");
         sb.AppendLine($"\"{tr["report.stat.high_privilege"]}\",\"{highPrivCount}\"");
