@@ -231,9 +231,7 @@ public class UserAccessCsvExportService
                     Csv(entry.LocationCount.ToString())));
             }
 
-            // This path writes the file directly as UTF-8 without a byte-order mark, instead of
-            // going through ExportFileWriter like the flat path.
-            await File.WriteAllTextAsync(filePath, sbMerged.ToString(), new UTF8Encoding(false), ct);
+            await ExportFileWriter.WriteCsvAsync(filePath, sbMerged.ToString(), ct);
             return;
         }
 
