@@ -56,7 +56,7 @@ public static class ReportSplitHelper
 
     /// <summary>
     /// Derive the site-collection URL from an arbitrary object URL: the
-    /// (sites|teams)/{name} prefix when present, otherwise scheme + host. Returns the
+    /// (sites|teams)/{name} prefix when present, otherwise scheme + host (and port). Returns the
     /// input without trailing slashes when it is not an absolute URL.
     /// </summary>
     public static string DeriveSiteCollectionUrl(string objectUrl)
@@ -65,7 +65,7 @@ public static class ReportSplitHelper
         if (!Uri.TryCreate(objectUrl, UriKind.Absolute, out var uri))
             return objectUrl.TrimEnd('/');
 
-        var baseUrl = uri.Scheme + "://" + uri.Host;
+        var baseUrl = uri.GetLeftPart(UriPartial.Authority);
         var segments = uri.AbsolutePath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
         if (segments.Length >= 2 &&
             (segments[0].Equals("sites", StringComparison.OrdinalIgnoreCase) ||
