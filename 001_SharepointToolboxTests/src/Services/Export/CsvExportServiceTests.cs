@@ -104,10 +104,7 @@ public class CsvExportServiceTests
 
         string csv = service.BuildCsv(new[] { entry1, entry2 });
 
-        // Both sites should appear in output (merged into one "user permission grantedThrough" group)
-        Assert.Contains("sites/A", csv);
-        Assert.Contains("sites/B", csv);
-        // The "|" separator should appear (multiple locations merged)
-        Assert.Contains("|", csv);
+        // Both sites share one cell of one row (merged into one "user permission grantedThrough" group)
+        Assert.Contains("\"https://contoso.sharepoint.com/sites/A | https://contoso.sharepoint.com/sites/B\"", csv);
     }
 }
