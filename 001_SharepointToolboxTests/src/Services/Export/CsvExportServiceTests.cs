@@ -107,4 +107,27 @@ public class CsvExportServiceTests
         // Both sites share one cell of one row (merged into one "user permission grantedThrough" group)
         Assert.Contains("\"https://contoso.sharepoint.com/sites/A | https://contoso.sharepoint.com/sites/B\"", csv);
     }
+
+    [Fact]
+    public async Task WriteAsync_BySite_SitesSharingALabel_KeepsEachFile()
+    {
+        // /sites/hr and /teams/hr both label as "hr", so their partitions share one slug.
+        var hr = MakeEntry("Web", "HR", "https://contoso.sharepoint.com/sites/hr", true,
+            "Alice", "alice@contoso.com", "Read", "Direct Permissions", "User");
+        var teamHr = hr with { Title = "HR Team", Url = "https://contoso.sharepoint.com/teams/hr" };
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            await new CsvExportService().WriteAsync(new[] { hr, teamHr }, Path.Combine(dir, "report.csv"),
+                ReportSplitMode.BySite, CancellationToken.None);
+
+            var all = string.Concat(Directory.GetFiles(dir).Select(File.ReadAllText));
+            Assert.Contains("sites/hr", all);
+            Assert.Contains("teams/hr", all);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }

@@ -34,8 +34,8 @@ public static class ReportSplitHelper
         // Trim leading/trailing underscores left over from separators at the ends.
         var result = sb.ToString().Trim('_');
         // Truncation runs after trimming, so an 80-char cut can leave a trailing underscore; two
-        // long labels sharing the first 80 chars map to the same file and the later write replaces
-        // the earlier.
+        // long labels sharing the first 80 chars map to the same file name, which
+        // BuildUniquePartitionPath numbers apart.
         if (result.Length > 80) result = result[..80];
         return result.Length == 0 ? "part" : result;
     }
@@ -52,6 +52,21 @@ public static class ReportSplitHelper
         var slug = SanitizeFileName(partitionLabel);
         var fileName = nameNoExt + "_" + slug + ext;
         return string.IsNullOrEmpty(dir) ? fileName : Path.Combine(dir, fileName);
+    }
+
+    /// <summary>
+    /// <see cref="BuildPartitionPath"/> for one partition of an export that writes several:
+    /// a path already in <paramref name="usedPaths"/> gets a <c>_2</c>, <c>_3</c>, ... suffix
+    /// before its extension, so partitions whose labels share a slug never overwrite each other.
+    /// </summary>
+    internal static string BuildUniquePartitionPath(string basePath, string partitionLabel, ISet<string> usedPaths)
+    {
+        var path = BuildPartitionPath(basePath, partitionLabel);
+        var ext = Path.GetExtension(basePath);
+        var unique = path;
+        for (int n = 2; !usedPaths.Add(unique); n++)
+            unique = $"{path[..^ext.Length]}_{n}{ext}";
+        return unique;
     }
 
     /// <summary>
@@ -126,14 +141,15 @@ public static class ReportSplitHelper
             return;
         }
 
-        // Partition keys become file names, so keys that sanitize to the same slug overwrite each
-        // other.
+        // Partition keys become file names; keys that sanitize to the same slug get numbered
+        // paths instead of overwriting each other. File names compare case-insensitively, as on Windows.
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var partition in partitioner(items))
         {
             // Cancellation is checked between partitions only; a partition already being written
             // relies on the writer honouring ct.
             ct.ThrowIfCancellationRequested();
-            var partitionPath = BuildPartitionPath(basePath, partition.Key);
+            var partitionPath = BuildUniquePartitionPath(basePath, partition.Key, usedPaths);
             await writer(partition.Items, partitionPath, ct);
         }
     }

@@ -109,13 +109,15 @@ public class UserAccessCsvExportService
         // Sites are grouped by both URL and title. If one URL appears with two different titles,
         // it forms two groups, and each group gets its own label and file.
         var bySite = allEntries.GroupBy(e => (e.SiteUrl, e.SiteTitle));
+        // Sites sharing a label (e.g. the same title) get numbered files instead of overwriting.
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var siteGroup in bySite)
         {
             ct.ThrowIfCancellationRequested();
 
             var siteLabel    = ReportSplitHelper.DeriveSiteLabel(siteGroup.Key.SiteUrl, siteGroup.Key.SiteTitle);
-            var resolvedPath = ReportSplitHelper.BuildPartitionPath(basePath, siteLabel);
+            var resolvedPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, siteLabel, usedPaths);
 
             await WriteSingleFileAsync(siteGroup.ToList(), resolvedPath, ct, mergePermissions);
         }
@@ -168,6 +170,7 @@ public class UserAccessCsvExportService
         bool mergePermissions = false)
     {
         var byUser = allEntries.GroupBy(e => e.UserLogin);
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var userGroup in byUser)
         {
@@ -176,7 +179,7 @@ public class UserAccessCsvExportService
             // This uses ReportSplitHelper.SanitizeFileName, not the private SanitizeFileName below
             // that the older per-user WriteAsync uses.
             var safeName     = ReportSplitHelper.SanitizeFileName(userGroup.Key);
-            var resolvedPath = ReportSplitHelper.BuildPartitionPath(basePath, safeName);
+            var resolvedPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, safeName, usedPaths);
 
             await WriteSingleFileAsync(userGroup.ToList(), resolvedPath, ct, mergePermissions);
         }
