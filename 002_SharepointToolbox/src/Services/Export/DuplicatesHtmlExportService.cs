@@ -165,11 +165,13 @@ public class DuplicatesHtmlExportService
             return;
         }
 
+        // Labels that share a file name get numbered paths instead of overwriting each other.
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (siteLabel, items) in groupings)
         {
             // Cancellation is checked between site files, so files already written remain on disk.
             ct.ThrowIfCancellationRequested();
-            string path = ReportSplitHelper.BuildPartitionPath(basePath, siteLabel);
+            string path = ReportSplitHelper.BuildUniquePartitionPath(basePath, siteLabel, usedPaths);
             await WriteAsync(items, path, ct, branding);
         }
     }

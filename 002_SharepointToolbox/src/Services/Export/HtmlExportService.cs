@@ -212,12 +212,14 @@ public class HtmlExportService
             return;
         }
 
+        // Labels that share a file name get numbered paths instead of overwriting each other.
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (label, partition) in partitions)
         {
             // Cancellation is checked before each site file, so files already written stay on disk
             // when the loop stops.
             ct.ThrowIfCancellationRequested();
-            var partitionPath = ReportSplitHelper.BuildPartitionPath(basePath, label);
+            var partitionPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, label, usedPaths);
             await WriteAsync(partition, partitionPath, ct, branding, groupMembers, hideSystemGroupRaw);
         }
     }
@@ -249,12 +251,14 @@ public class HtmlExportService
             return;
         }
 
+        // Labels that share a file name get numbered paths instead of overwriting each other.
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (label, partition) in partitions)
         {
             // Cancellation is checked before each site file, so files already written stay on disk
             // when the loop stops.
             ct.ThrowIfCancellationRequested();
-            var partitionPath = ReportSplitHelper.BuildPartitionPath(basePath, label);
+            var partitionPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, label, usedPaths);
             await WriteAsync(partition, partitionPath, ct, branding, groupMembers, hideSystemGroupRaw);
         }
     }

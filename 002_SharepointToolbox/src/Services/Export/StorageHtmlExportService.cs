@@ -351,12 +351,14 @@ public class StorageHtmlExportService
             return;
         }
 
+        // Labels that share a file name get numbered paths instead of overwriting each other.
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (siteUrl, partitionNodes) in partitions)
         {
             // Cancellation is checked between files. A cancel can stop partway through, after some
             // partition files are already written.
             ct.ThrowIfCancellationRequested();
-            var partitionPath = ReportSplitHelper.BuildPartitionPath(basePath, siteUrl);
+            var partitionPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, siteUrl, usedPaths);
             await WriteAsync(partitionNodes, fileTypeMetrics, partitionPath, ct, branding);
         }
     }

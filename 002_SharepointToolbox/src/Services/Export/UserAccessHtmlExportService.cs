@@ -59,13 +59,15 @@ public class UserAccessHtmlExportService
             return;
         }
 
+        // Labels that share a file name get numbered paths instead of overwriting each other.
+        var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (key, subset) in list)
         {
             // Cancellation is checked only between partitions. If the writer is cancelled, files
             // already written for earlier partitions stay on disk.
             ct.ThrowIfCancellationRequested();
 
-            var partitionPath = ReportSplitHelper.BuildPartitionPath(basePath, key);
+            var partitionPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, key, usedPaths);
             await WriteAsync(subset, partitionPath, ct, mergePermissions, branding);
         }
     }
