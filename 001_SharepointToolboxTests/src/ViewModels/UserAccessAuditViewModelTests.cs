@@ -125,6 +125,26 @@ public class UserAccessAuditViewModelTests
     }
 
     [Fact]
+    public async Task RunOperation_UserWhoseLoginEndsAnothers_GetsNoneOfTheirAccess()
+    {
+        // Ave holds no access; "ave@contoso.com" is the end of Dave's login, who holds three grants.
+        PermissionsServiceTests.MakeTenant();
+        var session = new Mock<ISessionManager>();
+        session.Setup(s => s.GetOrCreateContextAsync(It.IsAny<TenantProfile>(), It.IsAny<CancellationToken>()))
+            .ReturnsAsync((TenantProfile p, CancellationToken _) => new Microsoft.SharePoint.Client.ClientContext(p.TenantUrl));
+        var vm = new UserAccessAuditViewModel(new UserAccessAuditService(PermissionsServiceTests.Service),
+            Mock.Of<IGraphUserSearchService>(), session.Object, NullLogger<FeatureViewModelBase>.Instance)
+        { _currentProfile = new TenantProfile { Name = "Test", TenantUrl = "https://contoso.sharepoint.com", ClientId = "cid" } };
+        vm.AddUserCommand.Execute(MakeUser("Ave", "ave@contoso.com"));
+        WeakReferenceMessenger.Default.Send(new GlobalSitesChangedMessage(new List<SiteInfo>
+            { new(PermissionsServiceTests.A, "Site A"), new(PermissionsServiceTests.B, "Site B") }.AsReadOnly()));
+
+        await vm.TestRunOperationAsync(CancellationToken.None, new Progress<OperationProgress>());
+
+        Assert.Empty(vm.Results);
+    }
+
+    [Fact]
     public async Task RunOperation_calls_AuditUsersAsync()
     {
         var (vm, auditMock, _) = CreateViewModel();

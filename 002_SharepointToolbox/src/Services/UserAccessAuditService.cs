@@ -140,10 +140,9 @@ public class UserAccessAuditService : IUserAccessAuditService
                 // Falls back to the login when the name list is shorter than the login list.
                 var displayName = i < names.Length ? names[i].Trim() : login;
 
-                // Match case-insensitively and allow substring match for claims-prefix differences
-                // e.g., "i:0#.f|membership|external user name#ext#@" contains the target
-                var matches = targets.Any(t =>
-                    loginLower.Contains(t) || t.Contains(loginLower));
+                // Match case-insensitively and without the claims prefix, e.g.
+                // "i:0#.f|membership|bob@contoso.com" matches "bob@contoso.com"
+                var matches = targets.Contains(StripClaimsPrefix(loginLower));
 
                 if (!matches)
                     continue;
