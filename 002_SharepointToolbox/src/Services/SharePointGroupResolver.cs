@@ -39,11 +39,12 @@ public class SharePointGroupResolver : ISharePointGroupResolver
         // ResolveAadGroupAsync swallows the exception and yields empty.
         GraphServiceClient? graphClient = null;
 
-        // Dedup repeated members (a user can appear in many resolved groups).
-        var seenLogins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
         foreach (var groupName in groupNames)
         {
+            // Dedup repeated members within this group (a user can be listed directly and through
+            // a directory group); a user in many groups is listed in each.
+            var seenLogins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
             // Each group takes two round trips: one to resolve the group, one to load its users.
             var group = ctx.Web.SiteGroups.GetByName(groupName);
             await ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, null, ct);
