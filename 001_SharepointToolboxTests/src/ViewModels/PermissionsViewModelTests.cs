@@ -9,6 +9,10 @@ using SharepointToolbox.ViewModels;
 using SharepointToolbox.ViewModels.Tabs;
 using SharepointToolbox.Infrastructure.Persistence;
 using SharepointToolbox.Tests.Services;
+using SharepointToolbox.Services.Export;
+using SharepointToolbox.Infrastructure.Auth;
+using SharePointStandIn;
+using ClientContext = Microsoft.SharePoint.Client.ClientContext;
 
 namespace SharepointToolbox.Tests.ViewModels;
 
@@ -235,5 +239,35 @@ public class PermissionsViewModelTests
         Assert.Equal(1, high.Count);
         Assert.Equal(1, medium.Count);
         Assert.Equal(1, low.Count);
+    }
+
+    [Fact]
+    public async Task ExportHtml_ExpandsEachGroupWithItsOwnSitesMembers()
+    {
+        // Both sites grant their Owners and Members groups; Alice is in both groups on A, Carol owns B.
+        static SiteData Site(string url, string owner, params string[] members) => new()
+        {
+            Url = url,
+            Users = { new() { Title = "Alice", LoginName = "alice@contoso.com" }, new() { Title = "Bob", LoginName = "bob@contoso.com" },
+                      new() { Title = "Carol", LoginName = "carol@contoso.com" } },
+            Groups = { new() { Title = "Owners", Users = { owner } }, new() { Title = "Members", Users = members.ToList() } },
+            RoleAssignments = { new() { Principal = "Owners", Roles = { "Full Control" } }, new() { Principal = "Members", Roles = { "Edit" } } },
+        };
+        StandInTenant.Current = new StandInTenant { Sites = { Site(PermissionsServiceTests.A, "alice@contoso.com", "alice@contoso.com", "bob@contoso.com"),
+                                                              Site(PermissionsServiceTests.B, "carol@contoso.com") } };
+        var entries = new List<PermissionEntry>();
+        foreach (var url in new[] { PermissionsServiceTests.A, PermissionsServiceTests.B })
+            entries.AddRange(await PermissionsServiceTests.Service.ScanSiteAsync(new ClientContext(url), new ScanOptions(), new Progress<OperationProgress>(), default));
+
+        // What ExportHtmlAsync does after its save dialog: each site's groups resolved on that site, then the report.
+        var resolver = new SharePointGroupResolver(new GraphClientFactory(new MsalClientFactory()));
+        var merged = new Dictionary<string, IReadOnlyList<ResolvedMember>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var url in new[] { PermissionsServiceTests.A, PermissionsServiceTests.B })
+            foreach (var kv in await resolver.ResolveGroupsAsync(new ClientContext(url), "cid", new[] { "Owners", "Members" }, default))
+                merged[PermissionHtmlFragments.GroupMembersKey(url, kv.Key)] = kv.Value;
+        var html = new HtmlExportService().BuildHtml(entries, null, merged);
+
+        Assert.Contains(">Alice &lt;alice@contoso.com&gt;</td>", html);
+        Assert.Contains(">Alice &lt;alice@contoso.com&gt; &bull; Bob &lt;bob@contoso.com&gt;</td>", html);
     }
 }

@@ -45,7 +45,7 @@ public class HtmlExportService
             // 7 matches the seven header columns above; change both together if a column is added
             // or removed.
             var (usersHtml, pillsRow) = PermissionHtmlFragments.BuildUserPillsCell(
-                e.UserLogins, e.Users, e.PrincipalType, groupMembers, 7, ref className,
+                e.UserLogins, e.Users, e.PrincipalType, groupMembers, e.Url, 7, ref className,
                 e.TargetLabel, e.SharingLinkType, hideSystemGroupRaw);
 
             sb.AppendLine("<tr>");
@@ -147,7 +147,7 @@ public class HtmlExportService
                 // 5 matches the five header columns and the colspan of the section header row;
                 // keep all three in step.
                 var (usersHtml, pillsRow) = PermissionHtmlFragments.BuildUserPillsCell(
-                    e.UserLogins, e.Inner.Users, e.Inner.PrincipalType, groupMembers, 5, ref className, e.TargetLabel,
+                    e.UserLogins, e.Inner.Users, e.Inner.PrincipalType, groupMembers, e.Url, 5, ref className, e.TargetLabel,
                     e.SharingLinkType, hideSystemGroupRaw, sectionId: sid);
 
                 sb.AppendLine($"<tr data-section-member=\"{sid}\" style=\"display:none\">");

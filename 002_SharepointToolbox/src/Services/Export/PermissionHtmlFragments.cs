@@ -190,13 +190,14 @@ document.addEventListener('click', function(ev) {
     /// <summary>
     /// Render user-pill spans for a semicolon-separated logins/names pair, expanding
     /// SharePoint groups inline when <paramref name="groupMembers"/> carries
-    /// resolved members. Each expandable group gets the toggle id
+    /// resolved members for the site of <paramref name="objectUrl"/>. Each expandable group gets the toggle id
     /// <c>grpmem{grpMemIdx}</c>; <paramref name="grpMemIdx"/> is advanced per
     /// emitted member row.
     /// </summary>
     internal static (string pills, string memberRows) BuildUserPillsCell(
         string userLogins, string userNames, string principalType,
         IReadOnlyDictionary<string, IReadOnlyList<ResolvedMember>>? groupMembers,
+        string objectUrl,
         int colSpan, ref int grpMemIdx,
         string? targetLabel = null,
         string? sharingLinkType = null,
@@ -237,11 +238,11 @@ document.addEventListener('click', function(ev) {
                 && classification.Kind != SystemGroupKind.LimitedAccessBare
                 && !string.IsNullOrEmpty(targetLabel);
 
-            // Members are looked up by display name, not login, so the dictionary keys must match
-            // the names column; a group missing from the dictionary renders as a plain pill with
-            // no toggle.
+            // Members are looked up by the row's site and display name, not login, so the
+            // dictionary keys must match the names column; a group missing from the dictionary
+            // renders as a plain pill with no toggle.
             if (principalType == "SharePointGroup" && groupMembers != null &&
-                groupMembers.TryGetValue(name, out var members))
+                groupMembers.TryGetValue(GroupMembersKey(objectUrl, name), out var members))
             {
                 if (members.Count == 0)
                 {
@@ -426,4 +427,11 @@ document.addEventListener('click', function(ev) {
             .Replace("\"", "&quot;")
             .Replace("'", "&#39;");
     }
+
+    /// <summary>
+    /// Key of a group's resolved members: the site collection of the object URL and the group
+    /// name, so groups of the same name on two sites keep their own members.
+    /// </summary>
+    internal static string GroupMembersKey(string objectUrl, string groupName) =>
+        $"{ReportSplitHelper.DeriveSiteCollectionUrl(objectUrl)}|{groupName}";
 }

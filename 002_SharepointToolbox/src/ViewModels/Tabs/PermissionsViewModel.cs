@@ -444,10 +444,10 @@ public partial class PermissionsViewModel : FeatureViewModelBase
                             var ctx      = await _sessionManager.GetOrCreateContextAsync(bucketProfile, ct);
                             var resolved = await _groupResolver.ResolveGroupsAsync(ctx, _currentProfile.ClientId, distinctNames, ct);
 
-                            // Keys are group names only. A name resolved in more than one site
-                            // collection keeps the members from the last bucket processed.
+                            // Keys name the site collection and the group, so a name resolved in
+                            // more than one site collection keeps each site's members.
                             foreach (var kv in resolved)
-                                merged[kv.Key] = kv.Value;   // ordinal case-insensitive merge
+                                merged[PermissionHtmlFragments.GroupMembersKey(bucket.Key, kv.Key)] = kv.Value;   // ordinal case-insensitive merge
                         }
                         catch (Exception bucketEx)
                         {
