@@ -236,7 +236,7 @@ public class PermissionsService : IPermissionsService
             var uri = new Uri(ctx.Url);
             docLink = $"{uri.Scheme}://{uri.Host}{docLink}";
         }
-        return await ExtractPermissionsAsync(ctx, list, "List", list.Title, docLink ?? ctx.Url,
+        return await ExtractPermissionsAsync(ctx, list, "List", list.Title, string.IsNullOrEmpty(docLink) ? ctx.Url : docLink,
             options, progress, ct);
     }
 
