@@ -132,13 +132,16 @@ public class SystemGroupTargetResolver : ISystemGroupTargetResolver
         try
         {
             var folder = ctx.Web.GetFolderById(itemUniqueId);
-            ctx.Load(folder, f => f.Name, f => f.ServerRelativeUrl);
+            ctx.Load(folder, f => f.Name, f => f.ServerRelativeUrl, f => f.Exists);
             await Core.Helpers.ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, ct: ct);
 
-            // Unlike the file path, no existence check is made here. A folder that loads without a
-            // ServerException is taken as found.
-            var url = BuildAbsoluteUrl(ctx.Url, folder.ServerRelativeUrl);
-            return new SystemGroupTarget(SystemGroupKind.SharingLink, folder.Name, url, linkType);
+            // As with the file, a folder that loads with Exists false falls through to the search
+            // index below.
+            if (folder.Exists)
+            {
+                var url = BuildAbsoluteUrl(ctx.Url, folder.ServerRelativeUrl);
+                return new SystemGroupTarget(SystemGroupKind.SharingLink, folder.Name, url, linkType);
+            }
         }
         catch (ServerException notAFolder)
         {
