@@ -245,11 +245,12 @@ public class PermissionsViewModelTests
     public async Task ExportHtml_ExpandsEachGroupWithItsOwnSitesMembers()
     {
         // Both sites grant their Owners and Members groups; Alice is in both groups on A, Carol owns B.
+        // The accounts have no mail, which SharePoint reports as an empty Email.
+        static UserData U(string name) => new() { Title = name, LoginName = name.ToLowerInvariant() + "@contoso.com", Email = "" };
         static SiteData Site(string url, string owner, params string[] members) => new()
         {
             Url = url,
-            Users = { new() { Title = "Alice", LoginName = "alice@contoso.com" }, new() { Title = "Bob", LoginName = "bob@contoso.com" },
-                      new() { Title = "Carol", LoginName = "carol@contoso.com" } },
+            Users = { U("Alice"), U("Bob"), U("Carol") },
             Groups = { new() { Title = "Owners", Users = { owner } }, new() { Title = "Members", Users = members.ToList() } },
             RoleAssignments = { new() { Principal = "Owners", Roles = { "Full Control" } }, new() { Principal = "Members", Roles = { "Edit" } } },
         };

@@ -59,9 +59,9 @@ public class SharePointGroupResolver : ISharePointGroupResolver
                 // instead of throwing.
                 if (ct.IsCancellationRequested) break;
 
-                // Falls back to the login name when email is null, so accounts without mail are
-                // still deduplicated.
-                string upn = user.Email ?? user.LoginName ?? "Unknown";
+                // Falls back to the login name when email is null or empty (as SharePoint reports an
+                // account without mail), so accounts without mail are still deduplicated.
+                string upn = (string.IsNullOrEmpty(user.Email) ? user.LoginName : user.Email) ?? "Unknown";
 
                 // AAD groups within SharePoint have login names like:
                 // "c:0t.c|tenant|GUID" where GUID is the AAD Object ID
