@@ -190,9 +190,9 @@ document.addEventListener('click', function(ev) {
     /// <summary>
     /// Render user-pill spans for a semicolon-separated logins/names pair, expanding
     /// SharePoint groups inline when <paramref name="groupMembers"/> carries
-    /// resolved members for the site of <paramref name="objectUrl"/>. Each expandable group gets the toggle id
-    /// <c>grpmem{grpMemIdx}</c>; <paramref name="grpMemIdx"/> is advanced per
-    /// emitted member row.
+    /// resolved members for the site of <paramref name="objectUrl"/>. Each expandable
+    /// group gets the toggle id <c>grpmem{grpMemIdx}</c>; <paramref name="grpMemIdx"/>
+    /// is advanced per emitted member row.
     /// </summary>
     internal static (string pills, string memberRows) BuildUserPillsCell(
         string userLogins, string userNames, string principalType,
