@@ -237,7 +237,7 @@ public partial class PermissionsViewModel : FeatureViewModelBase
         if (!Uri.TryCreate(objectUrl, UriKind.Absolute, out var uri))
             return objectUrl.TrimEnd('/');
 
-        var root = $"{uri.Scheme}://{uri.Host}";
+        var root = uri.GetLeftPart(UriPartial.Authority);
         var segments = uri.AbsolutePath.Trim('/')
             .Split('/', StringSplitOptions.RemoveEmptyEntries);
 
