@@ -138,14 +138,17 @@ public static class ClientContextExtensions
         CreateSite(ctx, "/sites/" + info.Alias, info.DisplayName, info.Description, "GROUP#0", info.Owners ?? []);
 
     public static Task<ClientContext> CreateSiteAsync(this ClientContext ctx, CommunicationSiteCollectionCreationInformation info) =>
-        CreateSite(ctx, new Uri(info.Url).AbsolutePath, info.Title, info.Description, "SITEPAGEPUBLISHING#0", [ctx.Data.CurrentUser]);
+        CreateSite(ctx, info.Url, info.Title, info.Description, "SITEPAGEPUBLISHING#0", [ctx.Data.CurrentUser]);
 
-    /// <summary>Creates a site collection with a Documents library and Owners/Members/Visitors groups.</summary>
+    /// <summary>
+    /// Creates a site collection with a Documents library and Owners/Members/Visitors groups, at a
+    /// full URL as given (communication sites) or at a path under the tenant root (team sites).
+    /// </summary>
     private static Task<ClientContext> CreateSite(ClientContext ctx, string path, string title, string? description,
         string template, string[] owners)
     {
         var host = new Uri(ctx.Url).Host.Replace("-admin.", ".", StringComparison.OrdinalIgnoreCase);
-        var url = $"https://{host}{path.TrimEnd('/')}";
+        var url = path.StartsWith("https://") ? path.TrimEnd('/') : $"https://{host}{path.TrimEnd('/')}";
         lock (ctx.Data.Sync)
         {
             if (ctx.Data.FindWeb(url) is not null)

@@ -38,4 +38,19 @@ public class BulkSiteServiceTests
         // No alias: the URL comes from the name.
         Assert.Contains("bob@contoso.com", Group("hr-portal", "HR Portal Owners"));
     }
+
+    [Fact]
+    public async Task CreateSitesAsync_AdminCenterContext_CreatesCommunicationSiteOnTenantRoot()
+    {
+        var tenant = new StandInTenant();
+        StandInTenant.Current = tenant;
+
+        var summary = await new BulkSiteService().CreateSitesAsync(
+            new ClientContext("https://contoso-admin.sharepoint.com"),
+            [new BulkSiteRow { Name = "News", Alias = "news", Type = "Communication" }],
+            new Progress<OperationProgress>(), CancellationToken.None);
+
+        Assert.Equal(1, summary.SuccessCount);
+        Assert.Equal(["https://contoso.sharepoint.com/sites/news"], tenant.Sites.Select(s => s.Url));
+    }
 }

@@ -115,10 +115,11 @@ public class BulkSiteService : IBulkSiteService
     {
         // Communication sites need a full URL — derive from tenant URL + alias
         var alias = !string.IsNullOrWhiteSpace(row.Alias) ? row.Alias : SanitizeAlias(row.Name);
-        // Only the host of the tenant URL is kept. The scheme is always https and the path is
-        // always /sites/{alias}.
+        // Only the host of the tenant URL is kept, without any "-admin", so an admin-center context
+        // still gives a tenant root URL. The scheme is always https and the path is always
+        // /sites/{alias}.
         var tenantUri = new Uri(adminCtx.Url);
-        var siteUrl = $"https://{tenantUri.Host}/sites/{alias}";
+        var siteUrl = $"https://{tenantUri.Host.Replace("-admin.", ".", StringComparison.OrdinalIgnoreCase)}/sites/{alias}";
 
         var creationInfo = new CommunicationSiteCollectionCreationInformation
         {
