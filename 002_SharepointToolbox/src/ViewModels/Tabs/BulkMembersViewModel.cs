@@ -49,6 +49,8 @@ public partial class BulkMembersViewModel : FeatureViewModelBase
     private string _resultSummary = string.Empty;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(ExportFailedCommand))]
+    [NotifyCanExecuteChangedFor(nameof(RetryFailedCommand))]
     private bool _hasFailures;
 
     [ObservableProperty]
@@ -93,8 +95,8 @@ public partial class BulkMembersViewModel : FeatureViewModelBase
 
         ImportCsvCommand = new RelayCommand(ImportCsv);
         LoadExampleCommand = new RelayCommand(LoadExample);
-        // Both commands are enabled only while HasFailures is true. The commit sets HasFailures
-        // and then re-queries both commands.
+        // Both commands are enabled only while HasFailures is true, and are re-queried whenever
+        // it changes.
         ExportFailedCommand = new AsyncRelayCommand(ExportFailedAsync, () => HasFailures);
         RetryFailedCommand = new AsyncRelayCommand(RetryFailedAsync, () => HasFailures);
     }
@@ -253,6 +255,8 @@ public partial class BulkMembersViewModel : FeatureViewModelBase
         _currentProfile = profile;
         PreviewRows = new ObservableCollection<CsvValidationRow<BulkMemberRow>>();
         _validRows = null;
+        _failedRowsForRetry = null;
+        _lastResult = null;
         PreviewSummary = string.Empty;
         ResultSummary = string.Empty;
         HasFailures = false;
