@@ -46,6 +46,8 @@ public partial class BulkSitesViewModel : FeatureViewModelBase
     private string _resultSummary = string.Empty;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(ExportFailedCommand))]
+    [NotifyCanExecuteChangedFor(nameof(RetryFailedCommand))]
     private bool _hasFailures;
 
     [ObservableProperty]
@@ -90,8 +92,8 @@ public partial class BulkSitesViewModel : FeatureViewModelBase
 
         ImportCsvCommand = new RelayCommand(ImportCsv);
         LoadExampleCommand = new RelayCommand(LoadExample);
-        // Enabled only while HasFailures is true. The commit re-queries both commands after it
-        // sets HasFailures.
+        // Enabled only while HasFailures is true. Both commands are re-queried whenever
+        // HasFailures changes.
         ExportFailedCommand = new AsyncRelayCommand(ExportFailedAsync, () => HasFailures);
         RetryFailedCommand = new AsyncRelayCommand(RetryFailedAsync, () => HasFailures);
     }
@@ -247,6 +249,8 @@ public partial class BulkSitesViewModel : FeatureViewModelBase
         _currentProfile = profile;
         PreviewRows = new ObservableCollection<CsvValidationRow<BulkSiteRow>>();
         _validRows = null;
+        _failedRowsForRetry = null;
+        _lastResult = null;
         PreviewSummary = string.Empty;
         ResultSummary = string.Empty;
         HasFailures = false;
