@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using SharepointToolbox.Core.Models;
+using SharepointToolbox.Localization;
 using SharepointToolbox.Services;
 using SharepointToolbox.ViewModels.Tabs;
 using SharepointToolbox.Views.Dialogs;
@@ -36,7 +37,8 @@ public partial class TransferView : UserControl
     }
 
     /// <summary>
-    /// async void handler; an exception from context creation is not caught here.
+    /// async void handler; a failed context creation (sign-in cancelled, network) is shown in the
+    /// tab's status line, as a failed run is.
     /// </summary>
     private async void BrowseSource_Click(object sender, RoutedEventArgs e)
     {
@@ -61,7 +63,16 @@ public partial class TransferView : UserControl
             TenantUrl = selectedUrl.Url,
             ClientId = _viewModel.CurrentProfile.ClientId
         };
-        var ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
+        Microsoft.SharePoint.Client.ClientContext ctx;
+        try
+        {
+            ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
+        }
+        catch (Exception ex)
+        {
+            _viewModel.StatusMessage = $"{TranslationSource.Instance["err.generic"]} {ex.Message}";
+            return;
+        }
         // Source browsing also yields the chosen files.
         var browser = new FolderBrowserDialog(ctx, allowFileSelection: true)
         {
@@ -99,7 +110,16 @@ public partial class TransferView : UserControl
             TenantUrl = selectedUrl.Url,
             ClientId = _viewModel.CurrentProfile.ClientId
         };
-        var ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
+        Microsoft.SharePoint.Client.ClientContext ctx;
+        try
+        {
+            ctx = await _sessionManager.GetOrCreateContextAsync(navProfile);
+        }
+        catch (Exception ex)
+        {
+            _viewModel.StatusMessage = $"{TranslationSource.Instance["err.generic"]} {ex.Message}";
+            return;
+        }
         // The destination lists folders only, and a new folder can be made there.
         var browser = new FolderBrowserDialog(ctx, allowFolderCreation: true)
         {
