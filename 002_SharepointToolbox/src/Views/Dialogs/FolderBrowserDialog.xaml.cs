@@ -355,10 +355,11 @@ public partial class FolderBrowserDialog : Window
             .Select(c => ((FileNodeInfo)c.Tag!).RelativePath)
             .ToList();
 
-        // The library is inferred from the files only when no folder was ever selected. Otherwise
-        // the last selected folder's library is returned, even if the ticked files come from other
-        // libraries.
-        if (SelectedFilePaths.Count > 0 && string.IsNullOrEmpty(SelectedLibrary))
+        // The library is inferred from the files when no folder was ever selected, or when no
+        // ticked file lies in the last selected folder's library. Otherwise that folder's library
+        // is returned.
+        if (SelectedFilePaths.Count > 0 && !_fileCheckboxes.Any(
+                c => c.IsChecked == true && c.Tag is FileNodeInfo f && f.LibraryTitle == SelectedLibrary))
         {
             // Infer library from first selected file
             var first = _fileCheckboxes.First(
