@@ -333,10 +333,12 @@ public partial class FolderBrowserDialog : Window
             var childInfo = new FolderNodeInfo(info.LibraryTitle, childRelPath, created.ServerRelativeUrl);
             var childNode = MakeFolderNode(created.Name, childInfo);
 
-            // Expanding first loads the parent's children if they still hold the placeholder.
-            // Because that load is async, it can run before or after the Add below.
+            // Expanding loads the parent's children if they still hold the placeholder, and that
+            // load lists the new folder too, so the node is added here only to loaded children.
+            var loaded = node.Items.Count != 1 || node.Items[0] is not TreeViewItem { Header: "Loading..." };
             node.IsExpanded = true;
-            node.Items.Add(childNode);
+            if (loaded)
+                node.Items.Add(childNode);
 
             StatusText.Text = "Created: " + created.ServerRelativeUrl;
         }
