@@ -293,11 +293,9 @@ public partial class FolderBrowserDialog : Window
 
     private void FileCheckbox_Toggled(object sender, RoutedEventArgs e)
     {
-        // Select is only ever enabled here, never disabled, so unticking every file leaves it
-        // enabled if it was enabled before.
+        // Unticking every file leaves Select enabled only when a folder or library was selected.
         bool anyChecked = _fileCheckboxes.Any(c => c.IsChecked == true);
-        if (anyChecked)
-            SelectButton.IsEnabled = true;
+        SelectButton.IsEnabled = anyChecked || !string.IsNullOrEmpty(SelectedLibrary);
     }
 
     private async void NewFolder_Click(object sender, RoutedEventArgs e)
