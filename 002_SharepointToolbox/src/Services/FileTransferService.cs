@@ -76,6 +76,7 @@ public class FileTransferService : IFileTransferService
         string? srcBasePath = await ResolveLibraryPathAsync(sourceCtx, job.SourceLibrary, job.SourceFolderPath, progress, ct);
         // Both paths are server-relative and have no trailing slash, e.g. "/sites/a/Docs/Reports".
         string? dstBasePath = await ResolveLibraryPathAsync(destCtx, job.DestinationLibrary, job.DestinationFolderPath, progress, ct);
+        var srcLibraryRoot = await ResolveLibraryPathAsync(sourceCtx, job.SourceLibrary, string.Empty, progress, ct);
 
         // Cache of folder paths we already ensured exist in destination — avoids redundant EnsureFolderAsync round-trips.
         var ensuredFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -108,13 +109,17 @@ public class FileTransferService : IFileTransferService
                 // (strip the source folder prefix from the server-relative URL)
                 var relativePart = fileRelUrl;
                 // Selected files built from the library root may not lie under srcBasePath; those
-                // keep their full URL, so their directory part gets recreated under the
-                // destination.
+                // keep their path below the library root, so their directory part gets recreated
+                // under the destination.
                 if (fileRelUrl.StartsWith(srcBasePath!, StringComparison.OrdinalIgnoreCase))
                 {
                     // Example: "/sites/a/Docs/Reports/2025/q1.xlsx" with base
                     // "/sites/a/Docs/Reports" gives "2025/q1.xlsx".
                     relativePart = fileRelUrl.Substring(srcBasePath!.Length).TrimStart('/');
+                }
+                else if (fileRelUrl.StartsWith(srcLibraryRoot, StringComparison.OrdinalIgnoreCase))
+                {
+                    relativePart = fileRelUrl.Substring(srcLibraryRoot.Length).TrimStart('/');
                 }
 
                 // Destination folder = dstBasePath + relative subpath (without filename)
