@@ -261,9 +261,10 @@ public class FileTransferService : IFileTransferService
         var streamResult = file.OpenBinaryStream();
         await sourceCtx.ExecuteQueryRetryAsync(progress, ct);
 
+        using var source = streamResult.Value;
         using var buffer = new MemoryStream();
         // The whole file sits in memory before the upload, so peak memory grows with file size.
-        await streamResult.Value.CopyToAsync(buffer, 81920, ct);
+        await source.CopyToAsync(buffer, 81920, ct);
         // Rewind, or Files.Add would upload from the end of the stream and send nothing.
         buffer.Position = 0;
 
