@@ -187,7 +187,7 @@ public class TemplateService : ITemplateService
             // Classic site: use communication site as base
             // For classic sites, the "Url" must be the full URL
             var adminUri = new Uri(adminCtx.Url);
-            var baseUrl = adminUri.Host;
+            var baseUrl = adminUri.Host.Replace("-admin.", ".", StringComparison.OrdinalIgnoreCase);
             var newSiteUrl = $"https://{baseUrl}/sites/{newSiteAlias}";
 
             var commCreation = new PnP.Framework.Sites.CommunicationSiteCollectionCreationInformation
