@@ -23,7 +23,7 @@ public class DuplicatesCsvExportService
     }
 
     /// <summary>
-    /// Phase 50 — SITE-07: writes split or single CSV output determined by <paramref name="splitMode"/>.
+    /// Writes split or single CSV output determined by <paramref name="splitMode"/>.
     /// </summary>
     public Task WriteAsync(
         IReadOnlyList<DuplicateGroup> groups,
@@ -41,7 +41,7 @@ public class DuplicatesCsvExportService
     }
 
     /// <summary>
-    /// Phase 50 — partitions duplicate groups into disjoint per-site buckets. A duplicate group can
+    /// Partitions duplicate groups into disjoint per-site buckets. A duplicate group can
     /// contain items from multiple sites; the partition key is the SiteUrl of the first item in the
     /// group.
     /// </summary>

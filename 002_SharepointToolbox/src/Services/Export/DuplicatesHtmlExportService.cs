@@ -132,7 +132,7 @@ public class DuplicatesHtmlExportService
     }
 
     /// <summary>
-    /// Phase 50 — SITE-07: writes split or single HTML output determined by <paramref name="splitMode"/>+<paramref name="layout"/>.
+    /// Writes split or single HTML output determined by <paramref name="splitMode"/>+<paramref name="layout"/>.
     /// </summary>
     public async Task WriteAsync(
         IReadOnlyList<DuplicateGroup> groups,

@@ -36,7 +36,7 @@ public class HtmlExportService
 
         // Passed by ref into every BuildUserPillsCell call, so the counter keeps running across
         // all rows of the document instead of restarting per entry.
-        var className = 0;
+        var grpMemIdx = 0;
         foreach (var e in entries)
         {
             var typeClass = PermissionHtmlFragments.ObjectTypeCss(e.ObjectType);
@@ -45,7 +45,7 @@ public class HtmlExportService
             // 7 matches the seven header columns above; change both together if a column is added
             // or removed.
             var (usersHtml, pillsRow) = PermissionHtmlFragments.BuildUserPillsCell(
-                e.UserLogins, e.Users, e.PrincipalType, groupMembers, e.Url, 7, ref className,
+                e.UserLogins, e.Users, e.PrincipalType, groupMembers, e.Url, 7, ref grpMemIdx,
                 e.TargetLabel, e.SharingLinkType, hideSystemGroupRaw);
 
             sb.AppendLine("<tr>");
@@ -118,7 +118,7 @@ public class HtmlExportService
         var groupId = 0;
         // Shared by ref across all sections, so the counter keeps growing through the whole table
         // rather than restarting per group.
-        var className = 0;
+        var grpMemIdx = 0;
         // Rows sharing ObjectType, Title and Url form one collapsible section; groups appear in
         // the order each key first occurs in entries.
         var groups = entries.GroupBy(e => (e.ObjectType, e.Title, e.Url)).ToList();
@@ -147,7 +147,7 @@ public class HtmlExportService
                 // 5 matches the five header columns and the colspan of the section header row;
                 // keep all three in step.
                 var (usersHtml, pillsRow) = PermissionHtmlFragments.BuildUserPillsCell(
-                    e.UserLogins, e.Inner.Users, e.Inner.PrincipalType, groupMembers, e.Url, 5, ref className, e.TargetLabel,
+                    e.UserLogins, e.Inner.Users, e.Inner.PrincipalType, groupMembers, e.Url, 5, ref grpMemIdx, e.TargetLabel,
                     e.SharingLinkType, hideSystemGroupRaw, sectionId: sid);
 
                 sb.AppendLine($"<tr data-section-member=\"{sid}\" style=\"display:none\">");

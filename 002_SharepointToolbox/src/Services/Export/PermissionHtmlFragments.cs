@@ -6,7 +6,7 @@ using SharepointToolbox.Localization;
 namespace SharepointToolbox.Services.Export;
 
 /// <summary>
-/// Phase 112 — minimal safe extraction of HTML building fragments shared between
+/// Minimal safe extraction of HTML building fragments shared between
 /// <see cref="HtmlExportService"/> (per-site permissions) and
 /// <c>AllSitesReportHtmlExportService</c> (tenant-wide permissions). The two reports
 /// share the same base CSS, stat-card layout, filter input, and inline JS shape, so
@@ -215,18 +215,18 @@ document.addEventListener('click', function(ev) {
         {
             if (logins[i].Length == 0) continue;
             string login = logins[i].Trim();
-            // Phase 126 (D-16): fall back to login for legacy entries that stored
+            // Fall back to login for legacy entries that stored
             // empty DisplayName (e.g. broken-principal markers from PermissionsService).
             string name = i < names.Length && names[i].Trim().Length > 0 ? names[i].Trim() : login;
             // The #EXT# marker is matched case-insensitively anywhere in the login.
             bool isExternal = login.Contains("#EXT#", StringComparison.OrdinalIgnoreCase);
-            // Phase 109: classify SharePoint group names like "Members of team" so the
+            // Classify SharePoint group names like "Members of team" so the
             // Report HTML hides the raw label and folds the classification into the
             // pill. For User principals classification stays None.
             var classification = principalType == "SharePointGroup"
                 ? PermissionEntryHelper.Classify(name)
                 : new SystemGroupClassification(SystemGroupKind.None, null, null, null, null, null);
-            // Phase 110 — LimitedAccess is a permission-tier marker ("no direct grant,
+            // LimitedAccess is a permission-tier marker ("no direct grant,
             // access flows via inheritance"), NOT a system group that should hide
             // its raw name. We hide only when the row actually has a user-facing
             // target to display in place of the raw label (caller passes a non-null
@@ -254,7 +254,7 @@ document.addEventListener('click', function(ev) {
                     pills.Append($"<span class=\"{emptyCls}\" title=\"{HtmlEncode(TranslationSource.Instance["report.text.empty_group"])}\" data-email=\"{HtmlEncode(login)}\">");
                     if (hideRawName)
                     {
-                        // Phase 112: prepend the same Sharing-link badge to the
+                        // Prepend the same Sharing-link badge to the
                         // empty-group fallback that the resolvable-group branch wears
                         // so both Anyone/People-in-org/Specific-people user-pill paths
                         // look identical in the HTML report.
@@ -290,7 +290,7 @@ document.addEventListener('click', function(ev) {
                     pills.Append(" &#9660;</span>");
                     var memberList = string.Join(" &bull; ", members.Select(m =>
                         $"{HtmlEncode(m.DisplayName)} &lt;{HtmlEncode(m.Login)}&gt;"));
-                    // Phase 112: section-membership attribute lets the inline JS keep
+                    // Section-membership attribute lets the inline JS keep
                     // member rows bound to their section header — without this the
                     // filter could surface an orphan member row when the parent group
                     // section was filtered out.
@@ -385,7 +385,7 @@ document.addEventListener('click', function(ev) {
     }
 
     /// <summary>
-    /// Phase 112 — render a colored badge for a raw sharing-link type marker.
+    /// Render a colored badge for a raw sharing-link type marker.
     /// Centralised here so the HTML + Excel exports share one localized-label
     /// source via <see cref="SharepointToolbox.Core.Helpers.SharingLinkLabels"/>.
     ///

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace SharepointToolbox.Services.Export;
 
 /// <summary>
-/// Phase 125 — Shared helpers for the split-by-site export feature (D-05..D-09).
+/// Shared helpers for the split-by-site export feature.
 ///
 /// When <see cref="ReportSplitMode.BySite"/> is active:
 /// - <see cref="WritePartitionedAsync{T}"/> splits items with a caller-supplied
@@ -13,7 +13,7 @@ namespace SharepointToolbox.Services.Export;
 /// - <see cref="SanitizeFileName"/> + <see cref="BuildPartitionPath"/> derive safe
 ///   per-partition file names from site URL or title slugs.
 /// - <see cref="BuildTabbedHtml"/> emits a single self-contained HTML page with
-///   a tab bar and one inline iframe per partition (D-08 tabbed format).
+///   a tab bar and one inline iframe per partition (tabbed format).
 /// </summary>
 public static class ReportSplitHelper
 {
@@ -114,7 +114,7 @@ public static class ReportSplitHelper
             return uri.Host;
         }
         // Scope: URL parsing only — both exception types are programming/data-shape
-        // failures, not infra failures. Anything else propagates per BubbleUpException rule.
+        // failures, not infra failures. Anything else propagates to the caller.
         catch (Exception ex) when (ex is UriFormatException or ArgumentException)
         {
             return siteUrl;
@@ -156,7 +156,7 @@ public static class ReportSplitHelper
 
     /// <summary>
     /// Build a self-contained tabbed HTML page that wraps each partition's HTML
-    /// inside an iframe srcdoc — D-08 tabbed format. Emits no external assets; the
+    /// inside an iframe srcdoc (tabbed format). Emits no external assets; the
     /// file remains fully offline-capable.
     ///
     /// Tab order follows partition order. First tab is active on load; each tab

@@ -72,7 +72,7 @@ public class StorageCsvExportService
         await ExportFileWriter.WriteCsvChunksAsync(filePath, sb, ct);
     }
 
-    // ----------------------------------------------------------------- v2.3 (STR-02)
+    // ----------------------------------------------------------------- with file-type metrics
 
     public string BuildCsv(
         IReadOnlyList<StorageNode> nodes,
@@ -126,13 +126,13 @@ public class StorageCsvExportService
         // written, so the output is just the node table.
         if (fileTypeMetrics.Count > 0)
         {
-            string t1 = t["report.col.file_type"];
-            string t2 = t["report.col.size_mb"];
-            string t3 = t["report.col.file_count"];
+            string hFileType = t["report.col.file_type"];
+            string hSizeMb = t["report.col.size_mb"];
+            string hFileCount = t["report.col.file_count"];
             string noExt = t["report.text.no_extension"];
             // Blank line separator between the two tables.
             sb.AppendLine();
-            sb.Append(t1).Append(',').Append(t2).Append(',').AppendLine(t3);
+            sb.Append(hFileType).Append(',').Append(hSizeMb).Append(',').AppendLine(hFileCount);
             foreach (var metric in fileTypeMetrics)
             {
                 // A null or empty extension is shown under a translated "no extension" label
@@ -156,7 +156,7 @@ public class StorageCsvExportService
         await ExportFileWriter.WriteCsvChunksAsync(filePath, sb, ct);
     }
 
-    // --------------------------------------------- v3.0 split-file (GH #35)
+    // --------------------------------------------- split-file
 
     public Task WriteAsync(
         IReadOnlyList<StorageNode> nodes,
@@ -217,7 +217,7 @@ public class StorageCsvExportService
     private static StringBuilder AppendMb(StringBuilder sb, long bytes) =>
         sb.Append((bytes / (1024.0 * 1024)).ToString("F2", CultureInfo.InvariantCulture));
 
-    // v2.4 (SEC-01): routed through CsvSanitizer.
+    // Routed through CsvSanitizer.
     private static StringBuilder AppendCsvField(StringBuilder sb, string value) =>
         sb.Append(CsvSanitizer.EscapeMinimal(value));
 

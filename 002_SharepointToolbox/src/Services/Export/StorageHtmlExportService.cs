@@ -353,12 +353,12 @@ public class StorageHtmlExportService
 
         // Labels that share a file name get numbered paths instead of overwriting each other.
         var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (siteUrl, partitionNodes) in partitions)
+        foreach (var (siteLabel, partitionNodes) in partitions)
         {
             // Cancellation is checked between files. A cancel can stop partway through, after some
             // partition files are already written.
             ct.ThrowIfCancellationRequested();
-            var partitionPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, siteUrl, usedPaths);
+            var partitionPath = ReportSplitHelper.BuildUniquePartitionPath(basePath, siteLabel, usedPaths);
             await WriteAsync(partitionNodes, fileTypeMetrics, partitionPath, ct, branding);
         }
     }

@@ -13,10 +13,10 @@ public class UserAccessHtmlExportService
 {
     /// <summary>
     /// Splittable overload. When <paramref name="splitMode"/>
-    /// is <see cref="ReportSplitMode.None"/> the method delegates to the single-file writer.
+    /// is <see cref="ReportSplitMode.Single"/> the method delegates to the single-file writer.
     /// For <c>BySite</c>/<c>ByUser</c> with <c>layout == SingleTabbed</c> a single tabbed HTML file is produced
     /// (one tab per partition). With
-    /// <c>layout == Separate</c> each partition's entries are rendered independently and written to a
+    /// <c>layout == SeparateFiles</c> each partition's entries are rendered independently and written to a
     /// file named after the partition key under <paramref name="basePath"/>.
     /// </summary>
     public async Task WriteAsync(
@@ -46,13 +46,13 @@ public class UserAccessHtmlExportService
 
         // The grouping is materialized once, before the layout is chosen, so it does not run again
         // during iteration.
-        var list = partitions.ToList();
+        var partitionList = partitions.ToList();
 
         if (layout == HtmlSplitLayout.SingleTabbed)
         {
             // Each tab holds a complete report document built on its own. Its figures, cards and
             // merge behaviour cover only that partition's entries.
-            var tabContents = list.Select(p => (p.Key, BuildHtml(p.Subset, mergePermissions, branding))).ToList();
+            var tabContents = partitionList.Select(p => (p.Key, BuildHtml(p.Subset, mergePermissions, branding))).ToList();
             var title = TranslationSource.Instance["report.title.user_access"];
             var combined = ReportSplitHelper.BuildTabbedHtml(tabContents, title);
             await ExportFileWriter.WriteHtmlAsync(basePath, combined, ct);
@@ -61,7 +61,7 @@ public class UserAccessHtmlExportService
 
         // Labels that share a file name get numbered paths instead of overwriting each other.
         var usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (key, subset) in list)
+        foreach (var (key, subset) in partitionList)
         {
             // Cancellation is checked only between partitions. If the writer is cancelled, files
             // already written for earlier partitions stay on disk.
