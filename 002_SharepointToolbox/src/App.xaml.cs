@@ -56,8 +56,8 @@ public partial class App : System.Windows.Application
         {
             // Failure here is only logged. The app then starts in its default culture, and the
             // warning never reaches the log panel because that sink does not exist yet.
-            var settingsSvc0 = host.Services.GetRequiredService<SettingsService>();
-            var startupSettings = settingsSvc0.GetSettingsAsync().GetAwaiter().GetResult();
+            var settingsSvc = host.Services.GetRequiredService<SettingsService>();
+            var startupSettings = settingsSvc.GetSettingsAsync().GetAwaiter().GetResult();
             // A blank or whitespace Lang leaves the current culture untouched.
             if (!string.IsNullOrWhiteSpace(startupSettings.Lang))
             {

@@ -105,25 +105,23 @@ public class AppRegistrationService : IAppRegistrationService
                 ?? throw new InvalidOperationException("ServicePrincipals.PostAsync returned null");
 
             // Step 3: Resolve the Graph and SharePoint resource service principals.
-            var graphSl = await graph.ServicePrincipals.GetAsync(rc =>
+            var graphSpResponse = await graph.ServicePrincipals.GetAsync(rc =>
             {
-                // Same value as GraphAppId; Select keeps the response to the object id, which is
-                // all the grant needs.
-                rc.QueryParameters.Filter = "appId eq '00000003-0000-0000-c000-000000000000'";
+                // Select keeps the response to the object id, which is all the grant needs.
+                rc.QueryParameters.Filter = $"appId eq '{GraphAppId}'";
                 rc.QueryParameters.Select  = ["id"];
             }, ct);
             // The first match is used. If none is found, the throw sends control to the catch,
             // which deletes the new application.
-            var graphSpObjectId = graphSl?.Value?.FirstOrDefault()?.Id
+            var graphSpObjectId = graphSpResponse?.Value?.FirstOrDefault()?.Id
                 ?? throw new InvalidOperationException("Microsoft Graph service principal not found");
 
-            var remoteSl = await graph.ServicePrincipals.GetAsync(rc =>
+            var sharePointSpResponse = await graph.ServicePrincipals.GetAsync(rc =>
             {
-                // Same value as SharePointAppId.
-                rc.QueryParameters.Filter = "appId eq '00000003-0000-0ff1-ce00-000000000000'";
+                rc.QueryParameters.Filter = $"appId eq '{SharePointAppId}'";
                 rc.QueryParameters.Select  = ["id"];
             }, ct);
-            var remoteSpObjectId = remoteSl?.Value?.FirstOrDefault()?.Id
+            var sharePointSpObjectId = sharePointSpResponse?.Value?.FirstOrDefault()?.Id
                 ?? throw new InvalidOperationException("SharePoint service principal not found");
 
             // Step 4: Grant tenant-wide admin consent for both resources.
@@ -141,7 +139,7 @@ public class AppRegistrationService : IAppRegistrationService
             {
                 ClientId    = localSp.Id,
                 ConsentType = "AllPrincipals",
-                ResourceId  = remoteSpObjectId,
+                ResourceId  = sharePointSpObjectId,
                 Scope       = "AllSites.FullControl",
             }, cancellationToken: ct);
 
@@ -151,15 +149,15 @@ public class AppRegistrationService : IAppRegistrationService
             // that.
             return AppRegistrationResult.Success(createdApp.AppId!);
         }
-        catch (ODataError gxe)
+        catch (ODataError odataError)
         {
             // ODataError is caught before the general handler so the Graph error code and message
             // reach the log. Both handlers roll back and then return the error as a failure.
-            _logger.LogWarning(gxe,
+            _logger.LogWarning(odataError,
                 "Graph error during app registration: code={Code} message={Message}",
-                gxe.Error?.Code, gxe.Error?.Message);
+                odataError.Error?.Code, odataError.Error?.Message);
             await RollbackAsync(createdApp!, clientId, tenantId, CancellationToken.None);
-            return AppRegistrationResult.Failure(gxe.Error?.Message ?? gxe.Message);
+            return AppRegistrationResult.Failure(odataError.Error?.Message ?? odataError.Message);
         }
         catch (Exception ex)
         {
@@ -184,10 +182,10 @@ public class AppRegistrationService : IAppRegistrationService
             await graph.Applications[createdApp.Id].DeleteAsync(cancellationToken: ct);
             _logger.LogInformation("Rollback: deleted Application {ObjectId}", createdApp.Id);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
             // Swallowed so the caller sees the registration error, not the rollback error.
-            _logger.LogWarning(ex2, "Rollback failed for Application {ObjectId}", createdApp.Id);
+            _logger.LogWarning(ex, "Rollback failed for Application {ObjectId}", createdApp.Id);
         }
     }
 

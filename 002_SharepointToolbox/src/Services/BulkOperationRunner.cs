@@ -4,7 +4,7 @@ using SharepointToolbox.Core.Models;
 namespace SharepointToolbox.Services;
 
 /// <summary>
-/// Sequential progress-aware loop helper for bulk operations (TMPL-02).
+/// Sequential progress-aware loop helper for bulk operations.
 /// Iterates over a typed item list, invokes the caller's per-item delegate,
 /// and reports <see cref="OperationProgress"/> after each item.
 /// Per-item exceptions are captured as failed results rather than aborting the batch.

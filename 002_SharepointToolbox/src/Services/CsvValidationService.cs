@@ -75,8 +75,7 @@ public class CsvValidationService : ICsvValidationService
         // parse message.
         foreach (var row in results.Where(r => r.IsValid && r.Record is not null))
         {
-            var errors = ValidateMemberRow(row.Record!);
-            row.Errors.AddRange(errors);
+            row.Errors.AddRange(ValidateMemberRow(row.Record!));
         }
 
         return results;
@@ -88,8 +87,7 @@ public class CsvValidationService : ICsvValidationService
 
         foreach (var row in results.Where(r => r.IsValid && r.Record is not null))
         {
-            var errors = ValidateSiteRow(row.Record!);
-            row.Errors.AddRange(errors);
+            row.Errors.AddRange(ValidateSiteRow(row.Record!));
         }
 
         return results;
@@ -101,8 +99,7 @@ public class CsvValidationService : ICsvValidationService
 
         foreach (var row in results.Where(r => r.IsValid && r.Record is not null))
         {
-            var errors = ValidateFolderRow(row.Record!);
-            row.Errors.AddRange(errors);
+            row.Errors.AddRange(ValidateFolderRow(row.Record!));
         }
 
         return results;

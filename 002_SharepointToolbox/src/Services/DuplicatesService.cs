@@ -41,7 +41,7 @@ public partial class DuplicatesService : IDuplicatesService
         progress.Report(OperationProgress.Indeterminate(
             $"Grouping {allItems.Count:N0} items by duplicate key…"));
 
-        var groups = allItems
+        return allItems
             .GroupBy(item => MakeKey(item, options))
             .Where(g => g.Count() >= 2)
             .Select(g =>
@@ -50,7 +50,7 @@ public partial class DuplicatesService : IDuplicatesService
                 // All items in a group share the lowercased name, so the first item's casing
                 // stands for the group.
                 var name = items[0].Name;
-                var nameLabels = items
+                var libraryNames = items
                     .Select(i => i.Library)
                     .Where(l => !string.IsNullOrEmpty(l))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -58,8 +58,8 @@ public partial class DuplicatesService : IDuplicatesService
                     .ToList();
                 // Library names are appended to tell same-named groups apart, e.g. "a.docx (Docs,
                 // Shared)".
-                var displayName = nameLabels.Count > 0
-                    ? name + " (" + string.Join(", ", nameLabels) + ")"
+                var displayName = libraryNames.Count > 0
+                    ? name + " (" + string.Join(", ", libraryNames) + ")"
                     : name;
                 return new DuplicateGroup
                 {
@@ -71,8 +71,6 @@ public partial class DuplicatesService : IDuplicatesService
             .OrderByDescending(g => g.Items.Count)
             .ThenBy(g => g.Name)
             .ToList();
-
-        return groups;
     }
 
     private static async Task<List<DuplicateItem>> CollectFileItemsAsync(

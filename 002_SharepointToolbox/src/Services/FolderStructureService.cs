@@ -24,7 +24,7 @@ public class FolderStructureService : IFolderStructureService
     /// Title of the document library (e.g. "Documents"). The RootFolder server-relative URL
     /// is prepended to each row path to form the full folder path.
     /// </param>
-    /// <param name="rows">Folder structure rows loaded from CSV via CsvTemplateService.</param>
+    /// <param name="rows">Folder structure rows loaded from CSV via CsvValidationService.</param>
     /// <param name="progress">Progress reporter called after each folder attempt.</param>
     /// <param name="ct">Cancellation token.</param>
     public async Task<BulkOperationSummary<string>> CreateFoldersAsync(

@@ -302,7 +302,7 @@ public class PermissionsService : IPermissionsService
 
     private async Task<IEnumerable<PermissionEntry>> ExtractPermissionsAsync(
         ClientContext ctx,
-        SecurableObject obj,
+        SecurableObject securable,
         string objectType,
         string title,
         string url,
@@ -313,12 +313,12 @@ public class PermissionsService : IPermissionsService
         var entries = new List<PermissionEntry>();
         // Without IncludeInherited an object that inherits its assignments (such as a folder)
         // adds no entries; with it, its inherited assignments are reported as not unique.
-        ctx.Load(obj, o => o.RoleAssignments.Include(ra => ra.Member, ra => ra.RoleDefinitionBindings),
+        ctx.Load(securable, o => o.RoleAssignments.Include(ra => ra.Member, ra => ra.RoleDefinitionBindings),
                         o => o.HasUniqueRoleAssignments);
         await SharepointToolbox.Core.Helpers.ExecuteQueryRetryHelper.ExecuteQueryRetryAsync(ctx, progress, ct);
-        if (!options.IncludeInherited && !obj.HasUniqueRoleAssignments) return entries;
+        if (!options.IncludeInherited && !securable.HasUniqueRoleAssignments) return entries;
 
-        foreach (var ra in obj.RoleAssignments)
+        foreach (var ra in securable.RoleAssignments)
         {
             var roleDefs = new List<string>();
             foreach (var rd in ra.RoleDefinitionBindings)
@@ -334,7 +334,6 @@ public class PermissionsService : IPermissionsService
             var member = ra.Member;
             string memberTitle = member.Title;
             string memberLogin = member.LoginName;
-            string url2 = url;
 
             // System-group classification: a sharing-link or limited-access group gets the
             // object it opens (TargetLabel/TargetUrl) and its raw link type.
@@ -355,8 +354,8 @@ public class PermissionsService : IPermissionsService
                     entries.Add(new PermissionEntry(
                         ObjectType: objectType,
                         Title: title,
-                        Url: url2,
-                        HasUniquePermissions: obj.HasUniqueRoleAssignments,
+                        Url: url,
+                        HasUniquePermissions: securable.HasUniqueRoleAssignments,
                         Users: memberTitle,
                         UserLogins: memberLogin,
                         GrantedThrough: "Direct Permissions",
@@ -385,8 +384,8 @@ public class PermissionsService : IPermissionsService
                     entries.Add(new PermissionEntry(
                         ObjectType: objectType,
                         Title: title,
-                        Url: url2,
-                        HasUniquePermissions: obj.HasUniqueRoleAssignments,
+                        Url: url,
+                        HasUniquePermissions: securable.HasUniqueRoleAssignments,
                         Users: memberTitle,
                         UserLogins: memberLogin,
                         GrantedThrough: "SharePoint Group: " + memberTitle,

@@ -603,7 +603,7 @@ public class StorageService : IStorageService
         CancellationToken ct)
     {
         // Depth guard: a call beyond maxDepth adds nothing, so the tree never goes deeper than
-        // SubfolderDepth levels.
+        // FolderDepth levels.
         if (currentDepth > maxDepth)
             return;
 

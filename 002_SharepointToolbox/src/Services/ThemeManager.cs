@@ -34,8 +34,7 @@ public class ThemeManager
     public void ApplyMode(ThemeMode mode)
     {
         _mode = mode;
-        var darkActive = ResolveDark(mode);
-        ApplyPalette(darkActive);
+        ApplyPalette(ResolveDark(mode));
         EnsureSystemSubscription(mode);
     }
 

@@ -7,7 +7,7 @@ namespace SharepointToolbox.Services;
 /// <summary>
 /// Service for auditing a specific user's access across SharePoint sites.
 /// Iterates sites sequentially, scans permissions, and transforms results into UserAccessEntry records.
-/// Per D-13: sites are scanned one after another, not concurrently.
+/// Sites are scanned one after another, not concurrently.
 /// </summary>
 public class UserAccessAuditService : IUserAccessAuditService
 {
@@ -29,7 +29,7 @@ public class UserAccessAuditService : IUserAccessAuditService
 
     /// <summary>
     /// Audits specific users' access across a list of sites by reusing <see cref="IPermissionsService"/>.
-    /// Sites are scanned sequentially to respect SharePoint Online throttling constraints (D-13).
+    /// Sites are scanned sequentially to respect SharePoint Online throttling constraints.
     /// If a target user has multiple permission levels on a site, each level generates a separate <see cref="UserAccessEntry"/>.
     /// </summary>
     /// <param name="sessionManager">Session manager for obtaining SharePoint contexts.</param>
@@ -62,7 +62,7 @@ public class UserAccessAuditService : IUserAccessAuditService
 
         var allEntries = new List<UserAccessEntry>();
 
-        // Sequential iteration: D-13 throttling constraint — no Parallel.ForEachAsync
+        // Sequential iteration: throttling constraint — no Parallel.ForEachAsync
         for (int i = 0; i < sites.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
@@ -100,10 +100,9 @@ public class UserAccessAuditService : IUserAccessAuditService
             permEntries = await ExpandGroupMembersAsync(siteCtx, permEntries, ct);
 
             // Transform PermissionEntry rows into UserAccessEntry for target users
-            var transformed = TransformEntries(permEntries, targets, site);
-            allEntries.AddRange(transformed);
+            allEntries.AddRange(TransformEntries(permEntries, targets, site));
 
-            permEntries = null!; // Hint GC for large site collections (per D-07)
+            permEntries = null!; // Hint GC for large site collections
         }
 
         progress.Report(new OperationProgress(sites.Count, sites.Count,

@@ -118,7 +118,7 @@ public class VersionCleanupService : IVersionCleanupService
 
         // The final report uses the deleted total as both current and maximum so a progress bar
         // ends at 100%; with nothing deleted both values are 0.
-        var totalDeleted = libraryResults.Sum(libraryResults => libraryResults.VersionsDeleted);
+        var totalDeleted = libraryResults.Sum(r => r.VersionsDeleted);
         progress?.Report(new OperationProgress(totalDeleted, totalDeleted, $"Cleanup complete: {totalDeleted} version(s) deleted"));
 
         _logger.LogInformation(
@@ -138,7 +138,7 @@ public class VersionCleanupService : IVersionCleanupService
         ClientContext ctx,
         string siteUrl,
         string libraryTitle,
-        string fileServerRelativeUrl,
+        string webServerRelativeUrl,
         VersionCleanupOptions options,
         IProgress<OperationProgress>? progress,
         CancellationToken ct)

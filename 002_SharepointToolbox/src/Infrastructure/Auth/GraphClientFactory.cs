@@ -27,7 +27,7 @@ public class GraphClientFactory
     /// Graph scopes and no tenant pinning.
     /// </summary>
     public Task<GraphServiceClient> CreateClientAsync(string clientId, CancellationToken ct = default)
-        => CreateClientAsync(clientId, tenantId: (string?)null, ct);
+        => CreateClientAsync(clientId, tenantId: null, ct);
 
     /// <summary>
     /// Creates a <see cref="GraphServiceClient"/> for the given clientId, scoped to
