@@ -145,8 +145,8 @@ public partial class MainWindowViewModel : ObservableRecipient
         if (dlg?.ShowDialog() == true && dlg is SitePickerDialog spd)
         {
             GlobalSelectedSites.Clear();
-            foreach (var url in spd.SelectedUrls)
-                GlobalSelectedSites.Add(url);
+            foreach (var site in spd.SelectedSites)
+                GlobalSelectedSites.Add(site);
         }
     }
 

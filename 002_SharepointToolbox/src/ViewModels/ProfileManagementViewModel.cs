@@ -37,7 +37,7 @@ public partial class ProfileManagementViewModel : ObservableObject
     /// New tenant URL input field.
     /// Named NewTenantUrl rather than TenantUrl to avoid collision with TenantProfile.TenantUrl
     /// — CommunityToolkit.Mvvm source generator fails CS0102 (duplicate member declaration).
-    /// Binding contract: ProfileManagementView.xaml must use Path=NewTenantUrl (D-17).
+    /// Binding contract: ProfileManagementView.xaml must use Path=NewTenantUrl.
     /// </summary>
     [ObservableProperty]
     private string _newTenantUrl = string.Empty;
@@ -279,7 +279,7 @@ public partial class ProfileManagementViewModel : ObservableObject
         // Same guard as AddAsync, so SelectedProfile is non-null below.
         if (!CanSave()) return;
 
-        // Handle the three editing scenarios from D-05:
+        // Handle the three editing scenarios:
         // 1. Name unchanged, URL changed  → update tenant URL in-place
         // 2. Name changed, URL unchanged  → rename profile
         // 3. Both changed                 → rename then update URL
@@ -306,7 +306,7 @@ public partial class ProfileManagementViewModel : ObservableObject
             target.ClientId = newClientId;
             await _profileService.UpdateProfileAsync(target);
 
-            // Refresh the observable collection in-place (issue 19, WR-07):
+            // Refresh the observable collection in-place:
             // only replace the changed item rather than clearing and reloading the
             // whole collection, which triggers a full visual-tree rebuild at 1000+ profiles.
             var idx = Profiles.IndexOf(target);

@@ -203,8 +203,8 @@ public partial class BulkMembersViewModel : FeatureViewModelBase
                 ? _lastResult.FailedItems.Select(r => r.Item).ToList()
                 : null;
 
-            ((IRelayCommand)ExportFailedCommand).NotifyCanExecuteChanged();
-            ((IRelayCommand)RetryFailedCommand).NotifyCanExecuteChanged();
+            ExportFailedCommand.NotifyCanExecuteChanged();
+            RetryFailedCommand.NotifyCanExecuteChanged();
 
             // With failures the message gets the success and failed counts, e.g. 8 and 2.
             // Otherwise it gets the total.

@@ -198,8 +198,8 @@ public partial class BulkSitesViewModel : FeatureViewModelBase
                 ? _lastResult.FailedItems.Select(r => r.Item).ToList()
                 : null;
 
-            ((IRelayCommand)ExportFailedCommand).NotifyCanExecuteChanged();
-            ((IRelayCommand)RetryFailedCommand).NotifyCanExecuteChanged();
+            ExportFailedCommand.NotifyCanExecuteChanged();
+            RetryFailedCommand.NotifyCanExecuteChanged();
 
             // With failures the message gets the created and failed counts, e.g. 9 and 3.
             // Otherwise it gets the total.

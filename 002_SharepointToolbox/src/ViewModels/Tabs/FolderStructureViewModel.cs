@@ -189,7 +189,7 @@ public partial class FolderStructureViewModel : FeatureViewModelBase
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
             HasFailures = _lastResult.HasFailures;
-            ((IRelayCommand)ExportFailedCommand).NotifyCanExecuteChanged();
+            ExportFailedCommand.NotifyCanExecuteChanged();
 
             ResultSummary = _lastResult.HasFailures
                 ? string.Format(TranslationSource.Instance["bulk.result.success"],

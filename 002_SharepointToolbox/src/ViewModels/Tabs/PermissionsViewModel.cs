@@ -556,7 +556,6 @@ public partial class PermissionsViewModel : FeatureViewModelBase
             return;
         }
 
-        var nonEmpty = urls;
         var allEntries = new List<PermissionEntry>();
         var scanOptions = new ScanOptions(
             IncludeInherited:  IncludeInherited,
@@ -568,13 +567,13 @@ public partial class PermissionsViewModel : FeatureViewModelBase
         var autoOwnership = await IsAutoTakeOwnershipEnabled();
 
         int processed = 0;
-        foreach (var url in nonEmpty)
+        foreach (var url in urls)
         {
             // Cancellation is checked between sites here. A site already being scanned relies on
             // ScanSiteAsync observing the token.
             ct.ThrowIfCancellationRequested();
             // This reports the number of sites already finished, so the first site shows 0 of N.
-            progress.Report(new OperationProgress(processed, nonEmpty.Count, $"Scanning {url}..."));
+            progress.Report(new OperationProgress(processed, urls.Count, $"Scanning {url}..."));
 
             var profile = new TenantProfile
             {

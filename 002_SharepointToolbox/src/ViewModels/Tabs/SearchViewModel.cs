@@ -164,8 +164,8 @@ public partial class SearchViewModel : FeatureViewModelBase
 
             // Sites are searched one after another. An exception from any site ends the run before
             // Results is assigned, so the previous results stay on screen.
-            var pageResults = await _searchService.SearchFilesAsync(ctx, options, progress, ct);
-            allItems.AddRange(pageResults);
+            var siteResults = await _searchService.SearchFilesAsync(ctx, options, progress, ct);
+            allItems.AddRange(siteResults);
         }
 
         // Results is replaced on the UI thread because its setter raises change notifications for

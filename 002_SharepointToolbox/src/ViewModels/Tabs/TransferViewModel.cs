@@ -19,7 +19,7 @@ using SharepointToolbox.Services.Export;
 namespace SharepointToolbox.ViewModels.Tabs;
 
 /// <summary>
-/// ViewModel for the File Transfer tab (TRANS-01..06).
+/// ViewModel for the File Transfer tab.
 /// Builds a transfer job from the form fields and hands it to the transfer service.
 /// </summary>
 public partial class TransferViewModel : FeatureViewModelBase
@@ -104,7 +104,7 @@ public partial class TransferViewModel : FeatureViewModelBase
     }
 
     /// <summary>
-    /// UX-09: Default Source Site to the first global site (or clear it when there
+    /// Default Source Site to the first global site (or clear it when there
     /// is none), unless the user has typed a site of their own.
     /// </summary>
     protected override void OnGlobalSitesChanged(IReadOnlyList<SiteInfo> sites)
@@ -317,7 +317,7 @@ public partial class TransferViewModel : FeatureViewModelBase
         // The same list instance is reused. Only SelectedFileCount is announced, because the list
         // itself raises no change events.
         SelectedFilePaths.AddRange(libraryRelativePaths);
-        // UX: surface a "N file(s) selected for transfer" header line that reflects
+        // Surface a "N file(s) selected for transfer" header line that reflects
         // the current selection; the view binds to SelectedFileCount.
         OnPropertyChanged(nameof(SelectedFileCount));
     }

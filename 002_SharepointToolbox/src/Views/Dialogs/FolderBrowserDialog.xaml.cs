@@ -32,7 +32,7 @@ public partial class FolderBrowserDialog : Window
     public IReadOnlyList<string> SelectedFilePaths { get; private set; } = System.Array.Empty<string>();
 
     private readonly List<CheckBox> _fileCheckboxes = new();
-    private readonly List<TreeViewItem> _expandedNodes = new();
+    private readonly List<TreeViewItem> _folderNodes = new();
 
     public FolderBrowserDialog(
         ClientContext ctx,
@@ -102,7 +102,7 @@ public partial class FolderBrowserDialog : Window
         node.Items.Add(new TreeViewItem { Header = "Loading..." });
         node.Expanded += FolderNode_Expanded;
         // Every node that gets the Expanded handler is recorded so that OnClosed can detach it.
-        _expandedNodes.Add(node);
+        _folderNodes.Add(node);
         return node;
     }
 
@@ -138,7 +138,7 @@ public partial class FolderBrowserDialog : Window
             // Update own header with aggregated totals
             var displayName =
                 info.LibraryTitle == info.RelativePath || string.IsNullOrEmpty(info.RelativePath)
-                    ? (string)((TreeViewItem)node).Header
+                    ? (string)node.Header
                     : Path.GetFileName(info.RelativePath);
             node.Header = FormatFolderHeader(displayName,
                 folder.StorageMetrics.TotalFileCount,
@@ -384,9 +384,9 @@ public partial class FolderBrowserDialog : Window
     protected override void OnClosed(System.EventArgs e)
     {
         Loaded -= OnLoaded;
-        foreach (var node in _expandedNodes)
+        foreach (var node in _folderNodes)
             node.Expanded -= FolderNode_Expanded;
-        _expandedNodes.Clear();
+        _folderNodes.Clear();
         foreach (var cb in _fileCheckboxes)
         {
             cb.Checked -= FileCheckbox_Toggled;

@@ -19,7 +19,7 @@ public partial class SitePickerDialog : Window
     /// This list is rebuilt on every read from all items, so it includes selected sites that the
     /// current filters hide.
     /// </summary>
-    public IReadOnlyList<SiteInfo> SelectedUrls =>
+    public IReadOnlyList<SiteInfo> SelectedSites =>
         _allItems.Where(i => i.IsSelected)
             .Select(i => new SiteInfo(i.Url, i.Title)
             {
@@ -79,9 +79,9 @@ public partial class SitePickerDialog : Window
         // The fallbacks 0 and long.MaxValue leave that size bound open.
         long parsedMax = SitePickerDialogLogic.ParseLongOrDefault(MaxSizeBox.Text, long.MaxValue);
         // No selection or an untagged entry counts as "All".
-        string typeTier = ((TypeFilter.SelectedItem as ComboBoxItem)?.Tag as string) ?? "All";
+        string kindFilter = ((TypeFilter.SelectedItem as ComboBoxItem)?.Tag as string) ?? "All";
 
-        var filtered = SitePickerDialogLogic.ApplyFilter(_allItems, textFilter, parsedMin, parsedMax, typeTier);
+        var filtered = SitePickerDialogLogic.ApplyFilter(_allItems, textFilter, parsedMin, parsedMax, kindFilter);
         var sorted = SitePickerDialogLogic.ApplySort(filtered, _sortColumn, _sortDirection);
 
         SiteList.ItemsSource = sorted.ToList();

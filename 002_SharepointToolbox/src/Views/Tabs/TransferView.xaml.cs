@@ -50,17 +50,17 @@ public partial class TransferView : UserControl
         if (sitePicker.ShowDialog() != true) return;
 
         // Only the first picked site is used as the source.
-        var selectedUrl = System.Linq.Enumerable.FirstOrDefault(sitePicker.SelectedUrls);
-        if (selectedUrl == null) return;
+        var selectedSite = System.Linq.Enumerable.FirstOrDefault(sitePicker.SelectedSites);
+        if (selectedSite == null) return;
 
-        _viewModel.SourceSiteUrl = selectedUrl.Url;
+        _viewModel.SourceSiteUrl = selectedSite.Url;
 
         // A copy of the profile pointed at the chosen site, so the session context targets that
         // site while keeping the same app registration.
         var navProfile = new TenantProfile
         {
             Name = _viewModel.CurrentProfile.Name,
-            TenantUrl = selectedUrl.Url,
+            TenantUrl = selectedSite.Url,
             ClientId = _viewModel.CurrentProfile.ClientId
         };
         Microsoft.SharePoint.Client.ClientContext ctx;
@@ -99,15 +99,15 @@ public partial class TransferView : UserControl
         sitePicker.Owner = Window.GetWindow(this);
         if (sitePicker.ShowDialog() != true) return;
 
-        var selectedUrl = System.Linq.Enumerable.FirstOrDefault(sitePicker.SelectedUrls);
-        if (selectedUrl == null) return;
+        var selectedSite = System.Linq.Enumerable.FirstOrDefault(sitePicker.SelectedSites);
+        if (selectedSite == null) return;
 
-        _viewModel.DestSiteUrl = selectedUrl.Url;
+        _viewModel.DestSiteUrl = selectedSite.Url;
 
         var navProfile = new TenantProfile
         {
             Name = _viewModel.CurrentProfile.Name,
-            TenantUrl = selectedUrl.Url,
+            TenantUrl = selectedSite.Url,
             ClientId = _viewModel.CurrentProfile.ClientId
         };
         Microsoft.SharePoint.Client.ClientContext ctx;
