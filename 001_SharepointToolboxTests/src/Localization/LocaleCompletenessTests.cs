@@ -107,7 +107,7 @@ public class LocaleCompletenessTests
 
         Assert.True(
             failures.Count == 0,
-            $"The following {failures.Count} key(s) are missing expected diacritics in Strings.fr.resx " +
-            $"(fix in Plan 02):\n" + string.Join("\n", failures));
+            $"The following {failures.Count} key(s) are missing expected diacritics in Strings.fr.resx:\n"
+            + string.Join("\n", failures));
     }
 }

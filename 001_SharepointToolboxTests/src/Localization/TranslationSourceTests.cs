@@ -52,7 +52,7 @@ public class TranslationSourceTests : IDisposable
         // bracketed missing-key marker is never returned.
         TranslationSource.Instance.CurrentCulture = new CultureInfo("fr-FR");
         var result = TranslationSource.Instance["app.title"];
-        // Depending on fr-FR.xaml content: either a French translation (no brackets) or the English fallback
+        // Depending on Strings.fr.resx content: either a French translation (no brackets) or the English fallback
         Assert.NotNull(result);
         Assert.NotEmpty(result);
         Assert.DoesNotContain("[", result); // Neither a format string nor bracketed missing key

@@ -4,7 +4,7 @@ namespace SharepointToolbox.Tests.Services;
 
 public class PermissionEntryClassificationTests
 {
-    // --- IsExternalUser tests (PERM-02) ---
+    // --- IsExternalUser tests ---
 
     [Xunit.Fact]
     public void IsExternalUser_WithExtHashInLoginName_ReturnsTrue()
@@ -28,7 +28,7 @@ public class PermissionEntryClassificationTests
         Xunit.Assert.False(result);
     }
 
-    // --- Limited Access filtering tests (PERM-08) ---
+    // --- Limited Access filtering tests ---
 
     [Xunit.Fact]
     public void PermissionEntry_FiltersOutLimitedAccess_WhenOnlyPermissionIsLimitedAccess()
@@ -54,7 +54,7 @@ public class PermissionEntryClassificationTests
         Xunit.Assert.Equal(new[] { "Contribute" }, result);
     }
 
-    // --- IsSharingLinksGroup tests (PERM-09) ---
+    // --- IsSharingLinksGroup tests ---
 
     [Xunit.Fact]
     public void IsSharingLinksGroup_WithSharingLinksPrefix_ReturnsTrue()

@@ -166,7 +166,7 @@ public class PermissionsViewModelTests
 
         Assert.Equal(2, vm.SimplifiedResults.Count);
         // One summary per risk level, present even when a level has no entries.
-        Assert.Equal(4, vm.Summaries.Count); // HIGH, MEDIUM, LOW, CLEAN
+        Assert.Equal(4, vm.Summaries.Count); // High, Medium, Low, ReadOnly
     }
 
     [Fact]

@@ -51,7 +51,7 @@ public class ProfileManagementViewModelLogoTests : IDisposable
     }
 
     // ---------------------------------------------------------------------------
-    // Profiles job: add, rename, delete through the commands, read back from profiles.json
+    // Profiles: add, rename, delete through the commands, read back from profiles.json
     // ---------------------------------------------------------------------------
 
     [Fact]

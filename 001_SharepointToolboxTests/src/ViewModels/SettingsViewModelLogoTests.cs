@@ -64,7 +64,7 @@ public class SettingsViewModelLogoTests : IDisposable
     }
 
     // ---------------------------------------------------------------------------
-    // Settings job: language and auto take ownership saved and applied; bad code refused
+    // Settings: language and auto take ownership saved and applied; bad code refused
     // ---------------------------------------------------------------------------
 
     [Fact]

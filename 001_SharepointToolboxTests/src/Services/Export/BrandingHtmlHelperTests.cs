@@ -20,9 +20,8 @@ public class BrandingHtmlHelperTests
     [Fact]
     public void BuildBrandingHeader_NullBranding_ReturnsEmptyString()
     {
-        // The null-forgiving cast pins the contract that a missing branding object yields no
-        // header markup rather than throwing.
-        string result = BrandingHtmlHelper.BuildBrandingHeader((ReportBranding)null!);
+        // A missing branding object yields no header markup rather than throwing.
+        string result = BrandingHtmlHelper.BuildBrandingHeader(null);
         Assert.Equal(string.Empty, result);
     }
 
